@@ -1,0 +1,8 @@
+using System.Web;
+
+namespace Fab2ApprovalSystem.Models
+{
+    public class WorkFlow
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Web;
+
+namespace Fab2ApprovalSystem.Models
+{
+    /// <summary>
+    /// Workflow steps
+    /// </summary>
+    public class WorkFlowSteps
+    {
+    }
+}
