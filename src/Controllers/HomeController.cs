@@ -16,8 +16,6 @@ using System.Data.SqlClient;
 using Fab2ApprovalSystem.DMO;
 using System.Web.Security;
 using System.Reflection;
-using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.Owin;
 using Fab2ApprovalSystem.Misc;
 
 namespace Fab2ApprovalSystem.Controllers

@@ -1260,7 +1260,7 @@ namespace Fab2ApprovalSystem.Controllers
                     file.SaveAs(filepath);
 
                     ExcelData exData = new ExcelData(filepath);
-                    List<ExcelData.ExcelLotInfo> lotinformation = exData.ReadData();
+                    List<ExcelData.ExcelLotInfo> lotinformation = exData.ReadData().ToList();
 
                     foreach (ExcelData.ExcelLotInfo lotData in lotinformation)
                     {

@@ -18,6 +18,7 @@ using Kendo.Mvc.UI;
 using Kendo.Mvc.Extensions;
 using Fab2ApprovalSystem.PdfGenerator;
 using Fab2ApprovalSystem.ViewModels;
+using DocumentType = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 using System.Linq.Expressions;
 
 #endregion

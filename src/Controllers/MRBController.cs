@@ -15,6 +15,7 @@ using System.Collections;
 using Fab2ApprovalSystem.Misc;
 using System.Diagnostics;
 using Fab2ApprovalSystem.ViewModels;
+using DocumentTypes = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 
 namespace Fab2ApprovalSystem.Controllers
 {

@@ -1,5 +1,6 @@
 using Dapper;
 using Fab2ApprovalSystem.Models;
+using DocumentType = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -579,13 +580,13 @@ namespace Fab2ApprovalSystem.DMO
         {
             // The sub-role list is built first because the procedure receives it as a prepared
             // clause string together with the document type.
-            string subRoleList = wfDMO.GetSubRoleItems(issueID, (int)DocumentType.CorrectiveActione);
+            string subRoleList = wfDMO.GetSubRoleItems(issueID, (int)DocumentType.CorrectiveAction);
             int result = 0;
 
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@CANo", issueID);
             dp.Add("@UserID", userID);
-            dp.Add("@DocumentTypeID", ((int)DocumentType.CorrectiveActione));
+            dp.Add("@DocumentTypeID", ((int)DocumentType.CorrectiveAction));
             dp.Add("@SubRoleCategoriesClause", subRoleList);
             dp.Add("@WorkFlowNumber", worlflowNumber);
             // Output-only parameter; the initial value 0 is not read by the procedure, and the

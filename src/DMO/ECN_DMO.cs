@@ -2,6 +2,7 @@ using Dapper;
 using Fab2ApprovalSystem.Models;
 using Fab2ApprovalSystem.Utilities;
 using Fab2ApprovalSystem.ViewModels;
+using eDocTypes = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,5 +1,4 @@
 using Dapper;
-using Fab2ApprovalSystem.Business;
 using Fab2ApprovalSystem.Models;
 using Fab2ApprovalSystem.ViewModels;
 using System;

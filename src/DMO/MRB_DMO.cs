@@ -2,6 +2,7 @@ using Dapper;
 using Fab2ApprovalSystem.Misc;
 using Fab2ApprovalSystem.Models;
 using Fab2ApprovalSystem.ViewModels;
+using DocumentTypeEnum = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -809,7 +810,7 @@ namespace Fab2ApprovalSystem.DMO
         {
             // The completed status is written as its integer enum value. CloseDate comes from the
             // database server clock, not the web server's.
-            db.Execute("UPDATE MRB SET ApprovalStatus = " + (int)ApprovalStatusEnum.Completed + ", CloseDate = GETDATE() WHERE MRBNumber = @MRBNumber", new { MRBNumber = mrbNumber });
+            db.Execute("UPDATE MRB SET ApprovalStatus = " + (int)GlobalVars.ApprovalOption.Closed + ", CloseDate = GETDATE() WHERE MRBNumber = @MRBNumber", new { MRBNumber = mrbNumber });
         }
 
         #endregion

@@ -1,5 +1,4 @@
 using Dapper;
-using Fab2ApprovalSystem.DataAccess;
 using Fab2ApprovalSystem.DMO;
 using System;
 using System.Collections.Generic;
@@ -7,10 +6,8 @@ using System.Linq;
 using System.Web;
 using System.Text;
 using System.Data.SqlClient;
-using Fab2ApprovalSystem.DataModels.Dapper;
 using System.Transactions;
 using System.Reflection;
-using Fab2ApprovalSystem.DataModels;
 
 namespace Fab2ApprovalSystem.DMO
 {

@@ -1,10 +1,5 @@
 using Dapper;
-using Fab2ApprovalSystem.DMO.Common;
-using Fab2ApprovalSystem.EF;
 using Fab2ApprovalSystem.Models;
-using Fab2ApprovalSystem.Models.Common;
-using Fab2ApprovalSystem.Resources;
-using SSRS_PDF;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Dapper;
-using Fab2ApprovalSystem.Helpers;
 using Fab2ApprovalSystem.Models;
 using System.Configuration;
 using System.Data;

@@ -1,4 +1,3 @@
-using Fab2ApprovalSystem.Common;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

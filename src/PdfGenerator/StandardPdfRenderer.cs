@@ -2,6 +2,7 @@ using System.IO;
 using System.Web;
 using iTextSharp.text;
 using iTextSharp.text.html.simpleparser;
+using HTMLWorker = iTextSharp.text.html.simpleparser.HtmlWorker;
 using iTextSharp.text.pdf;
 
 

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Fab2ApprovalSystem.MvcApplication" Language="C#" %>

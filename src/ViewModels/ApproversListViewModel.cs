@@ -1,0 +1,11 @@
+using Fab2ApprovalSystem.Models;
+
+namespace Fab2ApprovalSystem.ViewModels
+{
+    /// <summary>
+    /// An approval row of a document, as the approver list procedures return it.
+    /// </summary>
+    public class ApproversListViewModel : ApprovalModel
+    {
+    }
+}

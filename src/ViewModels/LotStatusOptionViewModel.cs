@@ -1,0 +1,8 @@
+namespace Fab2ApprovalSystem.ViewModels
+{
+    public class LotStatusOptionViewModel
+    {
+        public int LotStatusOptionID { get; set; }
+        public string LotStatusOption { get; set; }
+    }
+}
