@@ -139,6 +139,7 @@ namespace Fab2ApprovalSystem.DMO
             // commit or roll back together.
             using (TransactionScope ts = new TransactionScope())
             {
+                db.Open();
                 try
                 {                   
                     parameters.Add("AuditNo", audit.AuditNo);
@@ -211,6 +212,7 @@ namespace Fab2ApprovalSystem.DMO
                     throw new Exception(ex.Message + " " + ex.InnerException);
                 }
             }
+            db.Close();
         }
         public IEnumerable<AuditReportAttachment> GetAuditReportAttachments(int auditNo)
         {

@@ -177,6 +177,7 @@ namespace Fab2ApprovalSystem.DMO
             // written.
             using (var scope = new TransactionScope())
             {
+                db.Open();
                 try
                 {
                     p.Add("@PlanNumber", model.PlanNumber);
@@ -255,6 +256,7 @@ namespace Fab2ApprovalSystem.DMO
                     throw new Exception(string.Concat(ex.Message, " ", ex.InnerException));
                 }
             }
+            db.Close();
             return result;
         }
 

@@ -59,6 +59,7 @@ namespace Fab2ApprovalSystem.DMO
             // lists half replaced.
             using (TransactionScope scope = new TransactionScope())
             {
+                db.Open();
                 try
                 {
                     dp.Add("@CANo", model.CANo);
@@ -176,6 +177,7 @@ namespace Fab2ApprovalSystem.DMO
                     throw new Exception(ex.Message + " " + ex.InnerException);
                 }
             }
+            db.Close();
         }
 
         /// <summary>

@@ -51,6 +51,7 @@ namespace Fab2ApprovalSystem.DMO
             // Create a new transaction scope
             using (TransactionScope scope = new TransactionScope())
             {
+                db.Open();
                 parameters = new DynamicParameters();
                 parameters.Add("@ECNNumber", ecn.ECNNumber);
                
@@ -239,10 +240,11 @@ namespace Fab2ApprovalSystem.DMO
                 // Every Execute call above must succeed before Complete is reached. If any
                 // procedure throws, the scope is disposed without completing and the whole update
                 // rolls back, including the header from ECNUpdate and the deletes already done.
-                // The shared connection is opened lazily by Dapper inside the scope, so it enlists
+                // The shared connection is opened at the start of the scope, so it enlists
                 // in this transaction.
                 scope.Complete();
             }
+            db.Close();
 
            
         }

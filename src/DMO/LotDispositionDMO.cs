@@ -188,6 +188,7 @@ namespace Fab2ApprovalSystem.DMO
             // back.
             using (var transaction = new TransactionScope())
             {
+                db.Open();
                 parameters = new DynamicParameters();
                 // InputOutput, so the procedure's generated IssueID comes back here and is then
                 // used as the key for the department rows.
@@ -222,8 +223,9 @@ namespace Fab2ApprovalSystem.DMO
                 }
 
                 transaction.Complete();
-                return lotDispo;
             }
+            db.Close();
+            return lotDispo;
         }
 
         public ScrapLot GetLotStausDetail(int issueID, string lotNumber)
@@ -241,6 +243,7 @@ namespace Fab2ApprovalSystem.DMO
             // failure part-way keeps the old department set.
             using (var transaction = new TransactionScope())
             {
+                db.Open();
                 parameters = new DynamicParameters();
                 parameters.Add("@IssueID", lotDispo.IssueID);
                 parameters.Add("@Title", lotDispo.Title);
@@ -279,6 +282,7 @@ namespace Fab2ApprovalSystem.DMO
 
                 transaction.Complete();
             }
+            db.Close();
         }
 
         /// <summary>

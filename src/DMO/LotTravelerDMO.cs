@@ -162,6 +162,7 @@ namespace Fab2ApprovalSystem.DMO
             // departments or modules.
             using (TransactionScope txnScope = new TransactionScope())
             {
+                db.Open();
                 try
                 {
 
@@ -279,6 +280,7 @@ namespace Fab2ApprovalSystem.DMO
                     throw new Exception(ex.Message + " " + ex.InnerException);
                 }
             }
+            db.Close();
 
             // This runs after the transaction scope has ended, so it commits on its own. If it
             // fails, the update above stays committed.

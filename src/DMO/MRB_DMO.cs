@@ -56,6 +56,7 @@ namespace Fab2ApprovalSystem.DMO
             var dbArgs = new DynamicParameters();
             using (TransactionScope transactionScope = new TransactionScope())
             {
+                db.Open();
                 dbArgs = new DynamicParameters();
                 dbArgs.Add("@MRBNumber", mrb.MRBNumber);
                 dbArgs.Add("@Title", mrb.Title);
@@ -137,6 +138,7 @@ namespace Fab2ApprovalSystem.DMO
                 // as well as the link changes.
                 transactionScope.Complete();
             } //end of usings
+            db.Close();
 
         }
 
