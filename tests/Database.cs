@@ -5,7 +5,7 @@ using Dapper;
 namespace Fab2ApprovalSystem.Tests
 {
     /// <summary>
-    /// Reads the database directly, to check what a job left there.
+    /// Reads the database directly, to check what a job left there, and adds what a test needs.
     /// </summary>
     public static class Database
     {
@@ -15,6 +15,18 @@ namespace Fab2ApprovalSystem.Tests
             {
                 return db.ExecuteScalar<T>(sql, parameters);
             }
+        }
+
+        /// <summary>
+        /// A new lot disposition of olivia's with a pending approval of the user at step 1.
+        /// </summary>
+        public static int LotDispositionPendingWith(int userID)
+        {
+            var lotDispo = new Models.LotDisposition { Title = "pending with " + userID, OriginatorID = 2 };
+            new DMO.LotDispositionDMO().InsertLotDisposition(lotDispo);
+            Scalar<int>("INSERT INTO Approval (IssueID, DocumentTypeID, Step, UserID, ItemStatus, AssignedDate) VALUES (@IssueID, 1, 1, @UserID, 0, GETDATE())",
+                new { lotDispo.IssueID, UserID = userID });
+            return lotDispo.IssueID;
         }
     }
 }

@@ -1,6 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Web.Script.Serialization;
+using Xunit;
+
+// The tests share one database and one site: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Fab2ApprovalSystem.Tests
 {
@@ -11,16 +19,57 @@ namespace Fab2ApprovalSystem.Tests
     {
         public const string BaseUrl = "http://127.0.0.1:8080";
         public readonly HttpClient Client;
+        public readonly CookieContainer Cookies = new CookieContainer();
 
         public Site()
         {
-            var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() };
+            var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = Cookies };
             Client = new HttpClient(handler) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(3) };
+        }
+
+        /// <summary>
+        /// A site with the user signed in.
+        /// </summary>
+        public static Site SignedIn(string loginID)
+        {
+            var site = new Site();
+            var response = site.Post("/Account/Login", "LoginID", loginID, "Password", loginID + "123");
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return site;
         }
 
         public HttpResponseMessage Get(string path)
         {
             return Client.GetAsync(path).Result;
+        }
+
+        /// <summary>
+        /// Posts a form; fields are name, value, name, value...
+        /// </summary>
+        public HttpResponseMessage Post(string path, params object[] fields)
+        {
+            var form = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                form.Add(new KeyValuePair<string, string>((string)fields[i], Convert.ToString(fields[i + 1])));
+            }
+            return Client.PostAsync(path, new FormUrlEncodedContent(form)).Result;
+        }
+
+        public string Text(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// The rows of a grid endpoint ({Data, Total, Errors}).
+        /// </summary>
+        public List<Dictionary<string, object>> Rows(string path, params object[] fields)
+        {
+            var response = Post(path, fields);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Text(response));
+            return ((IEnumerable)result["Data"]).Cast<Dictionary<string, object>>().ToList();
         }
 
         public void Dispose()

@@ -60,7 +60,7 @@ namespace Fab2ApprovalSystem.Tests
         {
             Assert.True(dmo.GetITARAccess(dmo.GetUser("admin").UserID));
             Assert.False(dmo.GetITARAccess(dmo.GetUser("olivia").UserID));
-            Assert.False(dmo.GetITARAccess(dmo.GetUser("adam").UserID));
+            Assert.False(dmo.GetITARAccess(dmo.GetUser("beth").UserID));
         }
 
         [Fact]

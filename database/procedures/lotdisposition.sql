@@ -16,3 +16,21 @@ CREATE FUNCTION InsertLotDispoDepartment(_IssueID integer, _DepartMentID integer
 LANGUAGE sql AS $$
     INSERT INTO LotDispositionDepartment (IssueID, DepartmentID) VALUES (_IssueID, _DepartMentID);
 $$;
+
+-- All lot dispositions, for the Home list.
+CREATE FUNCTION GetLotDispositionList()
+RETURNS SETOF vDocuments
+LANGUAGE sql AS $$
+    SELECT D.*
+    FROM vDocuments D
+    WHERE D.DocumentTypeID = 1
+    ORDER BY D.IssueID DESC;
+$$;
+
+-- Deletes a lot disposition with its departments and its approvals.
+CREATE FUNCTION DeleteLotDisposition(_IssueID integer) RETURNS void
+LANGUAGE sql AS $$
+    DELETE FROM Approval WHERE DocumentTypeID = 1 AND IssueID = _IssueID;
+    DELETE FROM ApprovalLog WHERE DocumentTypeID = 1 AND IssueID = _IssueID;
+    DELETE FROM LotDisposition WHERE IssueID = _IssueID;
+$$;

@@ -1,0 +1,178 @@
+// The site's one script: grids that read the [DataSourceRequest] endpoints, and posts to actions.
+var fab = (function () {
+    function encode(data) {
+        var parts = [];
+        for (var key in data) {
+            if (data[key] !== undefined && data[key] !== null) {
+                parts.push(encodeURIComponent(key) + "=" + encodeURIComponent(data[key]));
+            }
+        }
+        return parts.join("&");
+    }
+
+    // Posts the fields of data form-encoded; done(responseText, status) runs when the answer comes.
+    function post(url, data, done) {
+        var xhr = new XMLHttpRequest();
+        xhr.open("POST", url);
+        xhr.setRequestHeader("Content-Type", "application/x-www-form-urlencoded");
+        xhr.onload = function () { if (done) done(xhr.responseText, xhr.status); };
+        xhr.send(encode(data || {}));
+    }
+
+    // MVC writes dates as "/Date(ms)/".
+    function format(value) {
+        if (value === null || value === undefined) return "";
+        var date = /^\/Date\((-?\d+)\)\/$/.exec(value);
+        if (date) return new Date(parseInt(date[1], 10)).toLocaleDateString();
+        return String(value);
+    }
+
+    var controllers = { ECN: "ECN", EECN: "ECN", TECNCancelledExpired: "ECN" };
+
+    // The page of a document, from its DocumentType name and number.
+    function documentUrl(documentType, issueID) {
+        return "/" + (controllers[documentType] || documentType) + "/Edit?issueID=" + issueID;
+    }
+
+    // The columns of a document list (IssuesViewModel rows), the number linking to the document.
+    var documentColumns = [
+        { field: "IssueID", title: "Number", link: function (row) { return documentUrl(row.DocumentType, row.IssueID); } },
+        { field: "DocumentType", title: "Type" },
+        { field: "Title" },
+        { field: "Originator" },
+        { field: "IssueDate", title: "Created" },
+        { field: "SubmitedDate", title: "Submitted" },
+        { field: "CloseDate", title: "Closed" },
+        { field: "Status" },
+        { field: "PendingApprovers", title: "Pending approvers" }
+    ];
+
+    // A row button that posts the named fields of the row to url (a grid's destroy action), then
+    // reloads the grid.
+    function deleteAction(url, fields) {
+        return {
+            text: "Delete",
+            run: function (row, grid) {
+                if (!confirm("Delete this document?")) return;
+                var data = {};
+                fields.forEach(function (field) { data[field] = row[field]; });
+                post(url, data, function (answer, status) {
+                    if (status !== 200) alert("Not deleted: " + answer);
+                    grid.reload();
+                });
+            }
+        };
+    }
+
+    // Fills the element with a table of the rows that url gives, a page at a time.
+    // options: columns [{field, title, link(row)}], data (extra fields posted), pageSize,
+    // actions [{text, run(row, grid)}], filter (true: a text box that hides rows not containing it).
+    function grid(element, url, options) {
+        var state = { page: 1, sort: "", rows: [], total: 0, filter: "" };
+        var pageSize = options.pageSize || 20;
+        var self = {
+            reload: load,
+            setFilter: function (text) { state.filter = text || ""; render(); },
+            getFilter: function () { return state.filter; }
+        };
+
+        function load() {
+            var data = { page: state.page, pageSize: pageSize, sort: state.sort };
+            for (var key in options.data || {}) data[key] = options.data[key];
+            post(url, data, function (text, status) {
+                if (status !== 200) { element.innerHTML = "<p class='error'>Could not load: " + status + "</p>"; return; }
+                var result = JSON.parse(text);
+                state.rows = result.Data || [];
+                state.total = result.Total || 0;
+                render();
+            });
+        }
+
+        function cell(tag, content) {
+            var node = document.createElement(tag);
+            if (content instanceof Node) node.appendChild(content); else node.textContent = content;
+            return node;
+        }
+
+        function render() {
+            var table = document.createElement("table");
+            var head = document.createElement("tr");
+            options.columns.forEach(function (column) {
+                var th = cell("th", column.title || column.field);
+                th.onclick = function () {
+                    state.sort = column.field + (state.sort === column.field + "-asc" ? "-desc" : "-asc");
+                    load();
+                };
+                head.appendChild(th);
+            });
+            if (options.actions) head.appendChild(cell("th", ""));
+            table.appendChild(head);
+
+            state.rows.forEach(function (row) {
+                var tr = document.createElement("tr");
+                options.columns.forEach(function (column) {
+                    var text = format(row[column.field]);
+                    if (column.link) {
+                        var a = document.createElement("a");
+                        a.href = column.link(row);
+                        a.textContent = text;
+                        tr.appendChild(cell("td", a));
+                    } else {
+                        tr.appendChild(cell("td", text));
+                    }
+                });
+                if (options.actions) {
+                    var td = document.createElement("td");
+                    options.actions.forEach(function (action) {
+                        var button = document.createElement("button");
+                        button.textContent = action.text;
+                        button.onclick = function () { action.run(row, self); };
+                        td.appendChild(button);
+                    });
+                    tr.appendChild(td);
+                }
+                if (state.filter && tr.textContent.toLowerCase().indexOf(state.filter.toLowerCase()) < 0) return;
+                table.appendChild(tr);
+            });
+
+            var pages = Math.max(1, Math.ceil(state.total / pageSize));
+            var pager = document.createElement("p");
+            var previous = cell("button", "<");
+            previous.disabled = state.page <= 1;
+            previous.onclick = function () { state.page--; load(); };
+            var next = cell("button", ">");
+            next.disabled = state.page >= pages;
+            next.onclick = function () { state.page++; load(); };
+            pager.appendChild(previous);
+            pager.appendChild(cell("span", " Page " + state.page + " of " + pages + " (" + state.total + " items) "));
+            pager.appendChild(next);
+
+            element.innerHTML = "";
+            element.appendChild(table);
+            element.appendChild(pager);
+        }
+
+        load();
+        return self;
+    }
+
+    // A text box that filters the grid; its text is saved to and loaded from the session.
+    function savedFilter(input, grid, saveUrl, loadUrl) {
+        var xhr = new XMLHttpRequest();
+        xhr.open("GET", loadUrl);
+        xhr.onload = function () {
+            var saved = xhr.responseText ? JSON.parse(xhr.responseText) : null;
+            if (saved) { input.value = JSON.parse(saved).text; grid.setFilter(input.value); }
+        };
+        xhr.send();
+        input.onchange = function () {
+            grid.setFilter(input.value);
+            post(saveUrl, { data: JSON.stringify({ text: input.value }) });
+        };
+    }
+
+    return {
+        post: post, grid: grid, format: format, documentUrl: documentUrl, documentColumns: documentColumns,
+        deleteAction: deleteAction, savedFilter: savedFilter
+    };
+})();
