@@ -17,15 +17,18 @@ INSERT INTO DocumentType (DocumentTypeID, DocumentType) VALUES
     (1, 'LotDisposition'), (2, 'MRB'), (3, 'ECN'), (4, 'EECN'), (5, 'TECNCancelledExpired'),
     (6, 'LotTraveler'), (7, 'ChangeControl'), (8, 'Audit'), (9, 'CorrectiveAction'), (10, 'PartsRequest');
 
--- Sub-role categories: the departments first (ids 1 to 4), then the approver items of the parts.
+-- Sub-role categories: the departments first (ids 1 to 4), then the approver items of the parts (the
+-- yield engineering items are those of vFamilyGenYESubRole).
 INSERT INTO SubRoleCategory (SubRoleCategory, SubRoleCategoryItem) VALUES
     ('Department', 'Engineering'), ('Department', 'Fab'), ('Department', 'Probe'), ('Department', 'Quality'),
     ('MRB', 'MRBApprover'), ('ECN', 'QA Pre Approver'), ('ECN', 'Document Control Admin'),
     ('FabPlanner', 'Fab Planner'), ('ChangeControl', 'PCRB'), ('CorrectiveAction', 'Quality / Probe'),
-    ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver');
+    ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver'),
+    ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA');
 
 INSERT INTO Role (RoleName) VALUES
-    ('Lot Disposition'), ('MRB'), ('ECN'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request');
+    ('Lot Disposition'), ('MRB'), ('ECN'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request'),
+    ('Lot Disposition QA');
 
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
@@ -38,24 +41,38 @@ INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY R.RoleID, C.SubRoleCategoryID;
 
--- One workflow of one step for each document type that is approved.
+-- The lot disposition sub-roles of yield engineering, and QA's.
+INSERT INTO SubRole (RoleID, SubRoleCategoryID)
+SELECT R.RoleID, C.SubRoleCategoryID
+FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'))
+    AS S (RoleName, Item)
+INNER JOIN Role R ON R.RoleName = S.RoleName
+INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
+ORDER BY C.SubRoleCategoryID;
+
+-- One workflow for each document type that is approved, of one step but for Lot Disposition's two: the
+-- sub-roles its lots call for (WorkflowDMO.2's clause), then QA.
 INSERT INTO Workflows (DocumentTypeID, WorkFlowNumber) VALUES (1, 1), (2, 1), (3, 1), (4, 1), (5, 1), (6, 1), (7, 1), (9, 1), (10, 1);
 
-INSERT INTO WorkflowSteps (WorkflowID, WorkflowStepNumber, WorkFlowStepName, RoleID, AllowReject)
-SELECT W.WorkflowID, 1, S.StepName, R.RoleID, true
-FROM (VALUES (1, 'Department Approval', 'Lot Disposition'), (2, 'MRB Approval', 'MRB'), (3, 'ECN Approval', 'ECN'),
-        (4, 'E-TECN Approval', 'ECN'), (5, 'Cancellation / Expiration Approval', 'ECN'),
-        (6, 'Fab Planner Approval', 'Lot Traveler'), (7, 'PCRB Approval', 'Change Control'),
-        (9, 'QA Approval', 'Corrective Action'), (10, 'Parts Request Approval', 'Parts Request'))
-    AS S (DocumentTypeID, StepName, RoleName)
+INSERT INTO WorkflowSteps (WorkflowID, WorkflowStepNumber, WorkFlowStepName, RoleID, RulesApply, AllowReject)
+SELECT W.WorkflowID, S.StepNumber, S.StepName, R.RoleID, S.RulesApply, true
+FROM (VALUES (1, 1, 'Disposition', 'Lot Disposition', true), (1, 2, 'QA', 'Lot Disposition QA', false),
+        (2, 1, 'MRB Approval', 'MRB', false), (3, 1, 'ECN Approval', 'ECN', false),
+        (4, 1, 'E-TECN Approval', 'ECN', false), (5, 1, 'Cancellation / Expiration Approval', 'ECN', false),
+        (6, 1, 'Fab Planner Approval', 'Lot Traveler', false), (7, 1, 'PCRB Approval', 'Change Control', false),
+        (9, 1, 'QA Approval', 'Corrective Action', false), (10, 1, 'Parts Request Approval', 'Parts Request', false))
+    AS S (DocumentTypeID, StepNumber, StepName, RoleName, RulesApply)
 INNER JOIN Workflows W ON W.DocumentTypeID = S.DocumentTypeID AND W.WorkFlowNumber = 1
 INNER JOIN Role R ON R.RoleName = S.RoleName
-ORDER BY W.WorkflowID;
+ORDER BY W.WorkflowID, S.StepNumber;
 
--- Adam and Beth approve; Olivia may create parts requests.
+-- Adam and Beth approve (lot dispositions: Adam yield engineering, Beth fab and probe; Ada is QA); Olivia may
+-- create parts requests.
 INSERT INTO UserSubRole (UserID, SubRoleID)
 SELECT U.UserID, V.SubRoleID
-FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'MRB', 'MRBApprover'),
+FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'Lot Disposition', 'YE HEXFET'),
+        ('adam', 'Lot Disposition', 'YE IGBT'), ('beth', 'Lot Disposition', 'Probe'),
+        ('admin', 'Lot Disposition QA', 'QA'), ('adam', 'MRB', 'MRBApprover'),
         ('adam', 'ECN', 'QA Pre Approver'), ('adam', 'Change Control', 'PCRB'),
         ('adam', 'Corrective Action', 'Quality / Probe'),
         ('beth', 'Lot Disposition', 'Fab'), ('beth', 'MRB', 'MRBApprover'), ('beth', 'ECN', 'Document Control Admin'),
@@ -66,11 +83,53 @@ INNER JOIN Users U ON U.LoginID = S.LoginID
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN vSubRoles V ON V.RoleID = R.RoleID AND V.SubRoleCategoryItem = S.Item;
 
--- A few of Olivia's documents, number 1 of each type (ECN 2 is a TECN expiring in five days).
-INSERT INTO LotDisposition (Title, IssueDescription, IssueDate, SubmitedDate, OriginatorID, CurrentStep, LastUpdatedBy, LastUpdateDate)
+-- Lot disposition lookups, numbered as GlobalVars.LotStatusOption.
+INSERT INTO LotStatusOption (LotStatusOptionID, LotStatusOption) VALUES
+    (1, 'Release'), (2, 'Scrap'), (3, 'Not Available'), (4, 'M Suffix'), (5, 'Select Wafers'), (6, 'Close To QDB'),
+    (7, 'Split Off Hold');
+
+INSERT INTO Responsibility (ResponsibilityName) VALUES ('Fab'), ('Probe'), ('Supplier');
+INSERT INTO ResponsibilityIssue (ResponsibilityID, Issue) VALUES
+    (1, 'Litho'), (1, 'Etch'), (1, 'Implant'), (2, 'Probe Card'), (2, 'Tester'), (3, 'Wafer Quality');
+
+-- SPN lots: three in the fab (below location 6300), two at probe (6400, 6600), one in the die bank (QDB), with
+-- the standard costs of their parts (wafer cost, or die cost for lots counted in dies) and the yield
+-- engineering sub-role of their family and generation.
+INSERT INTO SPNLot (WP_LOT_NO, WP_STATUS, WP_PART_NUMBER, MP_PRODUCT_FAMILY, MP_DESCRIPTION, WP_CURRENT_QTY,
+    WP_CURRENT_LOCATION, DieLotNumber, DiePartNo, DieCount, MP_QUALITY_CODE) VALUES
+    ('L12340.1', 'Active', 'WIP-2001', 'HEXFET', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', 25, '2100', 'D12340', 'DIE-2001', 0, 'A'),
+    ('L12341.1', 'Hold', 'WIP-2001', 'HEXFET', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', 24, '4200', 'D12341', 'DIE-2001', 0, 'A'),
+    ('L12346.1', 'Hold', 'WIP-2001', 'HEXFET', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', 25, '5100', 'D12346', 'DIE-2001', 0, 'A'),
+    ('L12342.1', 'Hold', 'WIP-3001', 'IGBT', 'IGBT,GBP,G5,N,600V,TO247,HEX6', 25, '6400', 'D12342', 'DIE-3001', 12000, 'A'),
+    ('L12343.1', 'Hold', 'WIP-3001', 'IGBT', 'IGBT,GBP,G5,N,600V,TO247,HEX6', 25, '6600', 'D12343', 'DIE-3001', 0, 'B'),
+    ('L12344.1', 'Hold', 'WIP-2002', 'HEXFET', 'HEXFET,GBP,G8,P,60V,DPAK,HEX2', 0, 'QDB', 'D12344', 'DIE-2002', 5000, 'Q');
+
+INSERT INTO StdCost (WIPWaferNo, DiePartNo, SourceFAB, Diameter, Silicon, Gen, Layers, HexSize, Voltage, Channel, Type,
+    WaferCost, DieCost) VALUES
+    ('WIP-2001', 'DIE-2001', 'FAB2', '200', 'EPI', '7', '4', 'HEX4', 100, 'N', 'HEXFET', 120.50, 0.02),
+    ('WIP-3001', 'DIE-3001', 'FAB2', '200', 'FZ', '5', '5', 'HEX6', 600, 'N', 'IGBT', 150.00, 0.05),
+    ('WIP-2002', 'DIE-2002', 'FAB2', '200', 'EPI', '8', '4', 'HEX2', 60, 'P', 'HEXFET', 95.00, 0.12);
+
+INSERT INTO vFamilyGenYESubRole (FamilyGen, SubRoleCategoryItem) VALUES
+    ('HEXFET-7', 'YE HEXFET'), ('HEXFET-8', 'YE HEXFET'), ('IGBT-5', 'YE IGBT'), ('IGBT_MA-5', 'YE IGBT');
+
+-- A few of Olivia's documents, number 1 of each type (ECN 2 is a TECN expiring in five days). Lot disposition 1
+-- has lot L12340.1, five of its wafers scrapped, the rest released: its routing calls for 'YE HEXFET' (Adam)
+-- and 'Fab' (Beth), who have yet to approve step 1; then Ada approves step 2 (QA).
+INSERT INTO LotDisposition (Title, IssueDescription, IssueDate, SubmitedDate, OriginatorID, ReasonForDisposition,
+    ResponsibilityID, ResponsibilityIssueID, CurrentStep, LastUpdatedBy, LastUpdateDate)
 VALUES ('Scratched wafers after litho rework', 'Scratches on lot L12340.1 after rework at litho.',
-    now() - interval '3 days', now() - interval '2 days', 2, 1, 2, now() - interval '2 days');
+    now() - interval '3 days', now() - interval '2 days', 2, 'Five wafers scratched through; the others are in spec.',
+    1, 1, 1, 2, now() - interval '2 days');
 INSERT INTO LotDispositionDepartment (IssueID, DepartmentID) VALUES (1, 2);
+INSERT INTO Lot (IssueID, LotNumber, DieLotNumber, Description, WipPartNo, DiePartNo, ProductFamily, Gen, Channel, Hexsize,
+    Voltage, WaferCount, DieCount, Location, TotalCost, LotStatusOptionID, QualityCode)
+VALUES (1, 'L12340.1', 'D12340', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', 'WIP-2001', 'DIE-2001', 'HEXFET', '7', 'N', 'HEX4',
+    100, 25, 0, '2100', 3012.50, 5, 'A');
+INSERT INTO ScrapLot (IssueID, LotNo, ScrapCount, ReleaseCount, Lot1State, Lot2State, Lot3State, Lot4State, Lot5State,
+    Lot6State, Lot7State, Lot8State, Lot9State, Lot10State, Lot11State, Lot12State, Lot13State, Lot14State, Lot15State,
+    Lot16State, Lot17State, Lot18State, Lot19State, Lot20State, Lot21State, Lot22State, Lot23State, Lot24State, Lot25State)
+VALUES (1, 'L12340.1', 5, 20, 2, 2, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1);
 
 INSERT INTO MRB (Title, OriginatorID, Owner, MRBRaisedDate, ApprovalStatus, IssueDescription, CurrentStep)
 VALUES ('Etch chamber particle excursion', 2, 2, now() - interval '5 days', 0, 'Particles on lots through etcher 4.', 1);

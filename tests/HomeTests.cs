@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using Xunit;
@@ -134,8 +133,7 @@ namespace Fab2ApprovalSystem.Tests
         public void DelegatingADocumentsApprovalMovesItAndMailsTheDelegate()
         {
             int issueID = Database.LotDispositionPendingWith(Adam);
-            string mail = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".run", "mail", "new");
-            var mailsBefore = Directory.GetFiles(mail);
+            var mail = new Mail();
             using (var adam = Site.SignedIn("adam"))
             using (var beth = Site.SignedIn("beth"))
             {
@@ -144,8 +142,7 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.False(Lists(adam, "/Home/GetTaskList", "LotDisposition", issueID));
                 Assert.True(Lists(beth, "/Home/GetTaskList", "LotDisposition", issueID));
-                var sent = Directory.GetFiles(mail).Except(mailsBefore).Select(File.ReadAllText).ToList();
-                Assert.Contains(sent, m => m.Contains("beth@fab.example") && m.Contains("/LotDisposition/Edit?issueID=" + issueID));
+                Assert.True(mail.SentTo("beth@fab.example", "/LotDisposition/Edit?issueID=" + issueID));
                 Assert.Equal(2, Database.Scalar<int>("SELECT COUNT(*) FROM EventLog WHERE IssueID = @issueID AND DocumentType = 'LotDisposition'", new { issueID }));
             }
         }

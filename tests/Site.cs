@@ -62,6 +62,30 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         /// <summary>
+        /// Posts a form with one file, as a browser's file upload does.
+        /// </summary>
+        public HttpResponseMessage Upload(string path, string fileField, string fileName, byte[] content, params object[] fields)
+        {
+            var form = new MultipartFormDataContent();
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                form.Add(new StringContent(Convert.ToString(fields[i + 1])), (string)fields[i]);
+            }
+            form.Add(new ByteArrayContent(content), fileField, fileName);
+            return Client.PostAsync(path, form).Result;
+        }
+
+        /// <summary>
+        /// The JSON answer of a GET.
+        /// </summary>
+        public T Json<T>(string path)
+        {
+            var response = Get(path);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return new JavaScriptSerializer().Deserialize<T>(Text(response));
+        }
+
+        /// <summary>
         /// The rows of a grid endpoint ({Data, Total, Errors}).
         /// </summary>
         public List<Dictionary<string, object>> Rows(string path, params object[] fields)

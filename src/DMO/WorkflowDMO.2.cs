@@ -95,7 +95,7 @@ namespace Fab2ApprovalSystem.DMO
                 //Add the PE subroles when a PE is required, unless all lots have been fully scrapped.
                 sb = new StringBuilder();
                 sb.Append("SELECT COUNT(*) FROM [ScrapLot] S ");
-                sb.Append("INNER JOIN Lot L ON S.LotNo = L.LotNumber ");
+                sb.Append("INNER JOIN Lot L ON S.LotNo = L.LotNumber AND S.IssueID = L.IssueID ");
                 sb.Append("WHERE L.IssueID = @IssueID AND (L.LotStatusOptionID <> 2 OR S.ReleaseCount > 0)");
                 // The count is of lots still live (not status 2 or with a release count), so true
                 // here means every scrap lot is completed. The name reads the other way; the PE

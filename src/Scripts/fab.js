@@ -10,20 +10,60 @@ var fab = (function () {
         return parts.join("&");
     }
 
+    function send(method, url, body, type, done) {
+        var xhr = new XMLHttpRequest();
+        xhr.open(method, url);
+        xhr.setRequestHeader("X-Requested-With", "XMLHttpRequest");
+        if (type) xhr.setRequestHeader("Content-Type", type);
+        xhr.onload = function () { if (done) done(xhr.responseText, xhr.status); };
+        xhr.send(body);
+    }
+
     // Posts the fields of data form-encoded; done(responseText, status) runs when the answer comes.
     function post(url, data, done) {
-        var xhr = new XMLHttpRequest();
-        xhr.open("POST", url);
-        xhr.setRequestHeader("Content-Type", "application/x-www-form-urlencoded");
-        xhr.onload = function () { if (done) done(xhr.responseText, xhr.status); };
-        xhr.send(encode(data || {}));
+        send("POST", url, encode(data || {}), "application/x-www-form-urlencoded", done);
+    }
+
+    // Gets url?data and hands the parsed JSON answer to done.
+    function get(url, data, done) {
+        send("GET", url + "?" + encode(data || {}), null, null, function (text, status) {
+            if (status === 200) done(JSON.parse(text));
+        });
+    }
+
+    // Posts a form with its files.
+    function upload(url, form, done) {
+        send("POST", url, new FormData(form), null, done);
+    }
+
+    // The fields of a grid row as a form posts them: nested objects as "Parent.Child", dates and
+    // empty values left out.
+    function fields(row, prefix) {
+        var data = {};
+        for (var key in row) {
+            var value = row[key];
+            if (value === null || value === undefined || /^\/Date\(/.test(value)) continue;
+            if (typeof value === "object") {
+                var inner = fields(value, (prefix || "") + key + ".");
+                for (var name in inner) data[name] = inner[name];
+            } else {
+                data[(prefix || "") + key] = value;
+            }
+        }
+        return data;
+    }
+
+    // A field of a row, or of an object in it ("LotStatusOption.LotStatusOption").
+    function value(row, field) {
+        return field.split(".").reduce(function (item, name) { return item === null || item === undefined ? item : item[name]; }, row);
     }
 
     // MVC writes dates as "/Date(ms)/".
     function format(value) {
         if (value === null || value === undefined) return "";
         var date = /^\/Date\((-?\d+)\)\/$/.exec(value);
-        if (date) return new Date(parseInt(date[1], 10)).toLocaleDateString();
+        // .NET's DateTime.MinValue stands for no date.
+        if (date) return parseInt(date[1], 10) < -2208988800000 ? "" : new Date(parseInt(date[1], 10)).toLocaleDateString();
         return String(value);
     }
 
@@ -65,7 +105,7 @@ var fab = (function () {
     }
 
     // Fills the element with a table of the rows that url gives, a page at a time.
-    // options: columns [{field, title, link(row)}], data (extra fields posted), pageSize,
+    // options: columns [{field, title, link(row), text(row)}], data (extra fields posted), pageSize,
     // actions [{text, run(row, grid)}], filter (true: a text box that hides rows not containing it).
     function grid(element, url, options) {
         var state = { page: 1, sort: "", rows: [], total: 0, filter: "" };
@@ -111,7 +151,7 @@ var fab = (function () {
             state.rows.forEach(function (row) {
                 var tr = document.createElement("tr");
                 options.columns.forEach(function (column) {
-                    var text = format(row[column.field]);
+                    var text = column.text ? column.text(row) : format(value(row, column.field));
                     if (column.link) {
                         var a = document.createElement("a");
                         a.href = column.link(row);
@@ -172,7 +212,7 @@ var fab = (function () {
     }
 
     return {
-        post: post, grid: grid, format: format, documentUrl: documentUrl, documentColumns: documentColumns,
-        deleteAction: deleteAction, savedFilter: savedFilter
+        post: post, get: get, upload: upload, fields: fields, grid: grid, format: format, documentUrl: documentUrl,
+        documentColumns: documentColumns, deleteAction: deleteAction, savedFilter: savedFilter
     };
 })();

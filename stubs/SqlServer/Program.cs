@@ -87,14 +87,14 @@ namespace SqlServer
         public static void Load(IEnumerable<string> files)
         {
             var map = new Dictionary<string, string>();
-            foreach (var f in files) Collect(File.ReadAllText(f), map);
+            foreach (var f in files) Collect(File.ReadAllText(f), map, false);
             _global = map;
         }
 
         public static Dictionary<string, string> FromText(string text)
         {
             var map = new Dictionary<string, string>();
-            if (!string.IsNullOrEmpty(text)) Collect(text, map);
+            if (!string.IsNullOrEmpty(text)) Collect(text, map, true);
             return map;
         }
 
@@ -106,18 +106,19 @@ namespace SqlServer
             return _global.TryGetValue(name, out s) ? s : name;
         }
 
-        /// <summary>Mixed case beats all upper case (keywords); the first spelling of a rank wins; all lower case adds nothing.</summary>
+        /// <summary>In the files, mixed case beats all upper case (keywords) and the first spelling of a rank wins;
+        /// in a statement, its first spelling wins (a select list comes before the rest). All lower case adds nothing.</summary>
         static int Rank(string s) => s.Any(char.IsLower) ? 2 : 1;
 
-        static void Add(string id, Dictionary<string, string> map)
+        static void Add(string id, Dictionary<string, string> map, bool firstWins)
         {
             if (!id.Any(char.IsUpper)) return;
             string key = id.ToLowerInvariant();
-            if (!map.TryGetValue(key, out var had) || Rank(id) > Rank(had)) map[key] = id;
+            if (!map.TryGetValue(key, out var had) || (!firstWins && Rank(id) > Rank(had))) map[key] = id;
         }
 
         /// <summary>Identifiers in SQL text, skipping comments and string literals; [x] and "x" give x.</summary>
-        static void Collect(string t, Dictionary<string, string> map)
+        static void Collect(string t, Dictionary<string, string> map, bool firstWins)
         {
             int i = 0, n = t.Length;
             while (i < n)
@@ -131,14 +132,14 @@ namespace SqlServer
                     char close = c == '"' ? '"' : ']';
                     int e = t.IndexOf(close, i + 1);
                     if (e < 0) break;
-                    Add(t.Substring(i + 1, e - i - 1), map);
+                    Add(t.Substring(i + 1, e - i - 1), map, firstWins);
                     i = e + 1;
                 }
                 else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#')
                 {
                     int s = i;
                     while (i < n && (char.IsLetterOrDigit(t[i]) || t[i] == '_' || t[i] == '@' || t[i] == '#' || t[i] == '$')) i++;
-                    if (c != '@') Add(t.Substring(s, i - s).TrimStart('#'), map);
+                    if (c != '@') Add(t.Substring(s, i - s).TrimStart('#'), map, firstWins);
                 }
                 else i++;
             }
