@@ -47,11 +47,14 @@ namespace Fab2ApprovalSystem.Tests
             }
         }
 
+        /// <summary>
+        /// The sub-roles of the clause, in alphabetical order (lots come in no set order).
+        /// </summary>
         private List<string> SubRoles()
         {
             string clause = new WorkflowDMO().GetSubRoleItems(lotDispo.IssueID, 1);
             Assert.StartsWith("(", clause);
-            return clause.Trim('(', ')').Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim('\'')).ToList();
+            return clause.Trim('(', ')').Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim('\'')).OrderBy(s => s).ToList();
         }
 
         [Fact]
@@ -61,7 +64,7 @@ namespace Fab2ApprovalSystem.Tests
             AddLot("HEXFET", "7", "6400", 25);
             AddLot("HEXFET", "7", "2100", 25);
 
-            Assert.Equal(new[] { "Probe", "Fab" }, SubRoles());
+            Assert.Equal(new[] { "Fab", "Probe" }, SubRoles());
         }
 
         [Fact]
@@ -70,7 +73,7 @@ namespace Fab2ApprovalSystem.Tests
             Flags(false, false, 1);
             AddLot("HEXFET", "7", "4200", 24);
 
-            Assert.Equal(new[] { "Litho", "YE HEXFET", "Fab" }, SubRoles());
+            Assert.Equal(new[] { "Fab", "Litho", "YE HEXFET" }, SubRoles());
         }
 
         [Fact]
