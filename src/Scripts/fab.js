@@ -198,13 +198,9 @@ var fab = (function () {
 
     // A text box that filters the grid; its text is saved to and loaded from the session.
     function savedFilter(input, grid, saveUrl, loadUrl) {
-        var xhr = new XMLHttpRequest();
-        xhr.open("GET", loadUrl);
-        xhr.onload = function () {
-            var saved = xhr.responseText ? JSON.parse(xhr.responseText) : null;
+        get(loadUrl, {}, function (saved) {
             if (saved) { input.value = JSON.parse(saved).text; grid.setFilter(input.value); }
-        };
-        xhr.send();
+        });
         input.onchange = function () {
             grid.setFilter(input.value);
             post(saveUrl, { data: JSON.stringify({ text: input.value }) });
