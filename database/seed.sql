@@ -24,11 +24,11 @@ INSERT INTO SubRoleCategory (SubRoleCategory, SubRoleCategoryItem) VALUES
     ('MRB', 'MRBApprover'), ('ECN', 'QA Pre Approver'), ('ECN', 'Document Control Admin'),
     ('FabPlanner', 'Fab Planner'), ('ChangeControl', 'PCRB'), ('CorrectiveAction', 'Quality / Probe'),
     ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver'),
-    ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA');
+    ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA'), ('MRB', 'MRB QA');
 
 INSERT INTO Role (RoleName) VALUES
     ('Lot Disposition'), ('MRB'), ('ECN'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request'),
-    ('Lot Disposition QA');
+    ('Lot Disposition QA'), ('MRB QA');
 
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
@@ -41,23 +41,24 @@ INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY R.RoleID, C.SubRoleCategoryID;
 
--- The lot disposition sub-roles of yield engineering, and QA's.
+-- The lot disposition sub-roles of yield engineering, and QA's (and MRB's).
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
-FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'))
+FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'),
+        ('MRB QA', 'MRB QA'))
     AS S (RoleName, Item)
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY C.SubRoleCategoryID;
 
--- One workflow for each document type that is approved, of one step but for Lot Disposition's two: the
--- sub-roles its lots call for (WorkflowDMO.2's clause), then QA.
+-- One workflow for each document type that is approved, of one step but for Lot Disposition's two (the
+-- sub-roles its lots call for (WorkflowDMO.2's clause), then QA) and MRB's two (the MRB approvers, then QA).
 INSERT INTO Workflows (DocumentTypeID, WorkFlowNumber) VALUES (1, 1), (2, 1), (3, 1), (4, 1), (5, 1), (6, 1), (7, 1), (9, 1), (10, 1);
 
 INSERT INTO WorkflowSteps (WorkflowID, WorkflowStepNumber, WorkFlowStepName, RoleID, RulesApply, AllowReject)
 SELECT W.WorkflowID, S.StepNumber, S.StepName, R.RoleID, S.RulesApply, true
 FROM (VALUES (1, 1, 'Disposition', 'Lot Disposition', true), (1, 2, 'QA', 'Lot Disposition QA', false),
-        (2, 1, 'MRB Approval', 'MRB', false), (3, 1, 'ECN Approval', 'ECN', false),
+        (2, 1, 'MRB Approval', 'MRB', false), (2, 2, 'MRB QA', 'MRB QA', false), (3, 1, 'ECN Approval', 'ECN', false),
         (4, 1, 'E-TECN Approval', 'ECN', false), (5, 1, 'Cancellation / Expiration Approval', 'ECN', false),
         (6, 1, 'Fab Planner Approval', 'Lot Traveler', false), (7, 1, 'PCRB Approval', 'Change Control', false),
         (9, 1, 'QA Approval', 'Corrective Action', false), (10, 1, 'Parts Request Approval', 'Parts Request', false))
@@ -66,13 +67,13 @@ INNER JOIN Workflows W ON W.DocumentTypeID = S.DocumentTypeID AND W.WorkFlowNumb
 INNER JOIN Role R ON R.RoleName = S.RoleName
 ORDER BY W.WorkflowID, S.StepNumber;
 
--- Adam and Beth approve (lot dispositions: Adam yield engineering, Beth fab and probe; Ada is QA); Olivia may
+-- Adam and Beth approve (lot dispositions: Adam yield engineering, Beth fab and probe; Ada is QA, of MRBs too); Olivia may
 -- create parts requests.
 INSERT INTO UserSubRole (UserID, SubRoleID)
 SELECT U.UserID, V.SubRoleID
 FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'Lot Disposition', 'YE HEXFET'),
         ('adam', 'Lot Disposition', 'YE IGBT'), ('beth', 'Lot Disposition', 'Probe'),
-        ('admin', 'Lot Disposition QA', 'QA'), ('adam', 'MRB', 'MRBApprover'),
+        ('admin', 'Lot Disposition QA', 'QA'), ('admin', 'MRB QA', 'MRB QA'), ('adam', 'MRB', 'MRBApprover'),
         ('adam', 'ECN', 'QA Pre Approver'), ('adam', 'Change Control', 'PCRB'),
         ('adam', 'Corrective Action', 'Quality / Probe'),
         ('beth', 'Lot Disposition', 'Fab'), ('beth', 'MRB', 'MRBApprover'), ('beth', 'ECN', 'Document Control Admin'),
@@ -110,6 +111,25 @@ INSERT INTO StdCost (WIPWaferNo, DiePartNo, SourceFAB, Diameter, Silicon, Gen, L
     ('WIP-3001', 'DIE-3001', 'FAB2', '200', 'FZ', '5', '5', 'HEX6', 600, 'N', 'IGBT', 150.00, 0.05),
     ('WIP-2002', 'DIE-2002', 'FAB2', '200', 'EPI', '8', '4', 'HEX2', 60, 'P', 'HEXFET', 95.00, 0.12);
 
+-- MRB lookups, and SPN's tools. Lot L12350.1 went through etcher ETCH04 four days ago; L12350.2 split off it
+-- after that (and L12350.3 off L12350.2), L12350.4 before it; L12350.5 split off after it but is scrapped (Z).
+INSERT INTO Module (ModuleName) VALUES ('Etch'), ('Litho'), ('Implant');
+INSERT INTO PartGroup (PartGroupName) VALUES ('HEXFET'), ('IGBT');
+INSERT INTO RiskAssessment (RiskAssessmentName) VALUES ('Low'), ('Medium'), ('High');
+INSERT INTO tblToolGroups2 (ToolID, ToolGroup) VALUES ('ETCH04 ', 'ETCH'), ('ETCH05', 'ETCH'), ('LITH01', 'LITHO');
+INSERT INTO SPNLot (WP_LOT_NO, WP_STATUS, WP_PART_NUMBER, MP_PRODUCT_FAMILY, MP_DESCRIPTION, WP_CURRENT_QTY,
+    WP_CURRENT_LOCATION, DieLotNumber, DiePartNo, DieCount, MP_QUALITY_CODE)
+SELECT L.LotNo, L.Status, 'WIP-2001', 'HEXFET', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', L.Qty, '4200', 'D12350', 'DIE-2001', 0, 'A'
+FROM (VALUES ('L12350.1', 'Hold', 13), ('L12350.2', 'Active', 6), ('L12350.3', 'Active', 3), ('L12350.4', 'Active', 6),
+        ('L12350.5', 'Z', 0)) AS L (LotNo, Status, Qty);
+INSERT INTO vFAB2SPN_WO_RECORD (WO_LOT_NO, WO_STATION_ID, InTime, OutTime, WO_PARENT_LOT_NO, WO_ACTION) VALUES
+    ('L12350.1', 'LITH01', current_date - 6, current_date - 6 + time '02:00', NULL, NULL),
+    ('L12350.4', 'LITH01', current_date - 6 + time '03:00', current_date - 6 + time '05:00', 'L12350.1', 'SPLIT'),
+    ('L12350.1', 'ETCH04', current_date - 4 + time '08:00', current_date - 4 + time '10:00', NULL, NULL),
+    ('L12350.2', 'ETCH05', current_date - 3, current_date - 3 + time '01:00', 'L12350.1', 'SPLIT'),
+    ('L12350.5', 'ETCH05', current_date - 3 + time '02:00', current_date - 3 + time '03:00', 'L12350.1', 'SPLIT'),
+    ('L12350.3', 'LITH01', current_date - 2, current_date - 2 + time '01:00', 'L12350.2', 'SPLIT');
+
 INSERT INTO vFamilyGenYESubRole (FamilyGen, SubRoleCategoryItem) VALUES
     ('HEXFET-7', 'YE HEXFET'), ('HEXFET-8', 'YE HEXFET'), ('IGBT-5', 'YE IGBT'), ('IGBT_MA-5', 'YE IGBT');
 
@@ -133,6 +153,20 @@ VALUES (1, 'L12340.1', 5, 20, 2, 2, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1,
 
 INSERT INTO MRB (Title, OriginatorID, Owner, MRBRaisedDate, ApprovalStatus, IssueDescription, CurrentStep)
 VALUES ('Etch chamber particle excursion', 2, 2, now() - interval '5 days', 0, 'Particles on lots through etcher 4.', 1);
+-- MRB 1 holds lot L12340.1 (scrap), whose hold flag SPN has applied.
+INSERT INTO MRBDisposition (MRBNumber, DispositionType, DispositionName, CloseToQDBOptionID) VALUES (1, 'S', 'Scrap', 0);
+INSERT INTO MRBLot (MRBNumber, LotNumber, Status, DispoType, DieLotNumber, Description, WipPartNo, DiePartNo, ProductFamily,
+    Gen, Channel, Hexsize, Voltage, WaferCount, Location, TotalCost, QualityCode)
+VALUES (1, 'L12340.1', 'Active', 'S', 'D12340', 'HEXFET,GBP,G7,N,100V,TO220,HEX4', 'WIP-2001', 'DIE-2001', 'HEXFET', '7',
+    'N', 'HEX4', 100, 25, '2100', 3012.50, 'A');
+INSERT INTO MRBLotsToBeSentToSPN (MRBNumber, LotNumber, DispoType, AddRemoveChangeMRBFlag, IsDirty, SentToSPN,
+    MRBLotLastSentToSPNDatetime)
+VALUES (1, 'L12340.1', 'S', 'A', false, true, now() - interval '4 days');
+INSERT INTO MRBHoldFlagReport (MRBNumber, LotNo, TransactionType, PartNo, CurrentLocation, CurrentOperation, StartQty,
+    CurrentQty, LotStatus, OperStatus, Successful, Comment, CurrentMRBHoldLocation, CurrentMRBHoldOperation,
+    CurrentMRB_DispoType, MRB_DispoType, TransactionDateTime)
+VALUES (1, 'L12340.1', 'ADD', 'WIP-2001', '2100', '1200', 25, 25, 'Hold', 'Wait', 'Y', 'MRB hold set', '2100', '1200',
+    'S', 'S', now() - interval '4 days');
 
 INSERT INTO ECN (Title, IssueDate, SubmitedDate, OriginatorID, IsECN, CurrentStep, ReasonForChange, DescriptionOfChange)
 VALUES ('New anneal recipe for metal 2', now() - interval '2 days', now() - interval '1 day', 2, true, 1,

@@ -14,6 +14,12 @@ LANGUAGE sql AS $$
     ON CONFLICT (UserID) DO UPDATE SET HasITARAccess = EXCLUDED.HasITARAccess;
 $$;
 
+-- The active users, to choose an owner of an action item from (MRB, corrective actions, audits).
+CREATE FUNCTION _8DGetUserList() RETURNS TABLE (UserID integer, UserName text)
+LANGUAGE sql AS $$
+    SELECT U.UserID, U.FirstName || ' ' || U.LastName FROM Users U WHERE U.IsActive ORDER BY U.FirstName, U.LastName;
+$$;
+
 -- The documents waiting for the user's approval (pending approvals), one row per document and type.
 CREATE FUNCTION GetTaskListByUser(_UserID integer)
 RETURNS TABLE (IssueID integer, DocumentType text, Title text, Originator text, IssueDate timestamp, SubmitedDate timestamp,
