@@ -207,8 +207,31 @@ var fab = (function () {
         };
     }
 
+    // Fills #foundLots with a check box for each SPN lot (searchText by searchBy) that url finds.
+    function searchLots(url) {
+        get(url, { searchText: document.getElementById("searchText").value, searchBy: document.getElementById("searchBy").value }, function (found) {
+            var span = document.getElementById("foundLots");
+            span.innerHTML = "";
+            found.forEach(function (lot) {
+                var label = document.createElement("label");
+                var box = document.createElement("input");
+                box.type = "checkbox";
+                box.value = lot.split("/")[0];
+                label.appendChild(box);
+                label.appendChild(document.createTextNode(lot + " "));
+                span.appendChild(label);
+            });
+        });
+    }
+
+    // The lot numbers checked in #foundLots.
+    function checkedLots() {
+        return Array.prototype.map.call(document.querySelectorAll("#foundLots input:checked"), function (box) { return box.value; });
+    }
+
     return {
         post: post, get: get, upload: upload, fields: fields, grid: grid, format: format, documentUrl: documentUrl,
-        documentColumns: documentColumns, deleteAction: deleteAction, savedFilter: savedFilter
+        documentColumns: documentColumns, deleteAction: deleteAction, savedFilter: savedFilter, searchLots: searchLots,
+        checkedLots: checkedLots
     };
 })();
