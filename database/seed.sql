@@ -24,42 +24,50 @@ INSERT INTO SubRoleCategory (SubRoleCategory, SubRoleCategoryItem) VALUES
     ('MRB', 'MRBApprover'), ('ECN', 'QA Pre Approver'), ('ECN', 'Document Control Admin'),
     ('FabPlanner', 'Fab Planner'), ('ChangeControl', 'PCRB'), ('CorrectiveAction', 'Quality / Probe'),
     ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver'),
-    ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA'), ('MRB', 'MRB QA');
+    ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA'), ('MRB', 'MRB QA'),
+    ('ECN', 'Etch'), ('ECN', 'Litho'), ('ECN', 'Environment'), ('ECN', 'Training Notification'), ('ECN', 'Operations');
 
 INSERT INTO Role (RoleName) VALUES
-    ('Lot Disposition'), ('MRB'), ('ECN'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request'),
-    ('Lot Disposition QA'), ('MRB QA');
+    ('Lot Disposition'), ('MRB'), ('ECN QA'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request'),
+    ('Lot Disposition QA'), ('MRB QA'), ('ECN Approval'), ('ECN Document Control'), ('E-TECN');
 
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
 FROM (VALUES ('Lot Disposition', 'Engineering'), ('Lot Disposition', 'Fab'), ('Lot Disposition', 'Probe'),
-        ('Lot Disposition', 'Quality'), ('MRB', 'MRBApprover'), ('ECN', 'QA Pre Approver'),
-        ('ECN', 'Document Control Admin'), ('Lot Traveler', 'Fab Planner'), ('Change Control', 'PCRB'),
+        ('Lot Disposition', 'Quality'), ('MRB', 'MRBApprover'), ('ECN QA', 'QA Pre Approver'),
+        ('ECN Document Control', 'Document Control Admin'), ('Lot Traveler', 'Fab Planner'), ('Change Control', 'PCRB'),
         ('Corrective Action', 'Quality / Probe'), ('Parts Request', 'Originator'), ('Parts Request', 'Approver'))
     AS S (RoleName, Item)
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY R.RoleID, C.SubRoleCategoryID;
 
--- The lot disposition sub-roles of yield engineering, and QA's (and MRB's).
+-- The lot disposition sub-roles of yield engineering, and QA's (and MRB's); the sub-roles an ECN routes to by its
+-- departments, modules and flags (WorkflowDMO.3), and those of an E-TECN's picked approvers.
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
 FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'),
-        ('MRB QA', 'MRB QA'))
+        ('MRB QA', 'MRB QA'), ('ECN Approval', 'Engineering'), ('ECN Approval', 'Quality'), ('ECN Approval', 'Etch'),
+        ('ECN Approval', 'Litho'), ('ECN Approval', 'Environment'), ('ECN Approval', 'Training Notification'),
+        ('E-TECN', 'Engineering'), ('E-TECN', 'Operations'))
     AS S (RoleName, Item)
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY C.SubRoleCategoryID;
 
 -- One workflow for each document type that is approved, of one step but for Lot Disposition's two (the
--- sub-roles its lots call for (WorkflowDMO.2's clause), then QA) and MRB's two (the MRB approvers, then QA).
+-- sub-roles its lots call for (WorkflowDMO.2's clause), then QA), MRB's two (the MRB approvers, then QA) and the
+-- ECN's three (QA pre-approval, the sub-roles of the notice's departments, modules and flags, document control).
+-- A TECN's cancellation or expiration goes to document control.
 INSERT INTO Workflows (DocumentTypeID, WorkFlowNumber) VALUES (1, 1), (2, 1), (3, 1), (4, 1), (5, 1), (6, 1), (7, 1), (9, 1), (10, 1);
 
 INSERT INTO WorkflowSteps (WorkflowID, WorkflowStepNumber, WorkFlowStepName, RoleID, RulesApply, AllowReject)
 SELECT W.WorkflowID, S.StepNumber, S.StepName, R.RoleID, S.RulesApply, true
 FROM (VALUES (1, 1, 'Disposition', 'Lot Disposition', true), (1, 2, 'QA', 'Lot Disposition QA', false),
-        (2, 1, 'MRB Approval', 'MRB', false), (2, 2, 'MRB QA', 'MRB QA', false), (3, 1, 'ECN Approval', 'ECN', false),
-        (4, 1, 'E-TECN Approval', 'ECN', false), (5, 1, 'Cancellation / Expiration Approval', 'ECN', false),
+        (2, 1, 'MRB Approval', 'MRB', false), (2, 2, 'MRB QA', 'MRB QA', false), (3, 1, 'QA Pre-Approval', 'ECN QA', false),
+        (3, 2, 'Affected Areas Approval', 'ECN Approval', true), (3, 3, 'Document Control', 'ECN Document Control', false),
+        (4, 1, 'E-TECN Approval', 'E-TECN', false),
+        (5, 1, 'Cancellation / Expiration Approval', 'ECN Document Control', false),
         (6, 1, 'Fab Planner Approval', 'Lot Traveler', false), (7, 1, 'PCRB Approval', 'Change Control', false),
         (9, 1, 'QA Approval', 'Corrective Action', false), (10, 1, 'Parts Request Approval', 'Parts Request', false))
     AS S (DocumentTypeID, StepNumber, StepName, RoleName, RulesApply)
@@ -74,9 +82,11 @@ SELECT U.UserID, V.SubRoleID
 FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'Lot Disposition', 'YE HEXFET'),
         ('adam', 'Lot Disposition', 'YE IGBT'), ('beth', 'Lot Disposition', 'Probe'),
         ('admin', 'Lot Disposition QA', 'QA'), ('admin', 'MRB QA', 'MRB QA'), ('adam', 'MRB', 'MRBApprover'),
-        ('adam', 'ECN', 'QA Pre Approver'), ('adam', 'Change Control', 'PCRB'),
+        ('adam', 'ECN QA', 'QA Pre Approver'), ('adam', 'ECN Approval', 'Engineering'), ('beth', 'ECN Approval', 'Etch'),
+        ('admin', 'ECN Approval', 'Quality'), ('admin', 'ECN Approval', 'Litho'), ('admin', 'ECN Approval', 'Environment'),
+        ('admin', 'ECN Approval', 'Training Notification'), ('adam', 'Change Control', 'PCRB'),
         ('adam', 'Corrective Action', 'Quality / Probe'),
-        ('beth', 'Lot Disposition', 'Fab'), ('beth', 'MRB', 'MRBApprover'), ('beth', 'ECN', 'Document Control Admin'),
+        ('beth', 'Lot Disposition', 'Fab'), ('beth', 'MRB', 'MRBApprover'), ('beth', 'ECN Document Control', 'Document Control Admin'),
         ('beth', 'Lot Traveler', 'Fab Planner'), ('beth', 'Parts Request', 'Approver'),
         ('olivia', 'Parts Request', 'Originator'))
     AS S (LoginID, RoleName, Item)
@@ -130,10 +140,19 @@ INSERT INTO vFAB2SPN_WO_RECORD (WO_LOT_NO, WO_STATION_ID, InTime, OutTime, WO_PA
     ('L12350.5', 'ETCH05', current_date - 3 + time '02:00', current_date - 3 + time '03:00', 'L12350.1', 'SPLIT'),
     ('L12350.3', 'LITH01', current_date - 2, current_date - 2 + time '01:00', 'L12350.2', 'SPLIT');
 
+-- What an ECN may name.
+INSERT INTO ECNModule (ModuleName) VALUES ('Etch'), ('Litho'), ('Implant');
+INSERT INTO ECNArea (Area) VALUES ('Fab 1'), ('Fab 2');
+INSERT INTO ECNTechnology (Technology) VALUES ('HEXFET'), ('IGBT');
+INSERT INTO ECNAcknowledgementTrainingBy (AcknowledgementTrainingBy) VALUES ('Operators'), ('Technicians'), ('Engineers');
+INSERT INTO ECNCategory (CategoryName) VALUES ('Process'), ('Equipment'), ('Material');
+INSERT INTO ProductFamilies (ProductFamily) VALUES ('HEXFET'), ('IGBT');
+
 INSERT INTO vFamilyGenYESubRole (FamilyGen, SubRoleCategoryItem) VALUES
     ('HEXFET-7', 'YE HEXFET'), ('HEXFET-8', 'YE HEXFET'), ('IGBT-5', 'YE IGBT'), ('IGBT_MA-5', 'YE IGBT');
 
--- A few of Olivia's documents, number 1 of each type (ECN 2 is a TECN expiring in five days). Lot disposition 1
+-- A few of Olivia's documents, number 1 of each type (ECN 2 is a TECN expiring in five days; ECN 3 a TECN that
+-- expired yesterday, its expiration waiting for document control's approval). Lot disposition 1
 -- has lot L12340.1, five of its wafers scrapped, the rest released: its routing calls for 'YE HEXFET' (Adam)
 -- and 'Fab' (Beth), who have yet to approve step 1; then Ada approves step 2 (QA).
 INSERT INTO LotDisposition (Title, IssueDescription, IssueDate, SubmitedDate, OriginatorID, ReasonForDisposition,
@@ -175,6 +194,11 @@ INSERT INTO ECN (Title, IssueDate, SubmitedDate, CloseDate, OriginatorID, IsTECN
     ReasonForChange, DescriptionOfChange)
 VALUES ('Skip second particle inspection on line 2', now() - interval '20 days', now() - interval '19 days',
     now() - interval '18 days', 2, true, 1, current_date + 5, 'Inspection tool down.', 'Skip the step until it is back.');
+INSERT INTO ECN (Title, IssueDate, SubmitedDate, CloseDate, OriginatorID, IsTECN, CurrentStep, ExpirationDate,
+    ExpirationInProgress, ReasonForChange, DescriptionOfChange)
+VALUES ('Temporary etch recipe on etcher 5', now() - interval '40 days', now() - interval '39 days',
+    now() - interval '38 days', 2, true, 1, current_date - 1, true, 'Chamber qualification pending.',
+    'Run the backup recipe until the chamber is qualified.');
 
 INSERT INTO LTWorkRequest (SWRNumber, Title, OriginatorID, OriginatedDate, SubmitedDate, CurrentStep, PurposeOfRequest)
 VALUES (1, 'Split lot for implant dose study', 2, now() - interval '4 days', now() - interval '3 days', 1,
@@ -205,7 +229,7 @@ SELECT S.IssueID, S.DocumentTypeID, 1, U.UserID, V.SubRoleID, S.ItemStatus, now(
     CASE WHEN S.ItemStatus = 1 THEN now() END
 FROM (VALUES (1, 1, 'adam', 'Lot Disposition', 'Engineering', 0), (1, 1, 'beth', 'Lot Disposition', 'Fab', 0),
         (1, 2, 'adam', 'MRB', 'MRBApprover', 1), (1, 2, 'beth', 'MRB', 'MRBApprover', 0),
-        (1, 3, 'adam', 'ECN', 'QA Pre Approver', 0), (1, 6, 'beth', 'Lot Traveler', 'Fab Planner', 0),
+        (1, 3, 'adam', 'ECN QA', 'QA Pre Approver', 0), (3, 5, 'beth', 'ECN Document Control', 'Document Control Admin', 0), (1, 6, 'beth', 'Lot Traveler', 'Fab Planner', 0),
         (1, 10, 'beth', 'Parts Request', 'Approver', 0))
     AS S (IssueID, DocumentTypeID, LoginID, RoleName, Item, ItemStatus)
 INNER JOIN Users U ON U.LoginID = S.LoginID

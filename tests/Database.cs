@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Data.SqlClient;
 using Dapper;
 
@@ -14,6 +16,17 @@ namespace Fab2ApprovalSystem.Tests
             using (var db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString))
             {
                 return db.ExecuteScalar<T>(sql, parameters);
+            }
+        }
+
+        /// <summary>
+        /// The first column of each row.
+        /// </summary>
+        public static List<string> Values(string sql, object parameters = null)
+        {
+            using (var db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString))
+            {
+                return db.Query<string>(sql, parameters).ToList();
             }
         }
 

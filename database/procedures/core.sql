@@ -20,6 +20,11 @@ LANGUAGE sql AS $$
     SELECT U.UserID, U.FirstName || ' ' || U.LastName FROM Users U WHERE U.IsActive ORDER BY U.FirstName, U.LastName;
 $$;
 
+CREATE FUNCTION GetEmail(_UserID integer) RETURNS TABLE (Email text)
+LANGUAGE sql AS $$
+    SELECT U.Email FROM Users U WHERE U.UserID = _UserID;
+$$;
+
 -- The documents waiting for the user's approval (pending approvals), one row per document and type.
 CREATE FUNCTION GetTaskListByUser(_UserID integer)
 RETURNS TABLE (IssueID integer, DocumentType text, Title text, Originator text, IssueDate timestamp, SubmitedDate timestamp,
@@ -138,19 +143,31 @@ $$;
 -- steps of its workflow (Workflows (DocumentTypeID, WorkFlowNumber), WorkflowSteps); each step has
 -- approvals (Approval) of the users holding the sub-roles of the step's role.
 
--- Where a document type keeps its header: the table and its key, its submission date column (none for MRB
--- and corrective actions), what the end of its approval sets and how to tell it ended. Change control and
--- audits are not approved through the engine.
+-- Where a document type keeps its header: the table and its key, its submission date column (none for MRB,
+-- corrective actions and a TECN's cancellation or expiration), what the end of its approval sets and how to
+-- tell it ended. Change control and audits are not approved through the engine.
 CREATE FUNCTION DocumentHeader(_DocumentTypeID integer, OUT HeaderTable text, OUT KeyColumn text,
     OUT SubmitColumn text, OUT ApprovedSet text, OUT ApprovedTest text)
 LANGUAGE sql IMMUTABLE AS $$
     SELECT H.HeaderTable, H.KeyColumn, H.SubmitColumn, H.ApprovedSet, H.ApprovedTest
-    FROM (VALUES
+    FROM
+        -- An ECN, TECN or E-TECN is approved once; the approval of a TECN's extension then sets its new date.
+        (SELECT 'CloseDate = COALESCE(CloseDate, now()), TECNExtensionState = false, '
+                'ExtensionDate = CASE WHEN TECNExtensionState THEN PendingExtensionDate ELSE ExtensionDate END, '
+                'PendingExtensionDate = NULL' AS ApprovedSet,
+            'CloseDate IS NOT NULL AND NOT TECNExtensionState' AS ApprovedTest) AS ECNApproved
+    CROSS JOIN LATERAL (VALUES
         (1, 'LotDisposition', 'IssueID', 'SubmitedDate', 'CloseDate = now()', 'CloseDate IS NOT NULL'),
         (2, 'MRB', 'MRBNumber', NULL, 'ApprovalStatus = 1, ApprovalDate = now()', 'ApprovalStatus <> 0'),
-        (3, 'ECN', 'ECNNumber', 'SubmitedDate', 'CloseDate = now()', 'CloseDate IS NOT NULL'),
-        (4, 'ECN', 'ECNNumber', 'SubmitedDate', 'CloseDate = now()', 'CloseDate IS NOT NULL'),
-        (5, 'ECN', 'ECNNumber', 'SubmitedDate', 'CloseDate = now()', 'CloseDate IS NOT NULL'),
+        (3, 'ECN', 'ECNNumber', 'SubmitedDate', ECNApproved.ApprovedSet, ECNApproved.ApprovedTest),
+        (4, 'ECN', 'ECNNumber', 'SubmitedDate', ECNApproved.ApprovedSet, ECNApproved.ApprovedTest),
+        (5, 'ECN', 'ECNNumber', NULL,
+            'Cancelled = Cancelled OR CancellationInProgress, CancellationApproved = CancellationApproved OR CancellationInProgress, '
+            'CancellationApprovalDate = CASE WHEN CancellationInProgress THEN now() ELSE CancellationApprovalDate END, '
+            'ExpirationProcessed = ExpirationProcessed OR ExpirationInProgress, '
+            'ExpirationProcessedlDate = CASE WHEN ExpirationInProgress THEN now() ELSE ExpirationProcessedlDate END, '
+            'CancellationInProgress = false, ExpirationInProgress = false',
+            'NOT (CancellationInProgress OR ExpirationInProgress)'),
         (6, 'LTWorkRequest', 'ID', 'SubmitedDate', 'Status = 1', 'Status = 1'),
         (9, '_8DCorrectiveAction', 'CANo', NULL, 'ApprovalStatus = 1, ApprovedDate = now(), ClosedDate = now()',
             'ClosedDate IS NOT NULL'),

@@ -229,9 +229,19 @@ var fab = (function () {
         return Array.prototype.map.call(document.querySelectorAll("#foundLots input:checked"), function (box) { return box.value; });
     }
 
+    // Adds an option per user that url gives (rows with UserID and FullName) to each select of these ids.
+    function fillUsers(url, ids) {
+        get(url, {}, function (users) {
+            ids.forEach(function (id) {
+                var select = document.getElementById(id);
+                if (select) users.forEach(function (user) { select.appendChild(new Option(user.FullName, user.UserID)); });
+            });
+        });
+    }
+
     return {
         post: post, get: get, upload: upload, fields: fields, grid: grid, format: format, documentUrl: documentUrl,
         documentColumns: documentColumns, deleteAction: deleteAction, savedFilter: savedFilter, searchLots: searchLots,
-        checkedLots: checkedLots
+        checkedLots: checkedLots, fillUsers: fillUsers
     };
 })();
