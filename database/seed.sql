@@ -22,34 +22,39 @@ INSERT INTO DocumentType (DocumentTypeID, DocumentType) VALUES
 INSERT INTO SubRoleCategory (SubRoleCategory, SubRoleCategoryItem) VALUES
     ('Department', 'Engineering'), ('Department', 'Fab'), ('Department', 'Probe'), ('Department', 'Quality'),
     ('MRB', 'MRBApprover'), ('ECN', 'QA Pre Approver'), ('ECN', 'Document Control Admin'),
-    ('FabPlanner', 'Fab Planner'), ('ChangeControl', 'PCRB'), ('CorrectiveAction', 'Quality / Probe'),
-    ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver'),
+    ('FabPlanner', 'Fab Planner'), ('ChangeControl', 'PCRB'), ('CorrectiveAction', 'Quality / Probe'), ('CorrectiveAction', '8D QA'),
+    ('PartsRequest', 'Originator'), ('PartsRequest', 'Approver'), ('PartsRequest', 'Tech Lead'), ('PartsRequest', 'Buyer'),
     ('YE', 'YE HEXFET'), ('YE', 'YE IGBT'), ('LotDisposition', 'QA'), ('MRB', 'MRB QA'),
-    ('ECN', 'Etch'), ('ECN', 'Litho'), ('ECN', 'Environment'), ('ECN', 'Training Notification'), ('ECN', 'Operations');
+    ('ECN', 'Etch'), ('ECN', 'Litho'), ('ECN', 'Environment'), ('ECN', 'Training Notification'), ('ECN', 'Operations'),
+    ('LotTraveler', 'Integration / YE');
 
 INSERT INTO Role (RoleName) VALUES
     ('Lot Disposition'), ('MRB'), ('ECN QA'), ('Lot Traveler'), ('Change Control'), ('Corrective Action'), ('Parts Request'),
-    ('Lot Disposition QA'), ('MRB QA'), ('ECN Approval'), ('ECN Document Control'), ('E-TECN');
+    ('Lot Disposition QA'), ('MRB QA'), ('ECN Approval'), ('ECN Document Control'), ('E-TECN'),
+    ('Lot Traveler Planner'), ('Lot Traveler Execution'), ('Parts Request Approval'), ('Parts Request Purchasing'), ('8D QA');
 
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
 FROM (VALUES ('Lot Disposition', 'Engineering'), ('Lot Disposition', 'Fab'), ('Lot Disposition', 'Probe'),
         ('Lot Disposition', 'Quality'), ('MRB', 'MRBApprover'), ('ECN QA', 'QA Pre Approver'),
-        ('ECN Document Control', 'Document Control Admin'), ('Lot Traveler', 'Fab Planner'), ('Change Control', 'PCRB'),
-        ('Corrective Action', 'Quality / Probe'), ('Parts Request', 'Originator'), ('Parts Request', 'Approver'))
+        ('ECN Document Control', 'Document Control Admin'), ('Lot Traveler Planner', 'Fab Planner'), ('Change Control', 'PCRB'),
+        ('Corrective Action', 'Quality / Probe'), ('Parts Request', 'Originator'), ('Parts Request', 'Tech Lead'),
+        ('Parts Request Approval', 'Approver'), ('Parts Request Purchasing', 'Buyer'), ('8D QA', '8D QA'))
     AS S (RoleName, Item)
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY R.RoleID, C.SubRoleCategoryID;
 
 -- The lot disposition sub-roles of yield engineering, and QA's (and MRB's); the sub-roles an ECN routes to by its
--- departments, modules and flags (WorkflowDMO.3), and those of an E-TECN's picked approvers.
+-- departments, modules and flags (WorkflowDMO.3), and those of an E-TECN's picked approvers; those a work request
+-- routes to (WorkflowDMO.4).
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
 FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'),
         ('MRB QA', 'MRB QA'), ('ECN Approval', 'Engineering'), ('ECN Approval', 'Quality'), ('ECN Approval', 'Etch'),
         ('ECN Approval', 'Litho'), ('ECN Approval', 'Environment'), ('ECN Approval', 'Training Notification'),
-        ('E-TECN', 'Engineering'), ('E-TECN', 'Operations'))
+        ('E-TECN', 'Engineering'), ('E-TECN', 'Operations'), ('Lot Traveler', 'Engineering'), ('Lot Traveler', 'Operations'),
+        ('Lot Traveler', 'Etch'), ('Lot Traveler', 'Integration / YE'), ('Lot Traveler Execution', 'Operations'))
     AS S (RoleName, Item)
 INNER JOIN Role R ON R.RoleName = S.RoleName
 INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
@@ -57,8 +62,12 @@ ORDER BY C.SubRoleCategoryID;
 
 -- One workflow for each document type that is approved, of one step but for Lot Disposition's two (the
 -- sub-roles its lots call for (WorkflowDMO.2's clause), then QA), MRB's two (the MRB approvers, then QA) and the
+-- corrective action's two (its QA (the 'Quality / Probe' sub-role), then 8D QA), the
 -- ECN's three (QA pre-approval, the sub-roles of the notice's departments, modules and flags, document control).
--- A TECN's cancellation or expiration goes to document control.
+-- A TECN's cancellation or expiration goes to document control. A work request goes to the sub-roles of its
+-- departments, modules and flags, then to the fab planners, then to operations for its execution (step 3), when
+-- they may revise it and make its lots' travelers; the approval of step 3 closes it. A parts request goes to its
+-- tech lead, then to the approvers, then to the buyers.
 INSERT INTO Workflows (DocumentTypeID, WorkFlowNumber) VALUES (1, 1), (2, 1), (3, 1), (4, 1), (5, 1), (6, 1), (7, 1), (9, 1), (10, 1);
 
 INSERT INTO WorkflowSteps (WorkflowID, WorkflowStepNumber, WorkFlowStepName, RoleID, RulesApply, AllowReject)
@@ -68,15 +77,18 @@ FROM (VALUES (1, 1, 'Disposition', 'Lot Disposition', true), (1, 2, 'QA', 'Lot D
         (3, 2, 'Affected Areas Approval', 'ECN Approval', true), (3, 3, 'Document Control', 'ECN Document Control', false),
         (4, 1, 'E-TECN Approval', 'E-TECN', false),
         (5, 1, 'Cancellation / Expiration Approval', 'ECN Document Control', false),
-        (6, 1, 'Fab Planner Approval', 'Lot Traveler', false), (7, 1, 'PCRB Approval', 'Change Control', false),
-        (9, 1, 'QA Approval', 'Corrective Action', false), (10, 1, 'Parts Request Approval', 'Parts Request', false))
+        (6, 1, 'Work Request Approval', 'Lot Traveler', true), (6, 2, 'Fab Planner Approval', 'Lot Traveler Planner', false),
+        (6, 3, 'Execution', 'Lot Traveler Execution', false), (7, 1, 'PCRB Approval', 'Change Control', false),
+        (9, 1, 'QA Approval', 'Corrective Action', true),
+        (9, 2, '8D QA Approval', '8D QA', false), (10, 1, 'Tech Lead Approval', 'Parts Request', false),
+        (10, 2, 'Approval', 'Parts Request Approval', false), (10, 3, 'Purchasing', 'Parts Request Purchasing', false))
     AS S (DocumentTypeID, StepNumber, StepName, RoleName, RulesApply)
 INNER JOIN Workflows W ON W.DocumentTypeID = S.DocumentTypeID AND W.WorkFlowNumber = 1
 INNER JOIN Role R ON R.RoleName = S.RoleName
 ORDER BY W.WorkflowID, S.StepNumber;
 
 -- Adam and Beth approve (lot dispositions: Adam yield engineering, Beth fab and probe; Ada is QA, of MRBs too); Olivia may
--- create parts requests.
+-- create parts requests, whose approval goes to their tech lead, then to Beth (approver, then buyer).
 INSERT INTO UserSubRole (UserID, SubRoleID)
 SELECT U.UserID, V.SubRoleID
 FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'Lot Disposition', 'YE HEXFET'),
@@ -85,9 +97,10 @@ FROM (VALUES ('adam', 'Lot Disposition', 'Engineering'), ('adam', 'Lot Dispositi
         ('adam', 'ECN QA', 'QA Pre Approver'), ('adam', 'ECN Approval', 'Engineering'), ('beth', 'ECN Approval', 'Etch'),
         ('admin', 'ECN Approval', 'Quality'), ('admin', 'ECN Approval', 'Litho'), ('admin', 'ECN Approval', 'Environment'),
         ('admin', 'ECN Approval', 'Training Notification'), ('adam', 'Change Control', 'PCRB'),
-        ('adam', 'Corrective Action', 'Quality / Probe'),
+        ('adam', 'Corrective Action', 'Quality / Probe'), ('beth', '8D QA', '8D QA'),
         ('beth', 'Lot Disposition', 'Fab'), ('beth', 'MRB', 'MRBApprover'), ('beth', 'ECN Document Control', 'Document Control Admin'),
-        ('beth', 'Lot Traveler', 'Fab Planner'), ('beth', 'Parts Request', 'Approver'),
+        ('beth', 'Lot Traveler Planner', 'Fab Planner'), ('adam', 'Lot Traveler', 'Engineering'), ('adam', 'Lot Traveler', 'Etch'),
+        ('admin', 'Lot Traveler', 'Operations'), ('admin', 'Lot Traveler Execution', 'Operations'), ('beth', 'Parts Request Approval', 'Approver'), ('beth', 'Parts Request Purchasing', 'Buyer'),
         ('olivia', 'Parts Request', 'Originator'))
     AS S (LoginID, RoleName, Item)
 INNER JOIN Users U ON U.LoginID = S.LoginID
@@ -148,6 +161,30 @@ INSERT INTO ECNAcknowledgementTrainingBy (AcknowledgementTrainingBy) VALUES ('Op
 INSERT INTO ECNCategory (CategoryName) VALUES ('Process'), ('Equipment'), ('Material');
 INSERT INTO ProductFamilies (ProductFamily) VALUES ('HEXFET'), ('IGBT');
 
+-- SPN's HEXFET process flow, its parts and lots (L12345.1 is at oxidation, sequence 20), and the WIP parts with
+-- their silicon (WIP-9001 is export controlled).
+INSERT INTO vSPNPDB_FLOWLOCS (PROCESS, LOC, OPER, SEQ, OPDESC, AREA) VALUES
+    ('HEXFET-FLOW', '1100', '1000', '10', 'Pre-clean', 'Diffusion'), ('HEXFET-FLOW', '2100', '1200', '20', 'Oxidation', 'Diffusion'),
+    ('HEXFET-FLOW', '2100', '1300', '30', 'Anneal', 'Diffusion'), ('HEXFET-FLOW', '4200', '2000', '40', 'Gate etch', 'Etch'),
+    ('HEXFET-FLOW', '5100', '3000', '50', 'Source implant', 'Implant');
+INSERT INTO vFAB2SPN_MP_RECORD (MP_PART_NUMBER, MP_DESCRIPTION) VALUES
+    ('WIP-1001', 'HEXFET,GBP,G7,N,100V,TO220,HEX4'), ('EPI-100', 'EPI silicon 100 mm'), ('EPI-200', 'EPI silicon 200 mm');
+INSERT INTO vFAB2SPN_WP_RECORD (WP_LOT_NO, WP_CURRENT_QTY, WP_PART_NUMBER, WP_PROCESS, WP_CURRENT_LOCATION, WP_OPER_NO, WP_STATUS)
+VALUES ('L12345.1', 25, 'WIP-1001', 'HEXFET-FLOW', '2100', '1200', 'Active'),
+    ('L12347.1', 25, 'WIP-1001', 'HEXFET-FLOW', '1100', '1000', 'Active'),
+    ('L12348.1', 20, 'WIP-1001', 'HEXFET-FLOW', '4200', '2000', 'Active');
+INSERT INTO vWIPPartData (PartNumber, SiliconPart, ProcessFlow, PartDescription, IsITAR) VALUES
+    ('WIP-1001', 'EPI-100', 'HEXFET-FLOW', 'HEXFET G7 100V', false),
+    ('WIP-9001', 'EPI-200', 'HEXFET-FLOW', 'Radiation hardened HEXFET', true);
+
+-- What a change control plan and its meetings name.
+INSERT INTO CCGeneration (Generation) VALUES ('Gen 5'), ('Gen 7'), ('Gen 8');
+INSERT INTO CCLogistics (Logistics) VALUES ('Wafer'), ('Die'), ('Package');
+INSERT INTO CCProcess (Process) VALUES ('Litho'), ('Etch'), ('Implant'), ('Diffusion');
+INSERT INTO CCPCRValue (PCRValueID, PCRValueName) VALUES ('PCR1', 'Qualification plan'), ('PCR2', 'Qualification results'),
+    ('PCR3', 'Release');
+INSERT INTO CCSite (SiteID, SiteName) VALUES ('FAB2', 'Fab 2'), ('ASSY', 'Assembly'), ('TEST', 'Test');
+
 INSERT INTO vFamilyGenYESubRole (FamilyGen, SubRoleCategoryItem) VALUES
     ('HEXFET-7', 'YE HEXFET'), ('HEXFET-8', 'YE HEXFET'), ('IGBT-5', 'YE IGBT'), ('IGBT_MA-5', 'YE IGBT');
 
@@ -200,9 +237,10 @@ VALUES ('Temporary etch recipe on etcher 5', now() - interval '40 days', now() -
     now() - interval '38 days', 2, true, 1, current_date - 1, true, 'Chamber qualification pending.',
     'Run the backup recipe until the chamber is qualified.');
 
-INSERT INTO LTWorkRequest (SWRNumber, Title, OriginatorID, OriginatedDate, SubmitedDate, CurrentStep, PurposeOfRequest)
+INSERT INTO LTWorkRequest (SWRNumber, Title, OriginatorID, OriginatedDate, SubmitedDate, CurrentStep, PurposeOfRequest,
+    WIPPartNumber, ProcessFlow, RevisionCreatedBy, RevisionCreateDate)
 VALUES (1, 'Split lot for implant dose study', 2, now() - interval '4 days', now() - interval '3 days', 1,
-    'Compare three implant doses.');
+    'Compare three implant doses.', 'WIP-1001', 'HEXFET-FLOW', 2, now() - interval '4 days');
 INSERT INTO LTLot (WorkRequestID, LotNumber, WIPPartNumber, WaferQty, Location, Operation, LotStatus, LotUploadedBy)
 VALUES (1, 'L12345.1', 'WIP-1001', 25, '2100', '1200', 'Active', 2);
 
@@ -212,12 +250,25 @@ INSERT INTO CCMeeting (PlanNumber, MeetingDate) VALUES (1, now() - interval '7 d
 INSERT INTO CCMeetingActionItem (MeetingID, ActionItemName, ResponsibleID, Gating, DueDate)
 VALUES (1, 'Run the new resist on three lots', '3', 'Yes', current_date + 14);
 
+-- Audit and corrective action lookups.
+INSERT INTO _8DAuditType (AuditTypeName) VALUES ('Internal'), ('Customer'), ('5S');
+INSERT INTO _8DAuditedArea (AuditedAreaName) VALUES ('Wet Etch'), ('Litho'), ('Warehouse');
+INSERT INTO _8DAuditFindingCategory (AuditFindingCategoryName) VALUES ('Safety'), ('Documentation'), ('Housekeeping');
+INSERT INTO _8DCASource (CASourceName) VALUES ('Audit'), ('Customer Complaint'), ('Internal');
+INSERT INTO _8DRiskAssessmentArea (RiskAssessmentAreaName) VALUES ('Product'), ('Process'), ('Safety');
+INSERT INTO _8DD5D6Improvement (D5D6ImprovementName) VALUES ('Poka-yoke'), ('Procedure'), ('Training');
+
 INSERT INTO _8DCorrectiveAction (CATitle, RequestorID, IssueDate, CAType, D1AssigneeID, D8DueDate)
 VALUES ('Unlabelled chemicals at the wet benches', 2, now() - interval '5 days', '8D', 3, current_date + 30);
 
 INSERT INTO _8DAudit (OriginatorID, AuditTitle, AuditScore, AuditDate, Auditees)
 VALUES (2, 'Cleanroom 5S audit', 85, now() - interval '6 days', 'Wet etch area');
-INSERT INTO _8DAuditFinding (AuditNo, Findings, FindingType, CANo) VALUES (1, 'Chemicals stored without labels', 'Minor', 1);
+INSERT INTO _8DAuditFinding (AuditNo, Findings, FindingType, AuditFindingCategoryID, CANo)
+VALUES (1, 'Chemicals stored without labels', 'Minor', '1,3', 1);
+UPDATE _8DCorrectiveAction SET RelatedAudit = 1, CASourceID = 1 WHERE CANo = 1;
+INSERT INTO _8DAuditAuditor (AuditNo, AuditorID) VALUES (1, 3);
+INSERT INTO _8DAuditAuditType (AuditNo, AuditTypeID) VALUES (1, 3);
+INSERT INTO _8DAuditAuditedArea (AuditNo, AuditedAreaID) VALUES (1, 1);
 
 INSERT INTO PartsRequest (Title, CreateDate, SubmitDate, OriginatorID, RequestorID, TechLeadID, Description, CurrentStep)
 VALUES ('Spare end effector for robot 3', now() - interval '2 days', now() - interval '1 day', 2, 2, 3,
@@ -229,8 +280,8 @@ SELECT S.IssueID, S.DocumentTypeID, 1, U.UserID, V.SubRoleID, S.ItemStatus, now(
     CASE WHEN S.ItemStatus = 1 THEN now() END
 FROM (VALUES (1, 1, 'adam', 'Lot Disposition', 'Engineering', 0), (1, 1, 'beth', 'Lot Disposition', 'Fab', 0),
         (1, 2, 'adam', 'MRB', 'MRBApprover', 1), (1, 2, 'beth', 'MRB', 'MRBApprover', 0),
-        (1, 3, 'adam', 'ECN QA', 'QA Pre Approver', 0), (3, 5, 'beth', 'ECN Document Control', 'Document Control Admin', 0), (1, 6, 'beth', 'Lot Traveler', 'Fab Planner', 0),
-        (1, 10, 'beth', 'Parts Request', 'Approver', 0))
+        (1, 3, 'adam', 'ECN QA', 'QA Pre Approver', 0), (3, 5, 'beth', 'ECN Document Control', 'Document Control Admin', 0), (1, 6, 'beth', 'Lot Traveler Planner', 'Fab Planner', 0),
+        (1, 10, 'adam', 'Parts Request', 'Tech Lead', 0))
     AS S (IssueID, DocumentTypeID, LoginID, RoleName, Item, ItemStatus)
 INNER JOIN Users U ON U.LoginID = S.LoginID
 INNER JOIN Role R ON R.RoleName = S.RoleName

@@ -168,8 +168,8 @@ LANGUAGE sql IMMUTABLE AS $$
             'ExpirationProcessedlDate = CASE WHEN ExpirationInProgress THEN now() ELSE ExpirationProcessedlDate END, '
             'CancellationInProgress = false, ExpirationInProgress = false',
             'NOT (CancellationInProgress OR ExpirationInProgress)'),
-        (6, 'LTWorkRequest', 'ID', 'SubmitedDate', 'Status = 1', 'Status = 1'),
-        (9, '_8DCorrectiveAction', 'CANo', NULL, 'ApprovalStatus = 1, ApprovedDate = now(), ClosedDate = now()',
+        (6, 'LTWorkRequest', 'ID', 'SubmitedDate', 'Status = 1, CloseDate = now()', 'Status = 1'),
+        (9, '_8DCorrectiveAction', 'CANo', NULL, 'ApprovedDate = now(), ClosedDate = now()',
             'ClosedDate IS NOT NULL'),
         (10, 'PartsRequest', 'PRNumber', 'SubmitDate', 'CloseDate = now()', 'CloseDate IS NOT NULL'))
         AS H (DocumentTypeID, HeaderTable, KeyColumn, SubmitColumn, ApprovedSet, ApprovedTest)

@@ -640,7 +640,7 @@ namespace Fab2ApprovalSystem.Controllers
         [HttpPost]
         public ActionResult ReassignMeetingActionItemResponsiblePersons(int meetingActionItemId, string newResponsiblePersonIDs, string comments)
         {
-            if (Session["IsAdmin"] == null)
+            if (Session["IsAdmin"] as bool? != true)
             {
                 throw new Exception("Permission denied");
             }
@@ -804,7 +804,7 @@ namespace Fab2ApprovalSystem.Controllers
         [HttpPost]
         public void ReAssignOwnerByAdmin(string planNumber, string comments, int newOwnerId)
         {
-            if (Session["IsAdmin"] == null)
+            if (Session["IsAdmin"] as bool? != true)
             {
                 throw new Exception("Permission denied");
             }

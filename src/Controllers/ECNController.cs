@@ -886,7 +886,7 @@ namespace Fab2ApprovalSystem.Controllers
         public void ReAssignOriginatorByAdmin(int ecnNumber, string comments, int newOriginatorId)
         {
             // Admin
-            if (Session["IsAdmin"] == null)
+            if (Session["IsAdmin"] as bool? != true)
                 throw new Exception("Permission denied");
 
             try

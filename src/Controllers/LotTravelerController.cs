@@ -1757,7 +1757,7 @@ namespace Fab2ApprovalSystem.Controllers
             ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
             if (ltLotTravHeaderVM.TravelerClosedDate != null)
             {
-                return RedirectToAction("LotTravelerReadOnly", new { ltLotID = ltLotID, revisionNumber = -1 });
+                return RedirectToAction("LotTravelerReadonly", new { ltLotID = ltLotID, revisionNumber = -1 });
 
             }
 
@@ -2178,7 +2178,7 @@ namespace Fab2ApprovalSystem.Controllers
         [HttpPost]
         public void ReAssignOriginatorByAdmin(int workRequestID, string comments, int newOriginatorId)
         {
-            if (Session["IsAdmin"] == null)
+            if (Session["IsAdmin"] as bool? != true)
             {
                 throw new Exception("Permission denied");
             }

@@ -31,9 +31,11 @@ var fab = (function () {
         });
     }
 
-    // Posts a form with its files.
-    function upload(url, form, done) {
-        send("POST", url, new FormData(form), null, done);
+    // Posts a form with its files, and the fields of extra if given.
+    function upload(url, form, done, extra) {
+        var data = new FormData(form);
+        for (var key in extra || {}) data.append(key, extra[key]);
+        send("POST", url, data, null, done);
     }
 
     // The fields of a grid row as a form posts them: nested objects as "Parent.Child", dates and
@@ -106,7 +108,7 @@ var fab = (function () {
 
     // Fills the element with a table of the rows that url gives, a page at a time.
     // options: columns [{field, title, link(row), text(row)}], data (extra fields posted), pageSize,
-    // actions [{text, run(row, grid)}], filter (true: a text box that hides rows not containing it).
+    // actions [{text, run(row, grid), show(row) (optional: false hides the button on that row)}], filter (true: a text box that hides rows not containing it).
     function grid(element, url, options) {
         var state = { page: 1, sort: "", rows: [], total: 0, filter: "" };
         var pageSize = options.pageSize || 20;
@@ -164,6 +166,7 @@ var fab = (function () {
                 if (options.actions) {
                     var td = document.createElement("td");
                     options.actions.forEach(function (action) {
+                        if (action.show && !action.show(row)) return;
                         var button = document.createElement("button");
                         button.textContent = action.text;
                         button.onclick = function () { action.run(row, self); };
@@ -239,9 +242,30 @@ var fab = (function () {
         });
     }
 
+    // "/Date(ms)/" as a date input's value (yyyy-MM-dd).
+    function dateValue(value) {
+        var ms = /^\/Date\((-?\d+)\)\/$/.exec(value || "");
+        if (!ms || parseInt(ms[1], 10) < -2208988800000) return "";
+        var date = new Date(parseInt(ms[1], 10));
+        return date.getFullYear() + "-" + ("0" + (date.getMonth() + 1)).slice(-2) + "-" + ("0" + date.getDate()).slice(-2);
+    }
+
+    // Sets the named fields of the form with this id: a check box checked when its value is true,
+    // a date field from "/Date(ms)/", a select given an option for a value it lacks.
+    function fill(id, values) {
+        var form = document.getElementById(id);
+        for (var name in values) {
+            var field = form.elements[name], text = values[name] === null || values[name] === undefined ? "" : String(values[name]);
+            if (field.type === "checkbox") { field.checked = values[name] === true; continue; }
+            if (field.type === "date") text = dateValue(text);
+            if (field.tagName === "SELECT" && !Array.prototype.some.call(field.options, function (o) { return o.value === text; })) field.appendChild(new Option(text, text));
+            field.value = text;
+        }
+    }
+
     return {
         post: post, get: get, upload: upload, fields: fields, grid: grid, format: format, documentUrl: documentUrl,
         documentColumns: documentColumns, deleteAction: deleteAction, savedFilter: savedFilter, searchLots: searchLots,
-        checkedLots: checkedLots, fillUsers: fillUsers
+        checkedLots: checkedLots, fillUsers: fillUsers, dateValue: dateValue, fill: fill
     };
 })();

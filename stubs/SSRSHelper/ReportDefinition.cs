@@ -39,7 +39,7 @@ namespace SSRSHelper
         }
 
         // flags: comma-separated hidden, multivalue, allowblank, nullable; defaults: comma-separated;
-        // validvalues: semicolon-separated key=label (label defaults to key).
+        // validvalues: semicolon-separated key=label (label defaults to key; an empty key is the null value, e.g. "=Any").
         private static ReportParameter ParseParameter(string value)
         {
             string[] fields = value.Split('|').Select(f => f.Trim()).ToArray();
@@ -61,7 +61,7 @@ namespace SSRSHelper
             {
                 parameter.ValidValues = fields[5].Split(';')
                     .Select(v => v.Split(new[] { '=' }, 2))
-                    .Select(kv => new KeyValuePair<string, string>(kv[0].Trim(), kv.Length > 1 ? kv[1].Trim() : kv[0].Trim()))
+                    .Select(kv => new KeyValuePair<string, string>(kv[0].Trim().Length > 0 ? kv[0].Trim() : null, kv.Length > 1 ? kv[1].Trim() : kv[0].Trim()))
                     .ToArray();
             }
             return parameter;
