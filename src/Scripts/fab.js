@@ -24,10 +24,10 @@ var fab = (function () {
         send("POST", url, encode(data || {}), "application/x-www-form-urlencoded", done);
     }
 
-    // Gets url?data and hands the parsed JSON answer to done.
+    // Gets url?data and hands the parsed JSON answer to done (null for an empty answer, as MVC sends Json(null)).
     function get(url, data, done) {
         send("GET", url + "?" + encode(data || {}), null, null, function (text, status) {
-            if (status === 200) done(JSON.parse(text));
+            if (status === 200) done(text ? JSON.parse(text) : null);
         });
     }
 
