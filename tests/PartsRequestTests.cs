@@ -41,7 +41,9 @@ namespace Fab2ApprovalSystem.Tests
             using (var olivia = Site.SignedIn("olivia"))
             using (var adam = Site.SignedIn("adam"))
             {
-                Assert.Equal(HttpStatusCode.InternalServerError, adam.Get("/PartsRequest/Create").StatusCode);
+                var refused = adam.Get("/PartsRequest/Create");
+                Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+                Assert.Equal("User does not have permission to create Parts Request", Message(adam.Text(refused)));
                 int pr = Create(olivia);
                 Assert.Equal("", olivia.Text(olivia.Post("/PartsRequest/Edit", "PRNumber", pr, "Title", "Spare chuck", "RequestorID", 2, "TechLeadID", 3)));
                 Assert.Contains("value=\"Spare chuck\"", olivia.Text(olivia.Get("/PartsRequest/Edit?issueID=" + pr)));

@@ -38,7 +38,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
             HandleException(issueID, ex, additionalKeys);
             Response.StatusCode = 500;
-            return Json(new { Result = "Error", errorNo = issueID, Message = ex.Message });
+            return Json(new { Result = "Error", errorNo = issueID, Message = ex.Message }, JsonRequestBehavior.AllowGet);
         }
         protected void HandleException(int issueID, Exception ex, string additionalKeys = "")
         {
