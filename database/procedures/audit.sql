@@ -1,13 +1,18 @@
 -- Procedures of Audit (document type 8).
 
--- The names of the categories of an audit's findings (a finding holds its category ids as '1,3').
-CREATE FUNCTION _8DAuditFindingCategoryNames(_AuditNo integer) RETURNS text
+-- The names of the finding categories of a list of ids ('1,3', as a finding holds them), each once.
+CREATE FUNCTION _8DAuditFindingCategoryNames(_IDs text) RETURNS text
 LANGUAGE sql STABLE AS $$
-    SELECT string_agg(DISTINCT C.AuditFindingCategoryName, ', ')
-    FROM _8DAuditFinding F
-    CROSS JOIN LATERAL unnest(string_to_array(replace(F.AuditFindingCategoryID, ' ', ''), ',')) AS I (ID)
-    INNER JOIN _8DAuditFindingCategory C ON C.AuditFindingCategoryID::text = I.ID
-    WHERE F.AuditNo = _AuditNo;
+    SELECT string_agg(C.AuditFindingCategoryName, ', ' ORDER BY C.AuditFindingCategoryName)
+    FROM _8DAuditFindingCategory C
+    WHERE C.AuditFindingCategoryID::text = ANY (string_to_array(replace(_IDs, ' ', ''), ','));
+$$;
+
+-- Those of all the findings of an audit.
+CREATE FUNCTION _8DAuditCategoryNames(_AuditNo integer) RETURNS text
+LANGUAGE sql STABLE AS $$
+    SELECT _8DAuditFindingCategoryNames(string_agg(F.AuditFindingCategoryID, ','))
+    FROM _8DAuditFinding F WHERE F.AuditNo = _AuditNo;
 $$;
 
 -- All audits, for the Home list (the same for every user): their types, auditors, finding categories and
@@ -31,7 +36,7 @@ LANGUAGE sql AS $$
          INNER JOIN _8DCorrectiveAction CA ON CA.CANo = F.CANo
          INNER JOIN Users U ON U.UserID = CA.D1AssigneeID
          WHERE F.AuditNo = A.AuditNo AND CA.ClosedDate IS NULL),
-        A.AuditDate, _8DAuditFindingCategoryNames(A.AuditNo),
+        A.AuditDate, _8DAuditCategoryNames(A.AuditNo),
         (SELECT string_agg(R.AuditedAreaName, ', ' ORDER BY R.AuditedAreaName)
          FROM _8DAuditAuditedArea X INNER JOIN _8DAuditedArea R ON R.AuditedAreaID = X.AuditedAreaID WHERE X.AuditNo = A.AuditNo),
         (SELECT string_agg(DISTINCT 'C' || lpad(F.CANo::text, 5, '0'), ', ')
@@ -58,7 +63,7 @@ LANGUAGE plpgsql AS $$
 BEGIN
     OPEN _Audit FOR
         SELECT A.*, O.FirstName || ' ' || O.LastName AS OriginatorName,
-            _8DAuditFindingCategoryNames(A.AuditNo) AS AuditFindingCategories,
+            _8DAuditCategoryNames(A.AuditNo) AS AuditFindingCategories,
             (SELECT count(*) FROM _8DAuditFinding F WHERE F.AuditNo = A.AuditNo AND F.FindingType = 'Major')::text
                 AS NoOfMajorNonConformities,
             (SELECT count(*) FROM _8DAuditFinding F WHERE F.AuditNo = A.AuditNo AND F.FindingType = 'Minor')::text
@@ -145,9 +150,7 @@ RETURNS TABLE (ID integer, AuditNo integer, Findings text, ViolatedClause text, 
     FindingCategories text, CANo integer, CANoDisp text, CAStatus text, CAOwnerID integer, CAOwner text, AssignedDate timestamp)
 LANGUAGE sql AS $$
     SELECT F.ID, F.AuditNo, F.Findings, F.ViolatedClause, F.FindingType, F.AuditFindingCategoryID,
-        (SELECT string_agg(C.AuditFindingCategoryName, ', ' ORDER BY C.AuditFindingCategoryName)
-         FROM _8DAuditFindingCategory C
-         WHERE C.AuditFindingCategoryID::text = ANY (string_to_array(replace(F.AuditFindingCategoryID, ' ', ''), ','))),
+        _8DAuditFindingCategoryNames(F.AuditFindingCategoryID),
         F.CANo, CASE WHEN F.CANo > 0 THEN 'C' || lpad(F.CANo::text, 5, '0') END,
         CASE WHEN CA.CANo IS NULL THEN NULL WHEN CA.ClosedDate IS NOT NULL THEN 'Closed'
              WHEN CA.CurrentStep > 0 THEN 'In Approval' ELSE 'Open' END,

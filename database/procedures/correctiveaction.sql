@@ -1,49 +1,8 @@
 -- Procedures of Corrective Action, 8D (document type 9).
 
--- All corrective actions, for the Home list (the same for every user): names, status, the 8D stage
--- not yet completed, pending approvers and the owners of open action items. ApprovalStatus is 1 once the
--- approval has started (until a rejection sends it back) and after the close.
-CREATE FUNCTION _8DGetCorrectiveActionList(_UserID integer)
-RETURNS TABLE (CANo integer, CANoDisp text, AuditNo integer, RequestorID integer, RequestorName text, CATitle text,
-    IssueDate timestamp, CAType text, ApprovalStatus integer, WorkFlowNumber integer, CurrentStep smallint,
-    D1AssigneeID integer, D1AssigneeName text, CASourceID integer, ModuleID integer, Status integer, StatusName text,
-    Stage text, QAID integer, PendingApprovers text, PendingAIOwners text, Tools text, RelatedMRB text,
-    RelatedAudit integer, D8DueDate timestamp, ApprovedDate timestamp, ClosedDate timestamp)
-LANGUAGE sql AS $$
-    SELECT CA.CANo, 'C' || lpad(CA.CANo::text, 5, '0'),
-        (SELECT min(F.AuditNo) FROM _8DAuditFinding F WHERE F.CANo = CA.CANo),
-        CA.RequestorID, R.FirstName || ' ' || R.LastName, CA.CATitle, CA.IssueDate, CA.CAType,
-        CASE WHEN CA.ClosedDate IS NOT NULL OR CA.CurrentStep > 0 THEN 1 ELSE 0 END,
-        CA.WorkFlowNumber, CA.CurrentStep, CA.D1AssigneeID, D1.FirstName || ' ' || D1.LastName, CA.CASourceID,
-        CA.ModuleID, CA.Status, D.Status,
-        CASE WHEN CA.ClosedDate IS NOT NULL THEN 'Closed'
-             WHEN NOT CA.D0Completed THEN 'D0' WHEN NOT CA.D3Completed THEN 'D3' WHEN NOT CA.D4Completed THEN 'D4'
-             WHEN NOT CA.D5Completed THEN 'D5' WHEN NOT CA.D6Validated THEN 'D6' WHEN NOT CA.D7Completed THEN 'D7'
-             WHEN NOT CA.D8Completed THEN 'D8' ELSE 'Completed' END,
-        CA.QAID, D.PendingApprovers,
-        (SELECT string_agg(DISTINCT U.FirstName || ' ' || U.LastName, ', ' ORDER BY U.FirstName || ' ' || U.LastName)
-         FROM (SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD3ContainmentAction WHERE CANo = CA.CANo
-               UNION ALL SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD5D6CorrectiveAction WHERE CANo = CA.CANo
-               UNION ALL SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD7PreventiveAction WHERE CANo = CA.CANo) AI
-         INNER JOIN Users U ON U.UserID = AI.ResponsibilityOwnerID
-         WHERE AI.ImplementedDate IS NULL),
-        CA.Tools, CA.RelatedMRB, CA.RelatedAudit, CA.D8DueDate, CA.ApprovedDate, CA.ClosedDate
-    FROM _8DCorrectiveAction CA
-    INNER JOIN vDocuments D ON D.DocumentTypeID = 9 AND D.IssueID = CA.CANo
-    LEFT JOIN Users R ON R.UserID = CA.RequestorID
-    LEFT JOIN Users D1 ON D1.UserID = CA.D1AssigneeID
-    ORDER BY CA.CANo DESC;
-$$;
-
-CREATE FUNCTION _8DInsertCAItem(INOUT _CANo integer, _RequestorID integer)
-LANGUAGE plpgsql AS $$
-BEGIN
-    INSERT INTO _8DCorrectiveAction (RequestorID, IssueDate, LastUpdateDate) VALUES (_RequestorID, now(), now())
-    RETURNING CANo INTO _CANo;
-END $$;
-
--- A corrective action with its names, its status (ApprovalStatus as in the list), the audit of its findings and
--- its team; CurrentD1AssigneeID tells the page's save a change of assignee.
+-- A corrective action with its names, its status, the audit of its findings and its team; CurrentD1AssigneeID
+-- tells the page's save a change of assignee. ApprovalStatus is 1 once the approval has started (until a
+-- rejection sends it back) and after the close.
 CREATE VIEW v8DCorrectiveAction AS
     SELECT CA.*, 'C' || lpad(CA.CANo::text, 5, '0') AS CANoDisp,
         CASE WHEN CA.ClosedDate IS NOT NULL OR CA.CurrentStep > 0 THEN 1 ELSE 0 END AS ApprovalStatus,
@@ -57,6 +16,41 @@ CREATE VIEW v8DCorrectiveAction AS
     LEFT JOIN Users R ON R.UserID = CA.RequestorID
     LEFT JOIN Users D1 ON D1.UserID = CA.D1AssigneeID
     LEFT JOIN _8DCASource S ON S.CASourceID = CA.CASourceID;
+
+-- All corrective actions, for the Home list (the same for every user): names, status, the 8D stage
+-- not yet completed, pending approvers and the owners of open action items.
+CREATE FUNCTION _8DGetCorrectiveActionList(_UserID integer)
+RETURNS TABLE (CANo integer, CANoDisp text, AuditNo integer, RequestorID integer, RequestorName text, CATitle text,
+    IssueDate timestamp, CAType text, ApprovalStatus integer, WorkFlowNumber integer, CurrentStep smallint,
+    D1AssigneeID integer, D1AssigneeName text, CASourceID integer, ModuleID integer, Status integer, StatusName text,
+    Stage text, QAID integer, PendingApprovers text, PendingAIOwners text, Tools text, RelatedMRB text,
+    RelatedAudit integer, D8DueDate timestamp, ApprovedDate timestamp, ClosedDate timestamp)
+LANGUAGE sql AS $$
+    SELECT CA.CANo, CA.CANoDisp, CA.AuditNo, CA.RequestorID, CA.RequestorName, CA.CATitle, CA.IssueDate, CA.CAType,
+        CA.ApprovalStatus, CA.WorkFlowNumber, CA.CurrentStep, CA.D1AssigneeID, CA.D1AssigneeName, CA.CASourceID,
+        CA.ModuleID, CA.Status, CA.StatusName,
+        CASE WHEN CA.ClosedDate IS NOT NULL THEN 'Closed'
+             WHEN NOT CA.D0Completed THEN 'D0' WHEN NOT CA.D3Completed THEN 'D3' WHEN NOT CA.D4Completed THEN 'D4'
+             WHEN NOT CA.D5Completed THEN 'D5' WHEN NOT CA.D6Validated THEN 'D6' WHEN NOT CA.D7Completed THEN 'D7'
+             WHEN NOT CA.D8Completed THEN 'D8' ELSE 'Completed' END,
+        CA.QAID, CA.PendingApprovers,
+        (SELECT string_agg(DISTINCT U.FirstName || ' ' || U.LastName, ', ' ORDER BY U.FirstName || ' ' || U.LastName)
+         FROM (SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD3ContainmentAction WHERE CANo = CA.CANo
+               UNION ALL SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD5D6CorrectiveAction WHERE CANo = CA.CANo
+               UNION ALL SELECT ResponsibilityOwnerID, ImplementedDate FROM _8DD7PreventiveAction WHERE CANo = CA.CANo) AI
+         INNER JOIN Users U ON U.UserID = AI.ResponsibilityOwnerID
+         WHERE AI.ImplementedDate IS NULL),
+        CA.Tools, CA.RelatedMRB, CA.RelatedAudit, CA.D8DueDate, CA.ApprovedDate, CA.ClosedDate
+    FROM v8DCorrectiveAction CA
+    ORDER BY CA.CANo DESC;
+$$;
+
+CREATE FUNCTION _8DInsertCAItem(INOUT _CANo integer, _RequestorID integer)
+LANGUAGE plpgsql AS $$
+BEGIN
+    INSERT INTO _8DCorrectiveAction (RequestorID, IssueDate, LastUpdateDate) VALUES (_RequestorID, now(), now())
+    RETURNING CANo INTO _CANo;
+END $$;
 
 -- A corrective action for reading, then the ids of its modules, team members and risk areas.
 CREATE FUNCTION _8DGetCAItemReadOnly(_CANo integer, _UserID integer, OUT _CA refcursor, OUT _Modules refcursor,
