@@ -188,5 +188,17 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Contains("You are not allowed to open this document", olivia.Text(olivia.Get("/ChangeControl/Edit?issueID=" + itar)));
             }
         }
+
+        [Fact]
+        public void AnITARPlansMeetingIsRefusedToAUserWithoutITARAccess()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int plan = Create(olivia);
+                int meeting = Meeting(olivia, plan);
+                olivia.Post("/ChangeControl/Edit", "PlanNumber", plan, "Title", "Export controlled", "IsITAR", 1);
+                Assert.Contains("You are not allowed to open this document", olivia.Text(olivia.Get("/ChangeControl/EditMeeting?meetingID=" + meeting)));
+            }
+        }
     }
 }

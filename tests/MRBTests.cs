@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Fab2ApprovalSystem.Tests
@@ -169,6 +170,34 @@ namespace Fab2ApprovalSystem.Tests
                 olivia.Post("/MRB/DeleteAttachment", "attachmentID", attachment["AttachmentID"]);
                 Assert.Empty(olivia.Rows("/MRB/Attachment_Read", "mrbNumber", mrb));
             }
+        }
+
+        [Fact]
+        public void AClosedMRBOpensReadOnly()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            using (var admin = Site.SignedIn("admin"))
+            {
+                int mrb = Create(olivia);
+                admin.Post("/MRB/CloseDocument", "mrb", mrb);
+                Assert.Equal("/MRB/ReadOnly?issueID=" + mrb, olivia.Get("/MRB/Edit?issueID=" + mrb).Headers.Location.OriginalString);
+            }
+        }
+
+        [Fact]
+        public void RefusedExcelImportsSentAtOnceAllAnswerWithTheirReason()
+        {
+            var sites = new[] { "olivia", "adam", "beth", "admin" }.Select(Site.SignedIn).ToList();
+            int mrb = Create(sites[0]);
+            SaveHeader(sites[0], mrb, "ETCH04");
+            var excel = File.ReadAllBytes(Path.Combine(Data, "mrb-lots.xlsx"));
+            var imports = sites.Select(site => Task.Run(() => site.Upload("/MRB/ExcelLotOpen", "Lotfile", "lots.xlsx", excel, "mrbNumber", mrb))).ToList();
+            foreach (var refused in imports.Select(import => import.Result))
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+                Assert.StartsWith("Invalid lot disposition S", refused.Content.ReadAsStringAsync().Result);
+            }
+            sites.ForEach(site => site.Dispose());
         }
 
         [Fact]

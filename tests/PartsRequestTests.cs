@@ -62,6 +62,17 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         [Fact]
+        public void TheErrorPageOfADeletedRequestNamesItsReason()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int pr = Create(olivia);
+                olivia.Post("/Home/DeletePR", "PRNumber", pr);
+                Assert.Contains("Document is deleted", olivia.Text(olivia.Get("/PartsRequest/Edit?issueID=" + pr)));
+            }
+        }
+
+        [Fact]
         public void ARequestGoesToItsTechLeadThenStepByStepWithMailsUntilItCloses()
         {
             var mail = new Mail();

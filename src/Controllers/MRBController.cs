@@ -119,8 +119,7 @@ namespace Fab2ApprovalSystem.Controllers
                     ViewBag.Status = "Approved";
                     break;
                 case 7:
-                    ViewBag.Status = "Closed";
-                    break;
+                    return RedirectToAction("ReadOnly", new { issueID = issueID });
             }
             ApproversListViewModel assignedApprover = MiscDMO.GetApproversListByDocument(issueID, mrb.CurrentStep, (int)DocumentTypes.MRB).Find(al => al.UserID == (int)Session["UserID"]);
 

@@ -352,8 +352,8 @@ namespace Fab2ApprovalSystem.DMO
         }
 
         /// <summary>
-        /// Runs the same read procedure as GetMeetingRead and, like it, never reads back the ITAR
-        /// output, so canViewITAR stays 1.
+        /// Runs the same read procedure as GetMeetingRead and, like it, reads back the ITAR output
+        /// after the result sets.
         /// </summary>
         internal CCMeeting GetMeeting(int meetingID, out int canViewITAR, int userID)
         {
@@ -376,6 +376,8 @@ namespace Fab2ApprovalSystem.DMO
                 {
                     model.PCRValueIDs.AddRange(pcrValueIds);
                 }
+
+                canViewITAR = p.Get<int>("@CanViewITAR");
             }
             return model;
         }
@@ -399,6 +401,8 @@ namespace Fab2ApprovalSystem.DMO
                 {
                     model.PCRValueIDs.AddRange(pcrValueIds);
                 }
+
+                canViewITAR = p.Get<int>("@CanViewITAR");
             }
             return model;
         }

@@ -8,18 +8,14 @@ using System.Web;
 namespace Fab2ApprovalSystem.DMO
 {
     /// <summary>
-    /// Writes workflow audit entries through the InsertEventLogByDocument stored procedure; every
-    /// call shares the one connection held in a static field.
+    /// Writes workflow audit entries through the InsertEventLogByDocument stored procedure; each
+    /// call has its own connection.
     /// </summary>
     public static class EventLogDMO
     {
-        /// <summary>
-        /// Read once when the class is first used, so a missing "FabApprovalConnection" entry fails
-        /// then rather than on each call.
-        /// </summary>
-        private static IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
         public static void Add(WinEventLog eventLog)
         {
+            IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@IssueID", eventLog.IssueID);
             parameters.Add("@UserID", eventLog.UserID);
@@ -27,8 +23,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@DocumentType", eventLog.DocumentType);
             parameters.Add("@OperationType", eventLog.OperationType);
             parameters.Add("@Comments", eventLog.Comments);
-            // Dapper opens the closed shared connection for this call and closes it again
-            // afterwards.
+            // Dapper opens the connection for this call and closes it again afterwards.
             db.Execute("InsertEventLogByDocument", parameters, null, null, System.Data.CommandType.StoredProcedure);
         }
     }

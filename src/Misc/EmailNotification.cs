@@ -107,6 +107,7 @@ namespace Fab2ApprovalSystem.Misc
             e.Attachments.Add(new Attachment(attachmentPath));
             var smtp = new SmtpClient();
             smtp.Send(e);
+            e.Attachments.Dispose();
         }
 
 
@@ -166,6 +167,7 @@ namespace Fab2ApprovalSystem.Misc
             e.Attachments.Add(new Attachment(attachmentPath));
             var smtp = new SmtpClient();
             smtp.Send(e);
+            e.Attachments.Dispose();
         }
 
 
@@ -193,6 +195,7 @@ namespace Fab2ApprovalSystem.Misc
             }
             var smtp = new SmtpClient();
             smtp.Send(e);
+            e.Attachments.Dispose();
         }
         protected void SendEmailWithAttachments(string SenderEmail, string SenderName, List<string> RecepientList, string cc, string email_title, string email_body, List<string> attachments)
         {
@@ -217,6 +220,7 @@ namespace Fab2ApprovalSystem.Misc
             }
             var smtp = new SmtpClient();
             smtp.Send(e);
+            e.Attachments.Dispose();
         }
 
         public EmailNotification()
