@@ -301,5 +301,62 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal(step["ID"], admin.Rows("/LotTraveler/GetLotTravHoldSteps", "LotID", lot).Single()["ID"]);
             }
         }
+
+        [Fact]
+        public void TheExecutionStepIsApprovedFromThePageTheMailLinksTo()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            using (var adam = Site.SignedIn("adam"))
+            using (var beth = Site.SignedIn("beth"))
+            using (var admin = Site.SignedIn("admin"))
+            {
+                int wr = InExecution(olivia, adam, beth, admin);
+                var page = admin.Get("/LotTraveler/Edit?issueID=" + wr);
+                Assert.Contains(">Approve</button>", admin.Text(admin.Get(page.Headers.Location.OriginalString)));
+                Approve(admin, wr, 3);
+                Assert.NotNull(Database.Scalar<DateTime?>("SELECT CloseDate FROM LTWorkRequest WHERE ID = @wr", new { wr }));
+            }
+        }
+
+        [Fact]
+        public void TheListLinksARevisedRequestToItsCurrentRevisionAndFindsItsLots()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            using (var adam = Site.SignedIn("adam"))
+            using (var beth = Site.SignedIn("beth"))
+            using (var admin = Site.SignedIn("admin"))
+            {
+                int wr = InExecution(olivia, adam, beth, admin);
+                admin.Get("/LotTraveler/AddLots?lotNumbers=L12347.1&workRequestID=" + wr);
+                admin.Get("/LotTraveler/Edit?issueID=" + wr);
+                int revised = int.Parse(admin.Text(admin.Post("/LotTraveler/SaveRevision", "ID", wr, "Title", "Revised " + wr, "RevisionComments", "More wafers", "CurrentStep", 3)));
+                int swr = Database.Scalar<int>("SELECT SWRNumber FROM LTWorkRequest WHERE ID = @wr", new { wr });
+                Assert.Equal(revised, olivia.Rows("/Home/GetWorkRequests").Single(r => (int)r["IssueID"] == swr)["WorkRequestID"]);
+                Assert.Equal("L12347.1", olivia.Rows("/Home/GetLotList", "workRequestID", swr).Single()["LotNumber"]);
+            }
+        }
+
+        [Fact]
+        public void ADraftsStartQuantityIsSaved()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int wr = Create(olivia);
+                Assert.Equal("Successfully Saved", olivia.Text(olivia.Post("/LotTraveler/Edit", "ID", wr, "Title", "Start quantity", "StartQty", 48)));
+                Assert.Equal(48, Database.Scalar<int>("SELECT StartQty FROM LTWorkRequest WHERE ID = @wr", new { wr }));
+            }
+        }
+
+        [Fact]
+        public void ADraftIsSavedAfterTheReloadedPagesOldReleaseOfTheLock()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int wr = Create(olivia);
+                Assert.Equal(HttpStatusCode.OK, olivia.Get("/LotTraveler/Edit?issueID=" + wr).StatusCode);
+                olivia.Post("/LotTraveler/ReleaseLockOnDocument", "workRequestID", wr);
+                Assert.Equal("Successfully Saved", olivia.Text(olivia.Post("/LotTraveler/Edit", "ID", wr, "Title", "After a reload")));
+            }
+        }
     }
 }

@@ -1,12 +1,12 @@
 -- Procedures of Special Work Requests and Lot Travelers (document type 6).
 
 -- The current revision of every work request, for the Home list; IssueID is the SWR number (the list
--- opens its lots by SWR number).
+-- opens its lots by SWR number), WorkRequestID the current revision's ID (the list opens it).
 CREATE FUNCTION LTGetWorkRequests()
-RETURNS TABLE (IssueID integer, DocumentType text, Title text, Originator text, IssueDate timestamp, SubmitedDate timestamp,
-    CloseDate timestamp, ExpirationDate timestamp, Status text, PendingApprovers text)
+RETURNS TABLE (IssueID integer, WorkRequestID integer, DocumentType text, Title text, Originator text, IssueDate timestamp,
+    SubmitedDate timestamp, CloseDate timestamp, ExpirationDate timestamp, Status text, PendingApprovers text)
 LANGUAGE sql AS $$
-    SELECT WR.SWRNumber, D.DocumentType, D.Title, D.Originator, D.IssueDate, D.SubmitedDate,
+    SELECT WR.SWRNumber, WR.ID, D.DocumentType, D.Title, D.Originator, D.IssueDate, D.SubmitedDate,
         D.CloseDate, D.ExpirationDate, D.Status, D.PendingApprovers
     FROM vDocuments D
     INNER JOIN LTWorkRequest WR ON WR.ID = D.IssueID
@@ -32,6 +32,16 @@ CREATE FUNCTION LTHoldsLock(_WorkRequestID integer, _UserID integer) RETURNS boo
 LANGUAGE sql STABLE AS $$
     SELECT EXISTS (SELECT 1 FROM LTWorkRequest WHERE ID = _WorkRequestID AND RecordLockIndicator AND RecordLockedBy = _UserID);
 $$;
+
+-- Whether the user may change the request: takes its edit lock for the user unless someone else holds it (the
+-- user's own reloaded page may have released it), then whether the user holds it.
+CREATE FUNCTION LTTakeLock(_WorkRequestID integer, _UserID integer) RETURNS boolean
+LANGUAGE plpgsql AS $$
+BEGIN
+    UPDATE LTWorkRequest SET RecordLockIndicator = true, RecordLockedBy = _UserID, RecordLockedDate = now()
+    WHERE ID = _WorkRequestID AND NOT RecordLockIndicator;
+    RETURN LTHoldsLock(_WorkRequestID, _UserID);
+END $$;
 
 -- A new draft (SWR number: the next one), locked for its originator.
 CREATE FUNCTION LTInsertWorkRequest(INOUT _ID integer, _OriginatorID integer)
@@ -79,11 +89,11 @@ $$;
 CREATE FUNCTION LTIsWorkRequestDocLockedByUser(_WorkRequestID integer, _UserID integer) RETURNS TABLE (Locked integer)
 LANGUAGE sql AS 'SELECT LTHoldsLock(_WorkRequestID, _UserID)::integer';
 
--- Saves the header; _Result -1 (and nothing saved) unless the user holds the edit lock.
+-- Saves the header; _Result -1 (and nothing saved) when someone else holds the edit lock.
 CREATE FUNCTION LTUpdateWorkRequest(_LTWorkRequestID integer, _Title text, _LotType text, _EngLotStartRequired integer,
     _LotTypeConversion integer, _QualLot integer, _PurposeOfRequest text, _PlannedLotStartDate timestamp,
     _PlannedScheduledCloseDate timestamp, _ChargeDepartment text, _AllocationToUse text, _PredictedCyleTime integer,
-    _DeptChargedForRawWafers text, _TotalQty integer, _WIPArea text, _LotStartDate timestamp, _LotNumber text,
+    _DeptChargedForRawWafers text, _StartQty integer, _TotalQty integer, _WIPArea text, _LotStartDate timestamp, _LotNumber text,
     _WIPPartNumber text, _PartDescription text, _DefaultEPISiliconPartNumber text, _RecordSiliconLotInSPNTapeTagTotrav integer,
     _SiliconLotNoCassette1 text, _ProcessFlow text, _EmployeeID text, _VerbComment text, _SiliconOnHand boolean,
     _SiliconExpectedDueDate timestamp, _SiliconComments text, _ReticleOnHand boolean, _ReticleExpectedDueDate timestamp,
@@ -94,7 +104,7 @@ CREATE FUNCTION LTUpdateWorkRequest(_LTWorkRequestID integer, _Title text, _LotT
     INOUT _Result integer)
 LANGUAGE plpgsql AS $$
 BEGIN
-    IF NOT LTHoldsLock(_LTWorkRequestID, _LastUpdateBy) THEN
+    IF NOT LTTakeLock(_LTWorkRequestID, _LastUpdateBy) THEN
         _Result := -1;
         RETURN;
     END IF;
@@ -102,7 +112,7 @@ BEGIN
         LotTypeConversion = COALESCE(_LotTypeConversion, 0), QualLot = _QualLot, PurposeOfRequest = _PurposeOfRequest,
         PlannedLotStartDate = _PlannedLotStartDate, PlannedScheduledCloseDate = _PlannedScheduledCloseDate,
         ChargeDepartment = _ChargeDepartment, AllocationToUse = _AllocationToUse, PredictedCyleTime = _PredictedCyleTime,
-        DeptChargedForRawWafers = _DeptChargedForRawWafers, TotalQty = _TotalQty, WIPArea = _WIPArea,
+        DeptChargedForRawWafers = _DeptChargedForRawWafers, StartQty = _StartQty, TotalQty = _TotalQty, WIPArea = _WIPArea,
         LotStartDate = _LotStartDate, LotNumber = _LotNumber, WIPPartNumber = _WIPPartNumber,
         PartDescription = _PartDescription, DefaultEPISiliconPartNumber = _DefaultEPISiliconPartNumber,
         RecordSiliconLotInSPNTapeTagTotrav = _RecordSiliconLotInSPNTapeTagTotrav, SiliconLotNoCassette1 = _SiliconLotNoCassette1,
@@ -154,7 +164,7 @@ CREATE FUNCTION LTInsertMaterialDetail(INOUT _LTMaterialID integer, _EPISiliconP
     _Source text, _Supplier text, _LTWorkRequestID integer, _UpdatedBy integer, INOUT _Result integer)
 LANGUAGE plpgsql AS $$
 BEGIN
-    IF NOT LTHoldsLock(_LTWorkRequestID, _UpdatedBy) THEN
+    IF NOT LTTakeLock(_LTWorkRequestID, _UpdatedBy) THEN
         _Result := -1;
         RETURN;
     END IF;
@@ -169,7 +179,7 @@ CREATE FUNCTION LTUpdateMaterialDetail(_LTMaterialID integer, _EPISiliconPartNum
     _Supplier text, _UpdatedBy integer, INOUT _Result integer)
 LANGUAGE plpgsql AS $$
 BEGIN
-    IF NOT LTHoldsLock((SELECT LTWorkRequestID FROM LTMaterial WHERE ID = _LTMaterialID), _UpdatedBy) THEN
+    IF NOT LTTakeLock((SELECT LTWorkRequestID FROM LTMaterial WHERE ID = _LTMaterialID), _UpdatedBy) THEN
         _Result := -1;
         RETURN;
     END IF;
@@ -243,7 +253,7 @@ $$;
 CREATE FUNCTION LTDeleteHoldStep(_HoldStepID integer, _UpdatedBy integer, INOUT _Result integer)
 LANGUAGE plpgsql AS $$
 BEGIN
-    IF NOT LTHoldsLock((SELECT LTWorkRequestID FROM LTHoldStep WHERE ID = _HoldStepID), _UpdatedBy) THEN
+    IF NOT LTTakeLock((SELECT LTWorkRequestID FROM LTHoldStep WHERE ID = _HoldStepID), _UpdatedBy) THEN
         _Result := -1;
         RETURN;
     END IF;

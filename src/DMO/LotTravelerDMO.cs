@@ -180,6 +180,7 @@ namespace Fab2ApprovalSystem.DMO
                     parameters.Add("@AllocationToUse", data.AllocationToUse);
                     parameters.Add("@PredictedCyleTime",data.PredictedCyleTime);
                     parameters.Add("@DeptChargedForRawWafers", data.ChargeDepartment);
+                    parameters.Add("@StartQty", data.StartQty);
                     parameters.Add("@TotalQty",  data.TotalQty);
                     parameters.Add("@WIPArea",data.WIPArea);
                     parameters.Add("@LotStartDate",data.LotStartDate);

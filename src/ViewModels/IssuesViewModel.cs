@@ -9,6 +9,8 @@ namespace Fab2ApprovalSystem.ViewModels
     public class IssuesViewModel
     {
         public int IssueID { get; set; }
+        /// <summary>The current revision of a special work request, whose IssueID is its SWR number.</summary>
+        public int WorkRequestID { get; set; }
         public string DocumentType { get; set; }
         public string Title { get; set; }
         public string Originator { get; set; }
