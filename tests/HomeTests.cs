@@ -65,6 +65,19 @@ namespace Fab2ApprovalSystem.Tests
             }
         }
 
+        [Fact]
+        public void AnETECNDraftIsDeletedFromTheECNList()
+        {
+            int etecn = Database.Scalar<int>("INSERT INTO ECN (Title, IssueDate, OriginatorID, IsEmergencyTECN) VALUES ('E-TECN draft', now(), 2, true) RETURNING ECNNumber");
+            using (var site = Site.SignedIn("olivia"))
+            {
+                Assert.True(Lists(site, "/Home/GetECNList", "EECN", etecn));
+
+                Assert.Equal(HttpStatusCode.OK, site.Post("/Home/DeleteItem", "IssueID", etecn, "DocumentType", "EECN").StatusCode);
+                Assert.False(Lists(site, "/Home/GetECNList", "EECN", etecn));
+            }
+        }
+
         [Theory]
         [InlineData("MRBList", "GetMRBList", "IssueID")]
         [InlineData("ECNList", "GetECNList", "IssueID")]

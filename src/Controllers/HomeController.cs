@@ -237,6 +237,7 @@ namespace Fab2ApprovalSystem.Controllers
                     ldDMO.DeleteLotDisposition(issue.IssueID);
                     break;
                 case GlobalVars.DocumentType.ECN:
+                case GlobalVars.DocumentType.EECN:
                     ecnDMO.DeleteDocument(issue.IssueID, Int32.Parse(Session["UserID"].ToString()), GlobalVars.DocumentType.ECN.ToString());
                     break;
             }
