@@ -47,6 +47,10 @@ namespace Fab2ApprovalSystem.Tests
                 var file = olivia.Rows("/Audit/AuditReportAttachment_Read", "auditNo", audit).Single();
                 Assert.Equal("Olivia Originator", file["UploadedByName"]);
                 Assert.Equal("the report", olivia.Text(olivia.Get("/Audit/DownloadAuditReportAttachment?fileGuid=" + file["FileGUID"] + "&auditNo=" + audit)));
+                olivia.Upload("/Audit/AuditReportAttachSave", "AuditReportFiles", "README", Encoding.ASCII.GetBytes("no extension"), "auditNo", audit);
+                var plain = olivia.Rows("/Audit/AuditReportAttachment_Read", "auditNo", audit).Single(f => (string)f["FileName"] == "README");
+                Assert.Equal("no extension", olivia.Text(olivia.Get("/Audit/DownloadAuditReportAttachment?fileGuid=" + plain["FileGUID"] + "&auditNo=" + audit)));
+                olivia.Post("/Audit/DeleteAuditReportAttachment", "attachID", plain["ID"]);
 
                 Assert.Equal("/Audit/ReadOnlyAudit?auditNo=" + audit, adam.Get("/Audit/Edit?issueID=" + audit).Headers.Location.OriginalString);
                 Assert.Contains("Litho audit " + audit, adam.Text(adam.Get("/Audit/ReadOnlyAudit?auditNo=" + audit)));

@@ -176,6 +176,8 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.True(mail.SentTo("beth@fab.example", "is waiting for your approval"));
                 adam.Post("/CorrectiveAction/ReAssignApproval", "issueID", ca, "userIDs", 2, "step", 1);
                 Assert.True(mail.SentTo("olivia@fab.example", "is re-assigned to you"));
+                Assert.Equal(HttpStatusCode.InternalServerError, olivia.Post("/CorrectiveAction/ReAssignApproverByAdmin", "issueID", ca,
+                    "reAssignApproverFrom", 4, "reAssignApproverTo", 2, "step", 1, "docType", 9).StatusCode);
                 admin.Post("/CorrectiveAction/ReAssignApproverByAdmin", "issueID", ca, "reAssignApproverFrom", 4, "reAssignApproverTo", 1,
                     "step", 1, "docType", 9);
                 Assert.Equal(new[] { "Ada Admin", "Olivia Originator" }, olivia.Rows("/CorrectiveAction/GetApproversList", "issueID", ca, "step", 1)

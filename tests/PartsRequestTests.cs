@@ -52,12 +52,18 @@ namespace Fab2ApprovalSystem.Tests
 
                 olivia.Upload("/PartsRequest/AttachSave", "files", "quote.txt", Encoding.ASCII.GetBytes("the quote"), "prNumber", pr);
                 var file = olivia.Rows("/PartsRequest/Attachment_Read", "prNumber", pr).Single();
+                // Only its originator (or an admin) changes, submits or strips a draft.
+                Assert.Equal(HttpStatusCode.Forbidden, adam.Post("/PartsRequest/Edit", "PRNumber", pr, "Title", "Mine now", "RequestorID", 3, "TechLeadID", 3).StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, adam.Post("/PartsRequest/DeleteAttachment", "attachmentID", file["AttachmentID"], "fileName", "quote.txt", "prNumber", pr).StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, adam.Post("/PartsRequest/Submit", "prNumber", pr).StatusCode);
+                Assert.Equal(0, Step(pr));
                 Assert.Equal("the quote", olivia.Text(olivia.Get("/PartsRequest/DownloadFile?attachmentID=" + file["AttachmentID"] + "&prNumber=" + pr)));
                 olivia.Post("/PartsRequest/DeleteAttachment", "attachmentID", file["AttachmentID"], "fileName", "quote.txt", "prNumber", pr);
                 Assert.Empty(olivia.Rows("/PartsRequest/Attachment_Read", "prNumber", pr));
 
                 olivia.Post("/PartsRequest/Submit", "prNumber", pr);
                 Assert.Equal(HttpStatusCode.BadRequest, olivia.Post("/PartsRequest/Edit", "PRNumber", pr, "Title", "Changed").StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, olivia.Post("/PartsRequest/Submit", "prNumber", pr).StatusCode);
             }
         }
 
@@ -128,6 +134,12 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.True(mail.SentTo("admin@fab.example", "/PartsRequest/Edit?issueID=" + pr));
                 Assert.Equal("OK", olivia.Text(olivia.Post("/PartsRequest/ReAssignApproval", "issueID", pr, "fromUserID", 3, "userIDs", 4, "step", 1)));
                 Assert.True(mail.SentTo("beth@fab.example", "was re-assigned to you by Olivia Originator"));
+                // Neither originator, admin nor approver of the step: refused.
+                using (var adam = Site.SignedIn("adam"))
+                {
+                    Assert.Equal(HttpStatusCode.Forbidden, adam.Post("/PartsRequest/ReAssignApproval", "issueID", pr, "fromUserID", 4, "userIDs", 3, "step", 1).StatusCode);
+                    Assert.Equal(HttpStatusCode.InternalServerError, adam.Post("/PartsRequest/AddAdditionalApproval", "issueID", pr, "step", 1, "userIDs", "3~").StatusCode);
+                }
                 Assert.Equal(new[] { "Ada Admin", "Beth Approver" },
                     olivia.Rows("/PartsRequest/GetApproversList", "issueID", pr, "step", 1).Where(a => (int)a["ItemStatus"] == 0).Select(a => (string)a["FullName"]).OrderBy(n => n));
             }

@@ -73,6 +73,7 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Contains("<option value=\"~NULL~\">Any</option>", admin.Text(admin.Get("/Reports/Report?id=MRBsByStatus&docType=MRB")));
 
                 Assert.Contains("Unauthorized access", olivia.Text(olivia.Get(LotDispositions)));
+                Assert.Contains("Unauthorized access", olivia.Text(olivia.Post("/Reports/ExportReport", "DocType", "MRB", "ReportID", "MRBsByStatus")));
                 Assert.Equal("/Reports", admin.Get("/Reports/Report?id=&docType=MRB").Headers.Location.OriginalString);
             }
         }

@@ -213,7 +213,7 @@ namespace Fab2ApprovalSystem.Controllers
 			try
 			{
 				string attachmentFileName = auditDMO.GetAuditReportAttachmentFileName(fileGuid);
-				string fileExtension = attachmentFileName.Substring(attachmentFileName.LastIndexOf(@"."), attachmentFileName.Length - attachmentFileName.LastIndexOf("."));
+				string fileExtension = Path.GetExtension(attachmentFileName);
 				string path = Path.Combine(Functions.GetAttachmentFolder() + "Audit\\" + auditNo.ToString(), fileGuid + fileExtension);
 				string AttachmentFolder = Functions.GetAttachmentFolder();
 				if (!path.StartsWith(AttachmentFolder)) { throw new HttpException(403, "Forbidden"); }	// ensures the file is actually in the attachment folder

@@ -163,7 +163,7 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 var fileName = caDMO.GetCAAttachmentFileName(fileGuid);
-                string ext = fileName.Substring(fileName.LastIndexOf("."), (fileName.Length - fileName.LastIndexOf(".")));
+                string ext = System.IO.Path.GetExtension(fileName);
 
                 string filePath = System.IO.Path.Combine((Functions.GetAttachmentFolder() + "CorrectiveAction\\" + caNo), fileGuid + ext);
 
@@ -502,6 +502,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void ReAssignApproverByAdmin(int issueID, int reAssignApproverFrom, int reAssignApproverTo, byte step,int docType)
         {
+            if (Session["IsAdmin"] as bool? != true)
+            {
+                throw new Exception("Permission denied");
+            }
             var emailFor = "";
             try
             {
@@ -639,8 +643,8 @@ namespace Fab2ApprovalSystem.Controllers
                 subject = "Corrective Action Rejection";
                 var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] replacements = new[] { Functions.ReturnCANoStringFormat(issueID), issueID.ToString(), GlobalVars.hostURL, Session["UserName"].ToString(), comments };
-                to = email;
-                emailer.SendNotificationEmail(emailTemplateName, GlobalVars.SENDER_EMAIL, documentType, to, null, subject, replacements);
+                to += email + ",";
+                emailer.SendNotificationEmail(emailTemplateName, GlobalVars.SENDER_EMAIL, documentType, email, null, subject, replacements);
             }
             try
             {

@@ -42,7 +42,8 @@ namespace Fab2ApprovalSystem.Controllers
         }
         protected void HandleException(int issueID, Exception ex, string additionalKeys = "")
         {
-            var stackFrame = new System.Diagnostics.StackTrace().GetFrame(1);
+            var stackTrace = new System.Diagnostics.StackTrace();
+            var stackFrame = stackTrace.GetFrame(stackTrace.GetFrame(1).GetMethod().Name == "HandleAPIException" ? 2 : 1);
             var controllerName = stackFrame.GetMethod().DeclaringType.Name.Replace("Controller", "");
             var methodName = stackFrame.GetMethod().Name;
             var msg = string.Format("Exception for issue # {0}\r\nController: {1}, Method: {2}, User: {3}, Keys: {4}\r\n=====\r\n",
@@ -123,6 +124,11 @@ namespace Fab2ApprovalSystem.Controllers
                 if (objPR.CurrentStep >= 1)
                 {
                     return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Parts Request is not editable");
+                }
+                if ((objPR.OriginatorID != (int)Session["UserID"])
+                    && !Convert.ToBoolean(Session["IsAdmin"]))
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Permission denied");
                 }
                 
                 prDMO.Update(pr);
@@ -304,6 +310,13 @@ namespace Fab2ApprovalSystem.Controllers
         {
             try
             {
+                var objPR = prDMO.Get(prNumber);
+                if (objPR == null || objPR.CurrentStep != 0
+                    || ((objPR.OriginatorID != (int)Session["UserID"]) && !Convert.ToBoolean(Session["IsAdmin"]))
+                    || !prDMO.GetAttachments(prNumber).Any(a => a.AttachmentID == attachmentID))
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Permission denied");
+                }
                 if (ModelState.IsValid)
                 {
                     prDMO.DeleteAttachment(attachmentID);
@@ -331,6 +344,14 @@ namespace Fab2ApprovalSystem.Controllers
                 if (objPR == null)
                 {
                     return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Document does not exist");
+                }
+                if (objPR.CurrentStep != 0)
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Parts Request is not editable");
+                }
+                if ((objPR.OriginatorID != myUserID) && !Convert.ToBoolean(Session["IsAdmin"]))
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Permission denied");
                 }
                 if (string.IsNullOrWhiteSpace(objPR.Title))
                 {
@@ -407,6 +428,12 @@ namespace Fab2ApprovalSystem.Controllers
         {
             try
             {
+                var objPR = prDMO.Get(issueID);
+                if ((objPR == null || objPR.OriginatorID != (int)Session["UserID"])
+                    && !Convert.ToBoolean(Session["IsAdmin"]) && fromUserID != (int)Session["UserID"])
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Permission denied");
+                }
                 var res = wfDMO.ReAssignApproval(issueID, fromUserID, userIDs, step, 10);
                 NotifyReAssignment(issueID, res);
                 return Content("OK");
@@ -638,6 +665,13 @@ namespace Fab2ApprovalSystem.Controllers
         public void AddAdditionalApproval(int issueID, byte step, string userIDs)
         {
             var res = "";
+            int myUserID = (int)Session["UserID"];
+            var objPR = prDMO.Get(issueID);
+            if ((objPR == null || objPR.OriginatorID != myUserID) && !Convert.ToBoolean(Session["IsAdmin"])
+                && MiscDMO.GetPendingApproversListByDocument(issueID, step, 10).Count(u => u.UserID == myUserID) == 0)
+            {
+                throw new Exception("Permission denied");
+            }
             try
             {
                 res = wfDMO.AddAdditionalApproval(issueID, userIDs, step, 10);

@@ -158,6 +158,11 @@ namespace Fab2ApprovalSystem.Controllers
         [HttpPost]
         public ActionResult ExportReport(string DocType, string ReportID)
         {
+            if (!new UserAccountDMO().GetITARAccess((int)Session["UserID"]))
+            {
+                return View("UnAuthorizedAccess");
+            }
+
             var ssrsClient = SetupSSRSHelperClient();
             var report = GetReportList(DocType).Where(r => string.Equals(r.ReportID, ReportID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (report == null)
