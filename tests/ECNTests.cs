@@ -213,6 +213,8 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal(new[] { "admin 1" }, Pending(ecn));
                 Assert.True(mail.SentTo("admin@fab.example", "re-assigned to you"));
                 admin.Post("/ECN/AddAdditionalApproval", "issueID", ecn, "step", 1, "userIDs", "4~", "docType", 3, "ecnTypeString", "ECN");
+                Assert.Equal(HttpStatusCode.InternalServerError, olivia.Post("/ECN/ReAssignApproverByAdmin", "issueID", ecn, "reAssignApproverFrom", 4,
+                    "reAssignApproverTo", 2, "step", 1, "docType", 3, "ecnTypeString", "ECN").StatusCode);
                 admin.Post("/ECN/ReAssignApproverByAdmin", "issueID", ecn, "reAssignApproverFrom", 4, "reAssignApproverTo", 3, "step", 1, "docType", 3, "ecnTypeString", "ECN");
                 Assert.Equal(new[] { "adam 1", "admin 1" }, Pending(ecn));
                 Assert.True(mail.SentTo("beth@fab.example", "ECN number " + ecn + " is waiting for your approval"));

@@ -206,6 +206,8 @@ namespace Fab2ApprovalSystem.Tests
                 adam.Post("/LotTraveler/ReAssignApproval", "workRequestID", wr, "userIDs", 4, "step", 1, "docType", 6);
                 Assert.Equal(new[] { "admin 1", "beth 1", "beth 1" }, Pending(wr));
                 Assert.True(mail.SentTo("beth@fab.example", "was re-assigned to you"));
+                Assert.Equal(HttpStatusCode.InternalServerError, olivia.Post("/LotTraveler/ReAssignApproverByAdmin", "workRequestID", wr,
+                    "reAssignApproverFrom", 4, "reAssignApproverTo", 2, "step", 1, "docType", 6).StatusCode);
                 admin.Post("/LotTraveler/ReAssignApproverByAdmin", "workRequestID", wr, "reAssignApproverFrom", 4, "reAssignApproverTo", 3, "step", 1, "docType", 6);
                 admin.Post("/LotTraveler/AddAdditionalApproval", "workRequestID", wr, "step", 1, "userIDs", "4~", "docType", 6);
                 Assert.Equal(new[] { "adam 1", "adam 1", "admin 1", "beth 1" }, Pending(wr));

@@ -838,6 +838,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void ReAssignApproverByAdmin(int issueID, int reAssignApproverFrom, int reAssignApproverTo, byte step, int docType, string ecnTypeString)
         {
+            // Admin
+            if (Session["IsAdmin"] as bool? != true)
+                throw new Exception("Permission denied");
+
             string to = "";
             try
             {

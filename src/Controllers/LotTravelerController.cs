@@ -1476,6 +1476,10 @@ namespace Fab2ApprovalSystem.Controllers
         }
         public void ReAssignApproverByAdmin(int workRequestID, int reAssignApproverFrom, int reAssignApproverTo, byte step, int docType)
         {
+            if (Session["IsAdmin"] as bool? != true)
+            {
+                throw new Exception("Permission denied");
+            }
             string approvers = "";
             int canLoad = 0;
             LTWorkRequest wr = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canLoad, (int)Session["UserID"]);
