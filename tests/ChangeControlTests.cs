@@ -186,6 +186,8 @@ namespace Fab2ApprovalSystem.Tests
                 int itar = Create(olivia);
                 olivia.Post("/ChangeControl/Edit", "PlanNumber", itar, "Title", "Export controlled", "IsITAR", 1);
                 Assert.Contains("You are not allowed to open this document", olivia.Text(olivia.Get("/ChangeControl/Edit?issueID=" + itar)));
+                new DMO.ChangeControlDMO().GetChangeControl(itar, out int canViewITAR, 2);
+                Assert.Equal(0, canViewITAR);
             }
         }
 

@@ -44,8 +44,8 @@ namespace Fab2ApprovalSystem.DMO
         }
 
         /// <summary>
-        /// Loads a plan for editing. canViewITAR starts at 1 and is never read back from the output
-        /// parameter in this method, so callers always receive 1 here.
+        /// Loads a plan for editing. canViewITAR is taken from the procedure's output parameter after
+        /// the result sets are read, as in GetChangeControlRead.
         /// </summary>
         internal ChangeControlViewModel GetChangeControl(int planNumber, out int canViewITAR, int userID)
         {
@@ -87,6 +87,8 @@ namespace Fab2ApprovalSystem.DMO
                 {
                     model.ProcessIDs.AddRange(processIDs);
                 }
+
+                canViewITAR = p.Get<int>("@CanViewITAR");
             }
             return model;
         }
