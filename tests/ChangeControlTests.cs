@@ -120,6 +120,8 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.StartsWith("Adam Approver already attends this meeting",
                     olivia.Text(olivia.Post("/ChangeControl/InsertMeetingAttendee", "MeetingID", meeting, "AttendeeName", "Adam Approver")));
                 olivia.Post("/ChangeControl/InsertNewMeetingAttendee", "meetingId", meeting, "attendeeName", "Sam Supplier", "jobTitle", "Sales", "siteName", "Supplier B");
+                Assert.Equal(HttpStatusCode.InternalServerError, olivia.Post("/ChangeControl/InsertNewMeetingAttendee", "meetingId", meeting,
+                    "attendeeName", "Sam Supplier").StatusCode);
                 var sam = olivia.Rows("/ChangeControl/GetMeetingAttendees", "meetingID", meeting).Single(a => (string)a["AttendeeName"] == "Sam Supplier");
                 olivia.Post("/ChangeControl/UpdateMeetingAttendee", "id", sam["ID"], "attendeeName", "Sam Supplier", "jobTitle", "Engineer", "siteName", "Supplier B");
                 olivia.Post("/ChangeControl/DeleteMeetingAttendee", "ID", sam["ID"]);

@@ -85,6 +85,8 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal("0", olivia.Text(olivia.Get("/ECN/PCRBExists?pcrb=999")));
                 Assert.Equal(2, Database.Scalar<int>("SELECT AreaID FROM ECNAffectedArea WHERE ECNNumber = @ecn", new { ecn }));
                 Assert.Contains("value=\"ECN draft " + ecn + "\"", olivia.Text(olivia.Get("/ECN/Edit?issueID=" + ecn)));
+                Assert.Equal(HttpStatusCode.InternalServerError, olivia.Post("/ECN/Edit", "ECNNumber", ecn, "Title", "ECN draft " + ecn,
+                    "PCRBNumber", new string('1', 51)).StatusCode);
 
                 olivia.Upload("/ECN/AttachSave", "files", "spec.txt", System.Text.Encoding.ASCII.GetBytes("the spec"), "ecnNumber", ecn);
                 olivia.Upload("/ECN/AttachSave", "files", "photo.txt", System.Text.Encoding.ASCII.GetBytes("a photo"), "ecnNumber", ecn);

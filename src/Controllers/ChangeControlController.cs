@@ -522,6 +522,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     ss = e.Message;
                 }
+                throw new Exception(e.Message);
             }
 
         }

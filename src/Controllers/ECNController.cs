@@ -137,8 +137,9 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 ecnDMO.UpdateECN(ecn);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
