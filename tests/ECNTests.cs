@@ -5,6 +5,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Fab2ApprovalSystem.Tests
@@ -324,6 +325,27 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal("/ECN/ReadOnly?issueID=" + ecn, olivia.Get("/ECN/Edit?issueID=" + ecn).Headers.Location.OriginalString);
                 Assert.DoesNotContain(olivia.Rows("/Home/GetECNList"), r => (int)r["IssueID"] == ecn);
             }
+        }
+
+        [Fact]
+        public void TypeChangesLoggedAtOnceAreAllKept()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int ecn = Create(olivia);
+                Parallel.For(0, 20, i => DMO.ECNTypeChangeLogDMO.Add(new Models.ECNTypeChangeLog { ECNNumber = ecn, UserID = 2, ECNTypeFrom = "TECN", ECNTypeTo = "ECN" }));
+                Assert.Equal(20, Database.Scalar<int>("SELECT COUNT(*) FROM ECNTypeChangeLog WHERE ECNNumber = @ecn", new { ecn }));
+            }
+        }
+
+        [Fact]
+        public void NoticesAlikeWithTheirOwnListsAreEqual()
+        {
+            var first = new Models.ECN { ECNNumber = 1, Title = "Anneal", DepartmentIDs = { 1 }, ModuleIDs = { 1, 2 } };
+            var second = new Models.ECN { ECNNumber = 1, Title = "Anneal", DepartmentIDs = { 1 }, ModuleIDs = { 1, 2 } };
+            Assert.True(first.Equals(second));
+            second.ModuleIDs.Add(3);
+            Assert.False(first.Equals(second));
         }
     }
 }

@@ -9,14 +9,11 @@ namespace Fab2ApprovalSystem.DMO
     public static class ECNTypeChangeLogDMO
     {
         /// <summary>
-        /// One connection object, created when the class is first used, is shared by every call;
-        /// Dapper opens and closes it around each Execute when it starts closed.
+        /// Each call has its own connection; Dapper opens and closes it around the Execute.
         /// </summary>
-        static IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
-
-
         public static void Add(ECNTypeChangeLog changeLog)
         {
+            IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
             var param = new DynamicParameters();
             param.Add("@ECNNumber", changeLog.ECNNumber);
             param.Add("@UserID", changeLog.UserID);

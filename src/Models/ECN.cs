@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Linq;
 using System.Reflection;
 
 namespace Fab2ApprovalSystem.Models
@@ -235,9 +236,10 @@ namespace Fab2ApprovalSystem.Models
                     // finds its own counterpart.
                     if(pObj.Name.ToLower() == thisObj.Name.ToLower())
                     {
-                        // object.Equals on List<int> compares references, so two ECNs holding
-                        // separately built ID lists with the same contents still compare unequal.
-                        if(object.Equals(pObj.GetValue(p), thisObj.GetValue(this)))
+                        // ID lists are compared by their contents, the other properties with
+                        // object.Equals.
+                        if(object.Equals(pObj.GetValue(p), thisObj.GetValue(this))
+                            || (pObj.GetValue(p) is List<int> pList && thisObj.GetValue(this) is List<int> thisList && pList.SequenceEqual(thisList)))
                         {
                             break;
                         }
