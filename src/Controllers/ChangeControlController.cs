@@ -272,7 +272,7 @@ namespace Fab2ApprovalSystem.Controllers
         public FileResult DownloadCCFile(string fileGuid, int planNumber)
         {
             string filename = ccDMO.GetCCFileName(fileGuid);
-            string theext = filename.Substring(filename.LastIndexOf("."), (filename.Length - filename.LastIndexOf(".")));
+            string theext = Path.GetExtension(filename);
             string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
             string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
             if (!fr.StartsWith(curdir))
@@ -424,7 +424,7 @@ namespace Fab2ApprovalSystem.Controllers
         public FileResult DownloadMeetingFile(string fileGuid, int planNumber)
         {
             string filename = ccDMO.GetMeetingFileName(fileGuid);
-            string theext = filename.Substring(filename.LastIndexOf("."), (filename.Length - filename.LastIndexOf(".")));
+            string theext = Path.GetExtension(filename);
             string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
             string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
             if (!fr.StartsWith(curdir))
@@ -750,7 +750,7 @@ namespace Fab2ApprovalSystem.Controllers
         public FileResult DownloadActionItemFile(string fileGuid, int planNumber)
         {
             string filename = ccDMO.GetActionItemFileName(fileGuid);
-            string theext = filename.Substring(filename.LastIndexOf("."), (filename.Length - filename.LastIndexOf(".")));
+            string theext = Path.GetExtension(filename);
             string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
             string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
             if (!fr.StartsWith(curdir))
@@ -774,7 +774,6 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void ReleaseLockOnDocument(int planNumber)
         {
-            ccDMO.ReleaseLockOnDocument((int)Session["UserID"], planNumber);
             try
             {
                 ccDMO.ReleaseLockOnDocument((int)Session["UserID"], planNumber);
