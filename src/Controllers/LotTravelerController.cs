@@ -480,8 +480,9 @@ namespace Fab2ApprovalSystem.Controllers
                     LotTravDMO.DeleteMaterialDetail(model.ID);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                return Json(new DataSourceResult { Errors = ex.Message });
             }
 
             return Json(new LTMaterialViewModel[] { model }.ToDataSourceResult(request, ModelState));
@@ -1608,7 +1609,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     if (i.Length > 0)
                     {
-                        subject = "Work Request Assignment notice for Number " + workRequestID + ", - " + wr.Title;
+                        subject = "Work Request Assignment notice for Number " + wr.SWRNumber + ", - " + wr.Title;
                         EmailNotification emailNotification = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] templatepara = { wr.SWRNumber.ToString(), workRequestID.ToString(), GlobalVars.hostURL, "Work Request" };
                         userEmail = i;
@@ -1862,6 +1863,7 @@ namespace Fab2ApprovalSystem.Controllers
                     catch
                     {
                         LotTravDMO.RestoreLotTravToPrevRevision(travRevisionID, newLotTravRevisionID);
+                        Session["CreateLotTravNewRevision"] = "true";
                         throw new Exception("There was a problem while creating the revision, Please try againm,. \n If the problem persist please contact the Site Administrator");
                     }
 
@@ -1918,6 +1920,7 @@ namespace Fab2ApprovalSystem.Controllers
                     catch
                     {
                         LotTravDMO.RestoreLotTravToPrevRevision(travRevisionID, newLotTravRevisionID);
+                        Session["CreateLotTravNewRevision"] = "true";
                         throw new Exception("There was a problem while creating the revision, Please logout and log back and then retry. \n If the problem persist please contact the Site Administrator");
                     }
 
@@ -1964,6 +1967,7 @@ namespace Fab2ApprovalSystem.Controllers
                     catch
                     {
                         LotTravDMO.RestoreLotTravToPrevRevision(travRevisionID, newLotTravRevisionID);
+                        Session["CreateLotTravNewRevision"] = "true";
                         throw new Exception("There was a problem while creating the revision, Please logout and log back and then retry. \n If the problem persist please contact the Site Administrator");
                     }
 
@@ -2104,6 +2108,7 @@ namespace Fab2ApprovalSystem.Controllers
                             catch
                             {
                                 LotTravDMO.RestoreLotTravToPrevRevision(prevRevID, newRevID);
+                                Session["CreateLotTravNewRevision"] = "true";
                                 throw new Exception("There was a problem while creating the revision, Please logout and log back and then retry. \n If the problem persist please contact the Site Administrator");
                             }
                         }
@@ -2158,7 +2163,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
 
             string fileName = LotTravDMO.GetFileName(fileGuid, typeOfDoc);
-            string fileExtension = fileName.Substring(fileName.LastIndexOf("."), (fileName.Length - fileName.LastIndexOf(".")));
+            string fileExtension = Path.GetExtension(fileName);
             var filePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Functions.GetAttachmentFolder()+"LotTraveler\\" + swrNumber.ToString(), fileGuid + fileExtension));
 
            
