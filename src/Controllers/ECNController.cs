@@ -368,8 +368,9 @@ namespace Fab2ApprovalSystem.Controllers
                     ecnDMO.DeleteECNAttachment(attachment.AttachmentID);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
 
             return Json(new[] { attachment }.ToDataSourceResult(request, ModelState));

@@ -384,10 +384,11 @@ namespace Fab2ApprovalSystem.DMO
                 var trainings = multi.Read<string>().ToList();
                 var pdFamilies = multi.Read<string>().ToList();
 
-                // This block runs without an ecn null check, unlike the AddRange calls above, so a
-                // missing ECN row throws here. Modules and departments are joined with ", " and
+                // A missing ECN row gives null. Modules and departments are joined with ", " and
                 // the other lists with "," alone. For example, modules A and B become "A, B",
                 // while areas A and B become "A,B".
+                if (ecn == null)
+                    return null;
                 ecn.AffectedModules = string.Join(", ", modules.ToArray());
                 ecn.AffectedDepartments = string.Join(", ", departments.ToArray());
                 ecn.AffectedAreas = string.Join(",", areas.ToArray());
