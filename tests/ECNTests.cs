@@ -77,6 +77,18 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         [Fact]
+        public void ApprovalLogEntriesWrittenAtOnceAreAllKept()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int ecn = Create(olivia);
+                System.Threading.Tasks.Parallel.For(0, 20, i => DMO.ApprovalLogDMO.Add(new Models.ApprovalLog
+                    { IssueID = ecn, DocumentTypeID = 3, UserID = 2, OperationType = "Note", OperationLog = "Note " + i }));
+                Assert.Equal(20, Database.Scalar<int>("SELECT COUNT(*) FROM ApprovalLog WHERE IssueID = @ecn AND OperationType = 'Note'", new { ecn }));
+            }
+        }
+
+        [Fact]
         public void ADraftIsSavedWithItsListsAndAttachments()
         {
             using (var olivia = Site.SignedIn("olivia"))

@@ -68,6 +68,15 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         [Fact]
+        public void TheSubRolesAreListedAgainByTheSameAdminObject()
+        {
+            var adminDMO = new DMO.AdminDMO();
+            var roles = adminDMO.GetSubRoles().Select(r => r.RoleName).ToList();
+            Assert.Contains("Parts Request", roles);
+            Assert.Equal(roles, adminDMO.GetSubRoles().Select(r => r.RoleName));
+        }
+
+        [Fact]
         public void TheErrorPageOfADeletedRequestNamesItsReason()
         {
             using (var olivia = Site.SignedIn("olivia"))

@@ -20,9 +20,10 @@ namespace Fab2ApprovalSystem.DMO
             sbQry.Append("FROM vSubRoles SR ");
             sbQry.Append("INNER JOIN Role R ON R.RoleID =  SR.RoleID ");
             sbQry.Append("ORDER BY R.RoleID, SubRoleCategoryItem ");
+            IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
             db.Open();
             var lookup = new Dictionary<int, Fab2ApprovalSystem.Models.Role>();
-            return db.Query<Fab2ApprovalSystem.Models.Role, Fab2ApprovalSystem.Models.SubRole, Fab2ApprovalSystem.Models.Role>(sbQry.ToString(),
+            var roles = db.Query<Fab2ApprovalSystem.Models.Role, Fab2ApprovalSystem.Models.SubRole, Fab2ApprovalSystem.Models.Role>(sbQry.ToString(),
                 (parent, child) =>
                 {
                     Role order;
@@ -34,7 +35,8 @@ namespace Fab2ApprovalSystem.DMO
                     order.SubRoles.Add(child);
                     return order;
                 }, splitOn: "SubRoleID").Distinct().ToList();
-
+            db.Close();
+            return roles;
         }
 
         public IEnumerable<LoginModel> GetAllUsersBySubRole(int subRole)

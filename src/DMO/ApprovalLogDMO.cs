@@ -8,10 +8,9 @@ namespace Fab2ApprovalSystem.DMO
 {
     public static class ApprovalLogDMO
     {
-        static IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
-
         public static void Add(ApprovalLog appLog)
         {
+            IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
             var param = new DynamicParameters();
             param.Add("@IssueID", appLog.IssueID);
             param.Add("@UserID", appLog.UserID);
