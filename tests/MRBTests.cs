@@ -137,6 +137,18 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         [Fact]
+        public void AnImportedFileIsClosedOnceItsLotsAreRead()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            File.Copy(Path.Combine(Data, "mrb-lots.xlsx"), path);
+            Assert.Contains(new Misc.ExcelData(path).ReadData(), lot => lot.LotNo == "L12350.1");
+            File.Copy(Path.Combine(Data, "qdb-flags.xlsx"), path, true);
+            Assert.Equal(2, new Misc.ExcelData(path).ReadQDBFlagData().Count());
+            File.Copy(Path.Combine(Data, "mrb-lots.xlsx"), path, true);
+            File.Delete(path);
+        }
+
+        [Fact]
         public void ContainmentActionsDispositionsAndAttachmentsAreKept()
         {
             using (var olivia = Site.SignedIn("olivia"))

@@ -21,8 +21,9 @@ namespace Fab2ApprovalSystem.Misc
         }
 
         /// <summary>
-        /// The extension check is case-sensitive, so ".XLS" or any other extension returns null.
-        /// The caller owns the reader and the open file stream.
+        /// The extension check is case-sensitive, so ".XLS" or any other extension is refused with
+        /// an exception, as is a file the reader factory cannot read; the file is closed then.
+        /// Otherwise the caller owns the reader and the open file stream.
         /// </summary>
         public IExcelDataReader getExcelReader()
         {
@@ -42,10 +43,13 @@ namespace Fab2ApprovalSystem.Misc
                     excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream);
                 }
 
+                if (excelReader == null)
+                    throw new Exception("Only .xls and .xlsx files can be read");
                 return excelReader;
             }
             catch (Exception)
             {
+                stream.Close();
                 throw;
             }
         }
@@ -134,6 +138,7 @@ namespace Fab2ApprovalSystem.Misc
             excelReader.IsFirstRowAsColumnNames = firstRowIsColumnNames;
 
             var dataSet = excelReader.AsDataSet();
+            excelReader.Close();
 
             DataTable dt = dataSet.Tables[0];
 

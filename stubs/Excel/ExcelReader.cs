@@ -1,4 +1,4 @@
-// Stand-in for ExcelDataReader 2.x (namespace Excel): the reader factory and AsDataSet, handed on to ExcelDataReader 3.6.0.
+// Stand-in for ExcelDataReader 2.x (namespace Excel): the reader factory, AsDataSet and Close, handed on to ExcelDataReader 3.6.0.
 using System;
 using System.Data;
 using System.IO;
@@ -10,6 +10,8 @@ namespace Excel
         bool IsFirstRowAsColumnNames { get; set; }
 
         DataSet AsDataSet();
+
+        void Close();
     }
 
     public static class ExcelReaderFactory
@@ -47,6 +49,12 @@ namespace Excel
             }
             while (_reader.NextResult());
             return dataSet;
+        }
+
+        // Closes the reader and the file stream it reads.
+        public void Close()
+        {
+            _reader.Close();
         }
 
         private DataTable ReadSheet()
