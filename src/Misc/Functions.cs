@@ -37,6 +37,7 @@ namespace Fab2ApprovalSystem.Misc
             }
             finally
             {
+                moLog.Dispose();
                 moLog = null;
             }
         }
@@ -138,16 +139,16 @@ namespace Fab2ApprovalSystem.Misc
             NA_Container = System.Configuration.ConfigurationManager.AppSettings["NAContainer"];
             NA_Domain = System.Configuration.ConfigurationManager.AppSettings["NADomain"];
 
-            var context1 = new PrincipalContext(ContextType.Domain, EC_Domain);
-            var context2 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd);   
-
-            GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup);
-            UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID);
-
-            if (userPrincipal == null)
-                return false;
-            else 
-                return userPrincipal.IsMemberOf(ecPrincipalGroup);
+            using (var context1 = new PrincipalContext(ContextType.Domain, EC_Domain))
+            using (var context2 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
+            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup))
+            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID))
+            {
+                if (userPrincipal == null)
+                    return false;
+                else 
+                    return userPrincipal.IsMemberOf(ecPrincipalGroup);
+            }
         }
 
         /// <summary>
@@ -163,16 +164,16 @@ namespace Fab2ApprovalSystem.Misc
             BRIRARA_Container = System.Configuration.ConfigurationManager.AppSettings["BRIRARAContainer"];
             BRIRARA_Domain = System.Configuration.ConfigurationManager.AppSettings["BRIRARADomain"];
 
-            var context1 = new PrincipalContext(ContextType.Domain, EC_Domain);
-            var context2 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd);      
-
-            GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup);
-            UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID);
-
-            if (userPrincipal == null)
-                return false;
-            else 
-                return userPrincipal.IsMemberOf(ecPrincipalGroup);
+            using (var context1 = new PrincipalContext(ContextType.Domain, EC_Domain))
+            using (var context2 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
+            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup))
+            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID))
+            {
+                if (userPrincipal == null)
+                    return false;
+                else 
+                    return userPrincipal.IsMemberOf(ecPrincipalGroup);
+            }
         }
 
         /// <summary>
@@ -188,13 +189,14 @@ namespace Fab2ApprovalSystem.Misc
 
             try
             {
-                var context1 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd);
-                UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID);
-
-                if (userPrincipal == null)
-                    return false;
-                else
-                    return true;
+                using (var context1 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID))
+                {
+                    if (userPrincipal == null)
+                        return false;
+                    else
+                        return true;
+                }
             }
             catch
             {
@@ -214,13 +216,14 @@ namespace Fab2ApprovalSystem.Misc
 
             try
             {
-                var context1 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd);
-                UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID);
-
-                if (userPrincipal == null)
-                    return false;
-                else
-                    return true;
+                using (var context1 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID))
+                {
+                    if (userPrincipal == null)
+                        return false;
+                    else
+                        return true;
+                }
             }
             catch
             {

@@ -1,7 +1,7 @@
 // Stands in for System.DirectoryServices.AccountManagement.GroupPrincipal: a group named by some user of the users file.
 namespace System.DirectoryServices.AccountManagement
 {
-    public class GroupPrincipal
+    public class GroupPrincipal : IDisposable
     {
         internal readonly string Name;
 
@@ -21,6 +21,11 @@ namespace System.DirectoryServices.AccountManagement
                     return new GroupPrincipal(identityValue);
             }
             return null;
+        }
+
+        // Holds no connection here; disposable as the real type is.
+        public void Dispose()
+        {
         }
     }
 }

@@ -7,7 +7,7 @@ using System.Web.Hosting;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         // Login id -> (password, groups); ids and group names compare case-insensitively, as in AD.
         internal readonly Dictionary<string, UserEntry> Users = new Dictionary<string, UserEntry>(StringComparer.OrdinalIgnoreCase);
@@ -71,6 +71,11 @@ namespace System.DirectoryServices.AccountManagement
             public string LoginID;
             public string Password;
             public HashSet<string> Groups;
+        }
+
+        // Holds no connection here; disposable as the real type is.
+        public void Dispose()
+        {
         }
     }
 }

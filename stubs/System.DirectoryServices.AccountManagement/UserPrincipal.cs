@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public class UserPrincipal
+    public class UserPrincipal : IDisposable
     {
         private readonly HashSet<string> groups;
 
@@ -26,6 +26,11 @@ namespace System.DirectoryServices.AccountManagement
             if (group == null)
                 throw new ArgumentNullException("group");
             return groups.Contains(group.Name);
+        }
+
+        // Holds no connection here; disposable as the real type is.
+        public void Dispose()
+        {
         }
     }
 }
