@@ -18,10 +18,16 @@ namespace Fab2ApprovalSystem.Misc
             int folderOffset = folderName.Length + (folderName.EndsWith("\\") ? 0 : 1);
 
 
-            CompressFolder(folderName, zipStream, folderOffset);
-            // The stream owns the file stream, so closing it also closes the file.
-            zipStream.IsStreamOwner = true;
-            zipStream.Close();
+            try
+            {
+                CompressFolder(folderName, zipStream, folderOffset);
+            }
+            finally
+            {
+                // The stream owns the file stream, so closing it also closes the file.
+                zipStream.IsStreamOwner = true;
+                zipStream.Close();
+            }
         }
 
         private void CompressFolder(string path
