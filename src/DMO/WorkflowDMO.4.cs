@@ -135,7 +135,7 @@ namespace Fab2ApprovalSystem.DMO
                 // issue and step. Shorter ones are logged as they are.
                 string message = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent("User ID:"+userID+"\r\n ApproveDMO\r\n" + issueID.ToString() + "\r\n" + ex.InnerException, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new Models.WinEventLog() { IssueID = issueID, UserID = userID.ToString(), DocumentType = "Lot Disposition", OperationType = "Error", Comments = "ApproveDMO - " + message });                
+                EventLogDMO.Add(new Models.WinEventLog() { IssueID = issueID, UserID = userID.ToString(), DocumentType = documentType == (int)GlobalVars.DocumentType.LotDisposition ? "Lot Disposition" : ((GlobalVars.DocumentType)documentType).ToString(), OperationType = "Error", Comments = "ApproveDMO - " + message });                
                 throw new Exception(ex.Message);
             }
 
