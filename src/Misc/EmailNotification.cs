@@ -105,9 +105,11 @@ namespace Fab2ApprovalSystem.Misc
             e.Subject = email_title;
             e.Body = email_body;
             e.Attachments.Add(new Attachment(attachmentPath));
-            var smtp = new SmtpClient();
-            smtp.Send(e);
-            e.Attachments.Dispose();
+            using (var smtp = new SmtpClient())
+            using (e)
+            {
+                smtp.Send(e);
+            }
         }
 
 
@@ -165,9 +167,11 @@ namespace Fab2ApprovalSystem.Misc
             e.Subject = email_title;
             e.Body = email_body;
             e.Attachments.Add(new Attachment(attachmentPath));
-            var smtp = new SmtpClient();
-            smtp.Send(e);
-            e.Attachments.Dispose();
+            using (var smtp = new SmtpClient())
+            using (e)
+            {
+                smtp.Send(e);
+            }
         }
 
 
@@ -193,9 +197,11 @@ namespace Fab2ApprovalSystem.Misc
             {
                 e.Attachments.Add(new Attachment(each));
             }
-            var smtp = new SmtpClient();
-            smtp.Send(e);
-            e.Attachments.Dispose();
+            using (var smtp = new SmtpClient())
+            using (e)
+            {
+                smtp.Send(e);
+            }
         }
         protected void SendEmailWithAttachments(string SenderEmail, string SenderName, List<string> RecepientList, string cc, string email_title, string email_body, List<string> attachments)
         {
@@ -218,9 +224,11 @@ namespace Fab2ApprovalSystem.Misc
             {
                 e.Attachments.Add(new Attachment(each));
             }
-            var smtp = new SmtpClient();
-            smtp.Send(e);
-            e.Attachments.Dispose();
+            using (var smtp = new SmtpClient())
+            using (e)
+            {
+                smtp.Send(e);
+            }
         }
 
         public EmailNotification()
