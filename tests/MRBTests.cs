@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Fab2ApprovalSystem.DMO;
+using Fab2ApprovalSystem.Misc;
 using Xunit;
 
 namespace Fab2ApprovalSystem.Tests
@@ -185,14 +187,56 @@ namespace Fab2ApprovalSystem.Tests
         }
 
         [Fact]
-        public void AClosedMRBOpensReadOnly()
+        public void AClosedMRBOpensReadOnlyButNotToAUserWithoutAccess()
         {
             using (var olivia = Site.SignedIn("olivia"))
             using (var admin = Site.SignedIn("admin"))
+            using (var beth = Site.SignedIn("beth"))
             {
                 int mrb = Create(olivia);
                 admin.Post("/MRB/CloseDocument", "mrb", mrb);
                 Assert.Equal("/MRB/ReadOnly?issueID=" + mrb, olivia.Get("/MRB/Edit?issueID=" + mrb).Headers.Location.OriginalString);
+
+                // beth leaves while signed in: the procedure no longer grants her access.
+                Database.Scalar<int>("UPDATE Users SET IsActive = false WHERE LoginID = 'beth'");
+                try
+                {
+                    Assert.Contains("Unauthorized access", beth.Text(beth.Get("/MRB/ReadOnly?issueID=" + mrb)));
+                }
+                finally
+                {
+                    Database.Scalar<int>("UPDATE Users SET IsActive = true WHERE LoginID = 'beth'");
+                }
+            }
+        }
+
+        [Fact]
+        public void OneMRBObjectTracesSplitsLoadsDispositionsAndUpdatesLotsInTurn()
+        {
+            int mrb;
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                mrb = Create(olivia);
+                SaveHeader(olivia, mrb, "ETCH04");
+                AddDisposition(olivia, mrb, "S", 0);
+            }
+            string setting = GlobalVars.DBConnection;
+            GlobalVars.DBConnection = "PROD"; // the site's: tool history is SPN's
+            try
+            {
+                var dmo = new MRB_DMO();
+                Assert.True(dmo.InsertLotSplitsAffectedByIncident(mrb, "L12350.1", "ETCH04", DateTime.Today.AddDays(-5), DateTime.Today.AddDays(1)));
+                Assert.Single(dmo.GetDispositions(mrb));
+                Assert.Single(dmo.GetDispositions(mrb));
+                var lot = dmo.GetMRBLots(mrb).Single(l => l.LotNumber == "L12350.2");
+                dmo.UpdateMRBLot(lot);
+                Assert.Single(dmo.GetDispositions(mrb));
+                Assert.True(dmo.ChildLotsUpdateInSPNWithNewDispoType(lot, dmo.GetToolIssueStartEndDateData(mrb)));
+                Assert.Single(dmo.GetDispositions(mrb));
+            }
+            finally
+            {
+                GlobalVars.DBConnection = setting;
             }
         }
 
@@ -262,6 +306,27 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal(new[] { "C,L12342.1," + mrb + ",S,N", "R,L12341.1," + mrb + ",Q,Y" }, sent.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l));
 
                 Assert.Contains("L12340.1,WIP-2001,2100,1200,25,25,Hold", olivia.Text(olivia.Get("/MRB/ExportMRBHoldFlagReport?mrbNumber=1")));
+            }
+        }
+
+        [Fact]
+        public void AHoldFlagFileSPNRefusesIsReportedAndNotLoggedAsSent()
+        {
+            using (var olivia = Site.SignedIn("olivia"))
+            {
+                int mrb = Create(olivia);
+                olivia.Get("/MRB/AddLots?lotNumbers=L12341.1&mrbNumber=" + mrb);
+                // SPN refuses the file: a folder holds each name (S and the time) it could be sent under this minute.
+                var taken = Enumerable.Range(0, 60).Select(s => Directory.CreateDirectory(Path.Combine(Ftp, "S" + DateTime.Now.AddSeconds(s).ToString("HHmmss")))).ToList();
+                try
+                {
+                    Assert.Contains("\"Error\":true", olivia.Text(olivia.Get("/MRB/SendMRBHoldFlagToSPN?mrbNumber=" + mrb)));
+                }
+                finally
+                {
+                    taken.ForEach(folder => folder.Delete());
+                }
+                Assert.Equal(0, Database.Scalar<int>("SELECT COUNT(*) FROM MRBHoldFlagSentHistory WHERE MRBNumber = @mrb", new { mrb }));
             }
         }
 

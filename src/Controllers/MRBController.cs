@@ -174,12 +174,12 @@ namespace Fab2ApprovalSystem.Controllers
 
             try
             {
+                mrb = mrbDMO.GetMRBItem(issueID, out readOnly, (int)Session["UserID"]);
+
                 if (readOnly == 0)
                 {
                     return View("UnAuthorizedAccess");
                 }
-
-                mrb = mrbDMO.GetMRBItem(issueID, out readOnly, (int)Session["UserID"]);
 
                 ViewBag.Owners = MiscDMO.GetUserList();
                 ViewBag.Modules = mrbDMO.GetModules();
@@ -993,6 +993,10 @@ namespace Fab2ApprovalSystem.Controllers
                             {
                                 mrbDMO.LogHoldFlagSentToSPNHistory(mrbNumber);
                             }
+                            else
+                            {
+                                return Json(new { Error = true, ex = "FTP Upload Error" }, JsonRequestBehavior.AllowGet);
+                            }
                         }
                         catch (Exception ex1)
                         {
@@ -1084,6 +1088,7 @@ namespace Fab2ApprovalSystem.Controllers
                             else
                             {
                                 mrbDMO.UpdateMRB_QDB_HoldFlag(guid, false);
+                                return false;
                             }
                         }
                         catch (Exception ex1)
@@ -1176,11 +1181,12 @@ namespace Fab2ApprovalSystem.Controllers
 
                 proc.BeginOutputReadLine();
 
-                proc.WaitForExit(4000);
+                // Sent only when the script ended within the wait and reported no error.
+                bool sent = proc.WaitForExit(4000) && proc.ExitCode == 0;
 
                 System.IO.File.WriteAllText(Path.Combine(ConfigurationManager.AppSettings["SPNMRBHoldFlagFTPLogDirectory"].ToString(), fileInfo.Name + ".txt"), sOutput.ToString());
 
-                return true;
+                return sent;
             }
             catch(Exception ex)
             {

@@ -19,8 +19,8 @@ namespace Fab2ApprovalSystem.DMO
     {
         /// <summary>
         /// One connection is shared by every method on this instance. Dapper opens and closes it
-        /// around each call when it is closed, but methods that call Open themselves leave it open
-        /// afterwards.
+        /// around each call when it is closed; methods that call Open themselves close it again
+        /// when they are done.
         /// </summary>
         IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
         WorkflowDMO wfDMO = new WorkflowDMO();
@@ -215,7 +215,7 @@ namespace Fab2ApprovalSystem.DMO
             db.Open();
             // splitOn starts the second mapped object at the CloseToQDBOptionID column. The
             // procedure's column order must keep that column first among the option fields.
-            return db.Query<Disposition, CloseToQDBOptionViewModel, Disposition>(
+            List<Disposition> dispositions = db.Query<Disposition, CloseToQDBOptionViewModel, Disposition>(
               "MRBGetDispositionsByMRB",
                 (dispo, closeToQDBOption) =>
                 {
@@ -229,6 +229,8 @@ namespace Fab2ApprovalSystem.DMO
                 splitOn: "CloseToQDBOptionID",
                 commandType: CommandType.StoredProcedure
                 ).OrderBy(d => d.DispositionType).ToList();
+            db.Close();
+            return dispositions;
         }
 
         internal void UpdateDisposition(Disposition model)
@@ -393,7 +395,9 @@ namespace Fab2ApprovalSystem.DMO
                   commandType: CommandType.StoredProcedure);
             }
             // Every insert and update for this run shares the transaction, so a failure on one
-            // split leaves the review's lots as they were before the run.
+            // split leaves the review's lots as they were before the run. BeginTransaction needs
+            // an open connection, and Dapper closed it after the queries above.
+            if (this.db.State == ConnectionState.Closed) this.db.Open();
             using (IDbTransaction dbTrans = db.BeginTransaction())
             {
                 try
@@ -456,6 +460,10 @@ namespace Fab2ApprovalSystem.DMO
                 {
                     dbTrans.Rollback();
                     throw;
+                }
+                finally
+                {
+                    db.Close();
                 }
             }
         }
@@ -560,6 +568,11 @@ namespace Fab2ApprovalSystem.DMO
             {
                 dbTrans.Rollback();
                 throw;
+            }
+            finally
+            {
+                dbTrans.Dispose();
+                db.Close();
             }
         }
 
@@ -671,6 +684,11 @@ namespace Fab2ApprovalSystem.DMO
             {
                 dbTrans.Rollback();
                 throw;
+            }
+            finally
+            {
+                dbTrans.Dispose();
+                db.Close();
             }
         }
 
