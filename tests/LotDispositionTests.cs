@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -102,6 +103,11 @@ namespace Fab2ApprovalSystem.Tests
 
                 olivia.Get("/LotDisposition/AddLot?LotNumber=TYPED.1&IssueID=" + issueID);
                 Assert.Equal(4, olivia.Rows(Lots, "issueID", issueID).Count);
+
+                // One DMO reads the lots, then saves the header in its transaction.
+                var dmo = new LotDispositionDMO();
+                Assert.Equal(4, dmo.GetLotDispositionLots(issueID).Count());
+                dmo.UpdateLotDisposition(Read(issueID));
             }
         }
 
@@ -148,6 +154,8 @@ namespace Fab2ApprovalSystem.Tests
                 int issueID = Create(olivia);
                 olivia.Upload("/LotDisposition/AttachSave", "files", "report" + issueID + ".txt", System.Text.Encoding.ASCII.GetBytes("measured"), "issueID", issueID);
                 olivia.Upload("/LotDisposition/AttachSave", "files", "photo" + issueID + ".txt", System.Text.Encoding.ASCII.GetBytes("picture"), "issueID", issueID);
+                int other = Create(olivia);
+                olivia.Upload("/LotDisposition/AttachSave", "files", "report" + issueID + ".txt", System.Text.Encoding.ASCII.GetBytes("other's"), "issueID", other);
                 var rows = olivia.Rows("/LotDisposition/Attachment_Read", "issueID", issueID);
                 var report = rows.Single(r => (string)r["FileName"] == "report" + issueID + ".txt");
                 Assert.Equal("Olivia Originator", report["FullName"]);
@@ -156,6 +164,9 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.Equal("measured", olivia.Text(olivia.Get("/LotDisposition/DownloadFile?attachmentID=" + report["AttachmentID"])));
 
                 olivia.Post("/LotDisposition/DeleteAttachment", "attachmentID", report["AttachmentID"], "fileName", report["FileName"]);
+                var othersReport = olivia.Rows("/LotDisposition/Attachment_Read", "issueID", other).Single();
+                Assert.Equal("other's", olivia.Text(olivia.Get("/LotDisposition/DownloadFile?attachmentID=" + othersReport["AttachmentID"])));
+                Assert.Single(Directory.GetFiles(Path.Combine(ConfigurationManager.AppSettings["AttachmentFolder"], "LotDisposition"), "*report" + issueID + ".txt"));
                 var photo = olivia.Rows("/LotDisposition/Attachment_Read", "issueID", issueID).Single();
                 olivia.Post("/LotDisposition/Attachment_Destroy", "AttachmentID", photo["AttachmentID"]);
                 Assert.Empty(olivia.Rows("/LotDisposition/Attachment_Read", "issueID", issueID));
@@ -250,6 +261,9 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.True(Pending(admin, issueID));
                 Assert.True(mail.SentTo("admin@fab.example", "re-assigned to you"));
 
+                Assert.Equal(HttpStatusCode.InternalServerError, adam.Post("/LotDisposition/ReAssignApproverByAdmin", "issueID", issueID,
+                    "reAssignApproverFrom", 4, "reAssignApproverTo", 3, "step", 1).StatusCode);
+                Assert.True(Pending(beth, issueID));
                 admin.Post("/LotDisposition/ReAssignApproverByAdmin", "issueID", issueID, "reAssignApproverFrom", 4, "reAssignApproverTo", 3, "step", 1);
                 Assert.False(Pending(beth, issueID));
                 Assert.True(Pending(adam, issueID));

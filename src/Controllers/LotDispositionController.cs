@@ -497,9 +497,9 @@ namespace Fab2ApprovalSystem.Controllers
                     ldDMO.DeleteLotDispoAttachment(attachment.AttachmentID);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                ModelState.AddModelError("", ex.Message);
             }
 
             return Json(new[] { attachment }.ToDataSourceResult(request, ModelState));
@@ -512,6 +512,14 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 if (ModelState.IsValid)
                 {
+                    // The file is the deleted record's, saved under its issue's number (see AttachSave).
+                    Attachment attachment = ldDMO.GetLotDispoAttachment(attachmentID);
+                    if (attachment == null)
+                    {
+                        return;
+                    }
+                    fileName = attachment.IssueID + "_" + attachment.FileName;
+
                     ldDMO.DeleteLotDispoAttachment(attachmentID);
 
                     string attachmentFolder = System.IO.Path.GetFullPath(Functions.GetAttachmentFolder() + "LotDisposition");
@@ -564,7 +572,7 @@ namespace Fab2ApprovalSystem.Controllers
                 foreach (var file in files)
                 {
                     var fileName = Path.GetFileName(file.FileName);
-                    var physicalPath = Path.Combine(Functions.GetAttachmentFolder() + "LotDisposition", fileName);
+                    var physicalPath = Path.Combine(Functions.GetAttachmentFolder() + "LotDisposition", issueID + "_" + fileName);
                     file.SaveAs(physicalPath);
 
                     Attachment attachment = new Attachment()
@@ -961,6 +969,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void ReAssignApproverByAdmin(int issueID, int reAssignApproverFrom, int reAssignApproverTo, byte step)
         {
+            if (Session["IsAdmin"] as bool? != true)
+            {
+                throw new Exception("Permission denied");
+            }
             string emailList = "";
 
             try
@@ -1324,8 +1336,9 @@ namespace Fab2ApprovalSystem.Controllers
 
         public FileResult DownloadFile(string attachmentID)
         {
-            string fileName = ldDMO.GetFileName(attachmentID);
-            string filePath = Path.Combine(Functions.GetAttachmentFolder() + "LotDisposition", fileName);
+            Attachment attachment = ldDMO.GetLotDispoAttachment(Convert.ToInt32(attachmentID));
+            string fileName = attachment.FileName;
+            string filePath = Path.Combine(Functions.GetAttachmentFolder() + "LotDisposition", attachment.IssueID + "_" + fileName);
             string folderPath = Functions.GetAttachmentFolder();
 
             if (!filePath.StartsWith(folderPath))

@@ -486,9 +486,11 @@ namespace Fab2ApprovalSystem.DMO
             // splitOn LotStatusOptionID means the procedure's columns from LotStatusOptionID
             // onward map to the status option, and the earlier columns map to the lot. Reordering
             // the procedure's select list breaks this mapping.
-            return db.Query<Lot, LotStatusOptionViewModel, Lot>(
+            List<Lot> lots = db.Query<Lot, LotStatusOptionViewModel, Lot>(
                 "GetLotDispositionLots", (lot, lotstatusoption) => { lot.LotStatusOption = lotstatusoption; return lot; }, parameters, splitOn: "LotStatusOptionID", commandType: CommandType.StoredProcedure).
                 ToList();
+            db.Close();
+            return lots;
         }
 
         public IEnumerable<Attachment> GetLotDispoAttachments(int issueID)
@@ -496,6 +498,14 @@ namespace Fab2ApprovalSystem.DMO
             // UploadDate is returned as text in style 101 (mm/dd/yyyy). Attachments whose user no
             // longer exists in Users are dropped by the inner join.
             return db.Query<Attachment>("SELECT A.AttachmentID, A.IssueID, A.FileName, A.UserID, CONVERT(VARCHAR(10), A.UploadDate, 101) AS UploadDate, U.FirstName + ' ' + U.LastName AS FullName FROM Attachment A INNER JOIN Users U ON A.UserID  =  U.UserID WHERE IssueID = @IssueID ", new { IssueID = issueID }).ToList();
+        }
+
+        /// <summary>
+        /// The attachment's issue and file name, or null when there is no such attachment.
+        /// </summary>
+        public Attachment GetLotDispoAttachment(int attachmentID)
+        {
+            return db.Query<Attachment>("SELECT AttachmentID, IssueID, FileName FROM Attachment WHERE AttachmentID = @AttachmentID", new { AttachmentID = attachmentID }).SingleOrDefault();
         }
 
         public void DeleteLotDispoAttachment(int attachmentID)
