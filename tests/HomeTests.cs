@@ -53,8 +53,10 @@ namespace Fab2ApprovalSystem.Tests
         public void DeleteItemRemovesTheDocumentFromTheLists()
         {
             int issueID = Database.LotDispositionPendingWith(Beth);
+            using (var beth = Site.SignedIn("beth"))
             using (var site = Site.SignedIn("admin"))
             {
+                Assert.NotEqual(HttpStatusCode.OK, beth.Post("/Home/DeleteItem", "IssueID", issueID, "DocumentType", "LotDisposition").StatusCode);
                 Assert.True(Lists(site, "/Home/GetDocuments", "LotDisposition", issueID));
 
                 var response = site.Post("/Home/DeleteItem", "IssueID", issueID, "DocumentType", "LotDisposition");

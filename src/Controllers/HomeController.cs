@@ -228,12 +228,19 @@ namespace Fab2ApprovalSystem.Controllers
         {
             GlobalVars.DocumentType docType;
             Enum.TryParse(issue.DocumentType, out docType);
+            // An MRB or a lot disposition is deleted by an admin or by its originator.
+            int userID = (int)Session["UserID"], isITAR;
+            bool isAdmin = Session["IsAdmin"] as bool? == true;
             switch (docType)
             {
                 case GlobalVars.DocumentType.MRB:
+                    if (!isAdmin && mrbDMO.GetMRBItem(issue.IssueID, out isITAR, userID).OriginatorID != userID)
+                        throw new Exception("Permission denied");
                     mrbDMO.DeleteMRB(issue.IssueID);
                     break;
                 case GlobalVars.DocumentType.LotDisposition:
+                    if (!isAdmin && ldDMO.GetLotDispositionItemForRead(issue.IssueID, out isITAR, userID).OriginatorID != userID)
+                        throw new Exception("Permission denied");
                     ldDMO.DeleteLotDisposition(issue.IssueID);
                     break;
                 case GlobalVars.DocumentType.ECN:
