@@ -234,6 +234,11 @@ namespace Fab2ApprovalSystem.DMO
 
                 if (l.WP_CURRENT_QTY != null)
                     lot.WaferCount = l.WP_CURRENT_QTY;
+
+                // The die count is copied only when the source has a non-zero value, so an
+                // earlier count is not replaced with zero.
+                if (l.DieCount != null && l.DieCount != 0)
+                    lot.DieCount = Int32.Parse(l.DieCount.ToString());
                
                 //Standard Cost
                 if(lot.WipPartNo.Length > 0 || lot.DiePartNo.Length > 0)
@@ -249,11 +254,6 @@ namespace Fab2ApprovalSystem.DMO
 
                     foreach (var data in standardCost)
                     {
-                        // The die count is copied only when the source has a non-zero value, so an
-                        // earlier count is not replaced with zero.
-                        if (l.DieCount != null && l.DieCount != 0)
-                            lot.DieCount = Int32.Parse(l.DieCount.ToString());
-
                         // Parse goes through ToString, so a null DieCost or WaferCost in the cost
                         // row throws here.
                         lot.DieCost = Double.Parse(data.DieCost.ToString());
@@ -264,9 +264,9 @@ namespace Fab2ApprovalSystem.DMO
                             lot.Channel = data.Channel;
                         }
 
-                        if (data.Hexsize != null)
+                        if (data.HexSize != null)
                         {
-                            lot.Hexsize = data.Hexsize;
+                            lot.Hexsize = data.HexSize;
                         }
                         if (data.Voltage != null)
                         {

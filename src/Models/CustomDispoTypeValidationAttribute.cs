@@ -27,7 +27,7 @@ namespace Fab2ApprovalSystem.Models
             string strDispoType = dispotype.ToString();
             // Only the first character is matched, and matching is case-sensitive, so 'a' fails
             // while 'A' passes.
-            return string.IsNullOrEmpty(strDispoType) || Regex.IsMatch(strDispoType, "^[A,B,C,D]");
+            return string.IsNullOrEmpty(strDispoType) || Regex.IsMatch(strDispoType, "^[ABCD]");
         }
 
         public IEnumerable<ModelClientValidationRule> GetClientValidationRules(ModelMetadata metadata, ControllerContext context)
