@@ -20,7 +20,6 @@ namespace Fab2ApprovalSystem.DMO
             sbQry.Append("FROM vSubRoles SR ");
             sbQry.Append("INNER JOIN Role R ON R.RoleID =  SR.RoleID ");
             sbQry.Append("ORDER BY R.RoleID, SubRoleCategoryItem ");
-            IDbConnection db = new SqlConnection(ConfigurationManager.ConnectionStrings["FabApprovalConnection"].ConnectionString);
             db.Open();
             var lookup = new Dictionary<int, Fab2ApprovalSystem.Models.Role>();
             var roles = db.Query<Fab2ApprovalSystem.Models.Role, Fab2ApprovalSystem.Models.SubRole, Fab2ApprovalSystem.Models.Role>(sbQry.ToString(),
