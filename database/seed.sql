@@ -46,8 +46,8 @@ INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY R.RoleID, C.SubRoleCategoryID;
 
 -- The lot disposition sub-roles of yield engineering, and QA's (and MRB's); the sub-roles an ECN routes to by its
--- departments, modules and flags (WorkflowDMO.3), and those of an E-TECN's picked approvers; those a work request
--- routes to (WorkflowDMO.4).
+-- departments, modules and flags (WorkflowDMO.ECN), and those of an E-TECN's picked approvers; those a work request
+-- routes to (WorkflowDMO.LotTravelerAndApprove).
 INSERT INTO SubRole (RoleID, SubRoleCategoryID)
 SELECT R.RoleID, C.SubRoleCategoryID
 FROM (VALUES ('Lot Disposition', 'YE HEXFET'), ('Lot Disposition', 'YE IGBT'), ('Lot Disposition QA', 'QA'),
@@ -61,7 +61,7 @@ INNER JOIN SubRoleCategory C ON C.SubRoleCategoryItem = S.Item
 ORDER BY C.SubRoleCategoryID;
 
 -- One workflow for each document type that is approved, of one step but for Lot Disposition's two (the
--- sub-roles its lots call for (WorkflowDMO.2's clause), then QA), MRB's two (the MRB approvers, then QA) and the
+-- sub-roles its lots call for (WorkflowDMO.LotDisposition's clause), then QA), MRB's two (the MRB approvers, then QA) and the
 -- corrective action's two (its QA (the 'Quality / Probe' sub-role), then 8D QA), the
 -- ECN's three (QA pre-approval, the sub-roles of the notice's departments, modules and flags, document control).
 -- A TECN's cancellation or expiration goes to document control. A work request goes to the sub-roles of its

@@ -15,7 +15,7 @@ LANGUAGE sql AS $$
 $$;
 
 -- Work requests. A request's revisions share its SWRNumber; one is current. Its approval: step 1 the
--- sub-roles of its departments, modules and flags (WorkflowDMO.4), step 2 the fab planners, step 3 its
+-- sub-roles of its departments, modules and flags (WorkflowDMO.LotTravelerAndApprove), step 2 the fab planners, step 3 its
 -- execution, when operations may revise it; the approval of step 3 closes it.
 
 -- Whether the user may see the request: an export-controlled one (IsITAR) only a user with ITAR access may.

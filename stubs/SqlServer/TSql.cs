@@ -24,11 +24,11 @@ namespace SqlServer
         private static readonly Regex FourPartName = new Regex(
             @"(?:\[[^\]]+\]|\w+)\.(?:\[[^\]]+\]|\w+)\.(?:\[[^\]]*\]|\w*)\.(?:\[(\w+)\]|(\w+))", Options);
 
-        // WorkflowDMO.2/.4/.6 `FROM [SubRoleCategory]`, `FROM [ScrapLot] S`, LotTravelerDMO
+        // WorkflowDMO.LotDisposition/.LotTravelerAndApprove/.TECNCancelledExpired `FROM [SubRoleCategory]`, `FROM [ScrapLot] S`, LotTravelerDMO
         // `[OPDESC]`, `[AREA]`, `[MP_PART_NUMBER]`: [name] -> name.
         private static readonly Regex BracketName = new Regex(@"\[([A-Za-z_]\w*)\]", Options);
 
-        // WorkflowDMO.7 `SELECT dbo.fnPartsRequestGetSubRolesForNextStep(@PRNumber)`,
+        // WorkflowDMO.PartsRequestAndSteps `SELECT dbo.fnPartsRequestGetSubRolesForNextStep(@PRNumber)`,
         // LotDispositionDMO.GetRHLotCount `FROM dbo.fnGetLot_RH(@IssueID)`, SAM_DMO
         // `FROM dbo.fnIsUserITARCompliant(@UserID)`: everything lives in the default schema, so
         // every dbo. prefix goes (tsql.sql defines those functions without it).
@@ -46,7 +46,7 @@ namespace SqlServer
             Options | RegexOptions.Singleline);
 
         // MRB_DMO/ECN_DMO/LotDispositionDMO attachments `CONVERT(VARCHAR(10), A.UploadDate, 101)`,
-        // WorkflowDMO.2 `CONVERT(varchar(10), L.Gen)` and `CONVERT(NCHAR(10),L.Gen)`.
+        // WorkflowDMO.LotDisposition `CONVERT(varchar(10), L.Gen)` and `CONVERT(NCHAR(10),L.Gen)`.
         private static readonly Regex ConvertCall = new Regex(@"\bCONVERT\s*\(", Options);
 
         // LotTravelerDMO.GetPartNumbers `SELECT DISTINCT  TOP 100 [MP_PART_NUMBER] ...`:
