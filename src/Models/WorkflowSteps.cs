@@ -2,6 +2,9 @@ using System.Web;
 
 namespace Fab2ApprovalSystem.Models
 {
+    /// <summary>
+    /// Workflow steps
+    /// </summary>
     public class WorkflowSteps
     {
         public int WorkflowStepID { get; set; }
