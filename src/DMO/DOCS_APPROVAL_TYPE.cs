@@ -11,11 +11,11 @@ namespace Fab2ApprovalSystem.DMO
         public const int LOT_DISPOSITION = (int)GlobalVars.DocumentType.LotDisposition;
         public const int MRB = (int)GlobalVars.DocumentType.MRB;
         public const int RANDD = 0;
-        public const int PCN = (int)GlobalVars.DocumentType.ECN;
-        public const int WORK_ORDER = (int)GlobalVars.DocumentType.EECN;
-        public const int TRAINEE_REVIEW = (int)GlobalVars.DocumentType.TECNCancelledExpired;
+        public const int ECN = (int)GlobalVars.DocumentType.ECN;
+        public const int EECN = (int)GlobalVars.DocumentType.EECN;
+        public const int TECN_CANCELLED_EXPIRED = (int)GlobalVars.DocumentType.TECNCancelledExpired;
         public const int LOT_TRAVELER = (int)GlobalVars.DocumentType.LotTraveler;
-        public const int PROBE_CA = (int)GlobalVars.DocumentType.CorrectiveAction;
+        public const int CORRECTIVE_ACTION = (int)GlobalVars.DocumentType.CorrectiveAction;
         public const int PARTS_REQUEST = (int)GlobalVars.DocumentType.PartsRequest;
     }
 }

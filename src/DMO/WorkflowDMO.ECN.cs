@@ -17,10 +17,10 @@ namespace Fab2ApprovalSystem.DMO
         {
             StringBuilder sbCommand = new StringBuilder();
             var locationBasedSubRoleCategory = new List<string>();
-            // Document type 4 takes its groups only from the sub role categories of its workflow
-            // steps, with no per-notice flags; every other type is built from the notice's
-            // modules, departments and impact flags.
-            if (documentType == 4)
+            // An E-TECN takes its groups only from the sub role categories of its workflow steps,
+            // with no per-notice flags; every other type is built from the notice's modules,
+            // departments and impact flags.
+            if (documentType == DOCS_APPROVAL_TYPE.EECN)
             {
                 sbCommand.Clear();
                 sbCommand.Append("SELECT DISTINCT SRC.SubRoleCategoryItem	FROM DocumentType D ");

@@ -105,7 +105,7 @@ namespace Fab2ApprovalSystem.DMO
                 var parameters = new DynamicParameters();
                 parameters.Add("@IssueID", issueID);
                 parameters.Add("@CurrentStep", step);
-                parameters.Add("@ItemStatus", 1);
+                parameters.Add("@ItemStatus", (int)GlobalVars.ApprovalOption.Approved);
                 parameters.Add("@UserID", userID);
                 parameters.Add("@Comments", comments);
                 // The clause goes to the stored procedure as plain text.

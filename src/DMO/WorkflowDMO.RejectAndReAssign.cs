@@ -3,6 +3,7 @@ using System.Data;
 using System.Web;
 using Dapper;
 using System.Data.SqlClient;
+using Fab2ApprovalSystem.Misc;
 
 
 namespace Fab2ApprovalSystem.DMO
@@ -19,8 +20,7 @@ namespace Fab2ApprovalSystem.DMO
             var parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@CurrentStep", step);
-            // Item status 2 is the value this method sends to UpdateApproval for a rejection.
-            parameters.Add("@ItemStatus", 2);
+            parameters.Add("@ItemStatus", (int)GlobalVars.ApprovalOption.Denied);
             parameters.Add("@UserID", userID);
             parameters.Add("@Comments", comments);
             parameters.Add("@DocumentTypeID", docType);            

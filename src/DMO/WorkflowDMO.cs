@@ -37,13 +37,13 @@ namespace Fab2ApprovalSystem.DMO
 
                 roles = "(" + String.Join(", ", SubRoles.Distinct().ToArray()) + ")";
             }
-            else if (DOCS_APPROVAL_TYPE.PCN == docType || DOCS_APPROVAL_TYPE.WORK_ORDER == docType)
+            else if (DOCS_APPROVAL_TYPE.ECN == docType || DOCS_APPROVAL_TYPE.EECN == docType)
             {
-                // Both PCN and work orders share the change notice lookup, with docType passed
-                // through so it can tell them apart.
+                // ECNs and E-TECNs share the change notice lookup, with docType passed through so
+                // it can tell them apart.
                 roles = GetECNSubRoleItems(issueID, docType);
             }
-            else if (DOCS_APPROVAL_TYPE.TRAINEE_REVIEW == docType)
+            else if (DOCS_APPROVAL_TYPE.TECN_CANCELLED_EXPIRED == docType)
             {
                 roles = GetECNSubRoleItems(issueID, docType);
             }
@@ -51,7 +51,7 @@ namespace Fab2ApprovalSystem.DMO
             {
                 roles = GetLotTravelerSubRoleItems(issueID);
             }
-            else if (DOCS_APPROVAL_TYPE.PROBE_CA == docType)
+            else if (DOCS_APPROVAL_TYPE.CORRECTIVE_ACTION == docType)
             {
                 roles = GetCorrectiveActionSubRoleItems(issueID);
             }
