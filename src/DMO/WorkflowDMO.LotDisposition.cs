@@ -31,11 +31,10 @@ namespace Fab2ApprovalSystem.DMO
             StringBuilder sb = new StringBuilder();
 
             sb.Append("SELECT COUNT(*) FROM LotDisposition WHERE (DispositionByOCAP = 1) AND IssueID = @IssueID ");
-            // Despite the name, true means at least one disposition came from OCAP, and the
-            // equipment branch is taken.
-            var fabIssue = (db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() > 0);
+            // True when at least one disposition came from OCAP: the equipment branch is taken.
+            var dispositionByOCAP = (db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() > 0);
 
-            if (!fabIssue) // FAB Issues
+            if (!dispositionByOCAP) // FAB Issues
             {
 
                 sb = new StringBuilder();
@@ -98,16 +97,16 @@ namespace Fab2ApprovalSystem.DMO
                 sb.Append("INNER JOIN Lot L ON S.LotNo = L.LotNumber AND S.IssueID = L.IssueID ");
                 sb.Append("WHERE L.IssueID = @IssueID AND (L.LotStatusOptionID <> 2 OR S.ReleaseCount > 0)");
                 // The count is of lots still live (not status 2 or with a release count), so true
-                // here means every scrap lot is completed. The name reads the other way; the PE
-                // branch below only runs when this is false.
-                bool lotsNotCompletelyScrapped = db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() == 0;
+                // here means every scrap lot is completed; the PE branch below only runs when this
+                // is false.
+                bool lotsCompletelyScrapped = db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() == 0;
 
                 sb = new StringBuilder();
                 sb.Append("SELECT COUNT(*) FROM LotDisposition LD INNER JOIN Lot L  ON LD.IssueID = L.IssueID ");
                 sb.Append("WHERE (PERequired = 1 OR Location = 'QDB' OR Location = 'EDB' ) AND LD.IssueID = @IssueID ");
                 // PE subroles need both a PE trigger (PERequired or a QDB/EDB lot) and at least
                 // one lot not fully scrapped.
-                if (db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() > 0 && !lotsNotCompletelyScrapped)
+                if (db.Query<int>(sb.ToString(), new { IssueID = issueID }).Single() > 0 && !lotsCompletelyScrapped)
                 {
                     if (lotMA > 0)
                     {

@@ -20,27 +20,27 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         private string GetLotTravelerSubRoleItems(int workRequestID)
         {
-            List<string> openWithSubRoleItems = new List<string>();
+            List<string> subRoleItems = new List<string>();
             StringBuilder workRequestQry = new StringBuilder();
            
 
             // Get module subrole items along wiht PI DEpartment
-            workRequestQry.Clear(); ;
+            workRequestQry.Clear();
             workRequestQry.Append("SELECT ModuleName FROM Module M INNER JOIN LTAffectedModule AM ON M.ModuleID = AM.ModuleID WHERE AM.LTWorkRequestID = @WorkRequestID");
 
             foreach (dynamic moduleitem in db.Query(workRequestQry.ToString(), new { WorkRequestID = workRequestID }).ToList())
             {                
-                    openWithSubRoleItems.Add("'" + moduleitem.ModuleName.ToString() + "'");                
+                    subRoleItems.Add("'" + moduleitem.ModuleName.ToString() + "'");                
             }
 
-            workRequestQry.Clear(); ;
+            workRequestQry.Clear();
             // The department ID is matched against SubRoleCategoryID, so both must use the same
             // numbering.
             workRequestQry.Append("SELECT SubRoleCategoryItem FROM SubRoleCategory S INNER JOIN LTAffectedDepartment AD ON S.SubRoleCategoryID = AD.DepartmentID WHERE AD.LTWorkRequestID= @WorkRequestID");
 
             foreach (dynamic subrolecategoryitem in db.Query(workRequestQry.ToString(), new { WorkRequestID = workRequestID }).ToList())
             {
-                openWithSubRoleItems.Add("'" + subrolecategoryitem.SubRoleCategoryItem.ToString() + "'");
+                subRoleItems.Add("'" + subrolecategoryitem.SubRoleCategoryItem.ToString() + "'");
             }
 
             workRequestQry.Clear();
@@ -59,18 +59,18 @@ namespace Fab2ApprovalSystem.DMO
 
             if (isEngLotStartRequired == 1)
             {
-                if (!openWithSubRoleItems.Contains("Operations"))
-                    openWithSubRoleItems.Add("'Operations'");
-                if (!openWithSubRoleItems.Contains("Engineering"))
-                    openWithSubRoleItems.Add("'Engineering'");
-                if (!openWithSubRoleItems.Contains("Integration / YE"))
-                    openWithSubRoleItems.Add("'Integration / YE'");
+                if (!subRoleItems.Contains("Operations"))
+                    subRoleItems.Add("'Operations'");
+                if (!subRoleItems.Contains("Engineering"))
+                    subRoleItems.Add("'Engineering'");
+                if (!subRoleItems.Contains("Integration / YE"))
+                    subRoleItems.Add("'Integration / YE'");
             }
 
             if (isFabTestLot == 1)
             {
-                if (!openWithSubRoleItems.Contains("Operations"))
-                    openWithSubRoleItems.Add("'Operations'");
+                if (!subRoleItems.Contains("Operations"))
+                    subRoleItems.Add("'Operations'");
             }
             
             // FabPlanner items are added when either flag is set, and only then.
@@ -80,14 +80,14 @@ namespace Fab2ApprovalSystem.DMO
                 workRequestQry.Append("SELECT SubRoleCategoryItem FROM [SubRoleCategory] WHERE SubRoleCategory = 'FabPlanner' ");
                 foreach (dynamic subrolecategoryitem in db.Query(workRequestQry.ToString(), new { WorkRequestID = workRequestID }).ToList())
                 {
-                    openWithSubRoleItems.Add("'" + subrolecategoryitem.SubRoleCategoryItem.ToString() + "'");
+                    subRoleItems.Add("'" + subrolecategoryitem.SubRoleCategoryItem.ToString() + "'");
                 }
             }
 
             // Items come back quoted, comma-separated and wrapped in parentheses, e.g. Etch and
             // Operations give ('Etch', 'Operations'). Distinct drops repeats from overlapping
             // sources. An empty list gives "()".
-            return "(" + string.Join(", ", (openWithSubRoleItems).Distinct().ToArray()) + ")";
+            return "(" + string.Join(", ", subRoleItems.Distinct().ToArray()) + ")";
         }
         /// <summary>
         /// Records the user's approval of the given step through UpdateApproval. The sub-role

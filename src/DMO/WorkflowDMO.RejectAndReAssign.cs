@@ -16,7 +16,7 @@ namespace Fab2ApprovalSystem.DMO
         public bool Reject(int issueID, byte step, string comments, int userID, int docType)
         {
             bool isLastStep = false;
-            bool isLasttApproverInCurrentStep = false;
+            bool isLastApproverInCurrentStep = false;
             var parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@CurrentStep", step);
@@ -30,14 +30,12 @@ namespace Fab2ApprovalSystem.DMO
             // Output parameters must be registered before Execute, and their values can only be
             // read with Get after it returns.
             parameters.Add("@LastStep", isLastStep, DbType.Boolean, ParameterDirection.Output);
-            parameters.Add("@LastApproverInCurrentStep", isLasttApproverInCurrentStep, DbType.Boolean, ParameterDirection.Output);
+            parameters.Add("@LastApproverInCurrentStep", isLastApproverInCurrentStep, DbType.Boolean, ParameterDirection.Output);
             db.Execute("UpdateApproval", parameters, commandType: CommandType.StoredProcedure);
 
-            isLastStep = parameters.Get<bool>("@LastStep");
-            isLasttApproverInCurrentStep = parameters.Get<bool>("@LastApproverInCurrentStep");
-            // Only the last-approver flag is returned; @LastStep is read into a local but never
-            // leaves the method.
-            return isLasttApproverInCurrentStep;
+            isLastApproverInCurrentStep = parameters.Get<bool>("@LastApproverInCurrentStep");
+            // Only the last-approver flag is returned; @LastStep is not read.
+            return isLastApproverInCurrentStep;
         }
         public void RejectTECNExtension(int ecnNumber, byte step, string comments, int userID, int docType)
         {
@@ -51,10 +49,6 @@ namespace Fab2ApprovalSystem.DMO
         public string ReAssignApproval(int issueID, int assignedFromUser, int assignedToUser, byte step, int docType)
         {
             string email = "";
-            string temp = "";
-            var parameters1 = new DynamicParameters();
-
-            email = "";
             var parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@Step", step);
@@ -66,17 +60,12 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
             db.Execute("ReAssignApproval", parameters, commandType: CommandType.StoredProcedure);
             // Unlike AddAdditionalApproval, no '~' is appended, so this returns the single output
-            // string as is.
-            temp = temp + parameters.Get<string>("@Email");
-
-            return temp;
+            // string, or an empty string for a null output.
+            return parameters.Get<string>("@Email") ?? "";
         }
         public string DelegateDocumentApproval(int issueID, int delegateFromUser, int delegateToUser)
         {
             string email = "";
-            var parameters1 = new DynamicParameters();
-
-            email = "";
             var parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@DelegateFromUser", delegateFromUser);
@@ -96,11 +85,9 @@ namespace Fab2ApprovalSystem.DMO
             // yields one call with an empty user ID. Each element is passed as a string, not
             // parsed to int.
             string[] users = userIDs.Split('~');
-            var parameters1 = new DynamicParameters();
             for (int i = 0; i < users.Length; i++)
             {
-                email = "";
-                parameters1 = new DynamicParameters();
+                var parameters1 = new DynamicParameters();
                 parameters1.Add("@IssueID", issueID);
                 parameters1.Add("@Step", step);
                 parameters1.Add("@UserID", users[i]);
@@ -121,13 +108,11 @@ namespace Fab2ApprovalSystem.DMO
             // Both loops add '~'-separated users; each empty list still runs once with an empty
             // user ID.
             string[] users = engUserIDs.Split('~');
-            var parameters1 = new DynamicParameters();
             for (int i = 0; i < users.Length; i++)
             {
-                email = "";
                 // A new parameter set per user keeps one call's @Email output from feeding the
                 // next call's input.
-                parameters1 = new DynamicParameters();
+                var parameters1 = new DynamicParameters();
                 parameters1.Add("@ECNNumber", ecnNumber);
                 parameters1.Add("@Step", step);
                 parameters1.Add("@UserID", users[i]);
@@ -142,11 +127,9 @@ namespace Fab2ApprovalSystem.DMO
 
             // Engineering e-mails come first in the result, then operations, each followed by '~'.
             users = opUserIDs.Split('~');
-            parameters1 = new DynamicParameters();
             for (int i = 0; i < users.Length; i++)
             {
-                email = "";
-                parameters1 = new DynamicParameters();
+                var parameters1 = new DynamicParameters();
                 parameters1.Add("@ECNNumber", ecnNumber);
                 parameters1.Add("@Step", step);
                 parameters1.Add("@UserID", users[i]);

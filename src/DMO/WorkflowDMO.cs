@@ -16,7 +16,6 @@ namespace Fab2ApprovalSystem.DMO
         public string GetSubRoleItems(int issueID, int docType)
         {
             List<string> SubRoles = new List<string>();
-            StringBuilder sb = new StringBuilder();
             var roles = "";
 
             //get subroles to see
@@ -74,7 +73,6 @@ namespace Fab2ApprovalSystem.DMO
         {
 
             List<string> SubRoles = new List<string>();
-            StringBuilder sb = new StringBuilder();
 
             SubRoles.Add("'Quality / Probe'");
 
