@@ -249,10 +249,8 @@ namespace Fab2ApprovalSystem.Misc
         /// </summary>
         public string SendNotificationEmail(string EmailTemplateFile, string SenderEmail, string SenderName, string RecepientEmail, string CC, string Subject, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {
@@ -278,10 +276,8 @@ namespace Fab2ApprovalSystem.Misc
 
         public string SendNotificationEmailWithAttachment(string EmailTemplateFile, string SenderEmail, string SenderName, string RecepientEmail, string CC, string Subject, string attachmentPath, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {
@@ -305,10 +301,8 @@ namespace Fab2ApprovalSystem.Misc
 
         public string SendNotificationEmailWithAttachment(string EmailTemplateFile, string SenderEmail, string SenderName, List<string> RecepientEmail, string CC, string Subject, string attachmentPath, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {
@@ -342,10 +336,8 @@ namespace Fab2ApprovalSystem.Misc
 
         public string SendNotificationEmailWithAttachments(string EmailTemplateFile, string SenderEmail, string SenderName, string RecepientEmail, string CC, string Subject, List<string> attachments, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {
@@ -366,10 +358,8 @@ namespace Fab2ApprovalSystem.Misc
 
         public string SendNotificationEmailWithAttachments(string EmailTemplateFile, string SenderEmail, string SenderName, List<string> RecepientEmail, string CC, string Subject, List<string> attachments, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {
@@ -397,10 +387,8 @@ namespace Fab2ApprovalSystem.Misc
 
         public string SendNotificationEmail(string EmailTemplateFile, string SenderEmail, string SenderName, List<string> RecepientEmail, string CC, string Subject, params string[] Args)
         {
-            string body = null;
-
             string s = ReadEmailFile(EmailTemplateFile);
-            body = String.Format(s, Args);
+            string body = String.Format(s, Args);
 
             try
             {

@@ -68,8 +68,7 @@ namespace Fab2ApprovalSystem.Misc
         {
             var Lots = new List<ExcelLotInfo>();
 
-            ExcelData excel = new ExcelData(_path);
-            var Rows = excel.getData(true).ToList();
+            var Rows = getData(true).ToList();
             // First, find out the Column !!
             int ColIndex = -1;
             foreach(System.Data.DataColumn Col in Rows[0].Table.Columns)
@@ -108,9 +107,7 @@ namespace Fab2ApprovalSystem.Misc
         {
             var Lots = new List<string>();
 
-            ExcelData excel = new ExcelData(_path);
-
-            foreach (var row in excel.getData(true))
+            foreach (var row in getData(true))
             {
                 string LotText = row[0].ToString();
                 if (LotText.Trim().Length > 0 && LotText.Trim().Length == 9)
@@ -142,7 +139,7 @@ namespace Fab2ApprovalSystem.Misc
 
             DataTable dt = dataSet.Tables[0];
 
-            var items = from DataRow dataRow in dt.Rows as DataRowCollection
+            var items = from DataRow dataRow in dt.Rows
                         select dataRow;
             return items;
         }

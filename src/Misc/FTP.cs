@@ -5,8 +5,8 @@ using System.Net;
 namespace Fab2ApprovalSystem.Misc
 {
     /// <summary>
-    /// Uploads one file to an FTP server a block at a time, so that the caller can follow the
-    /// progress: Connect, OpenUpload, then DoUpload until it returns 0.
+    /// Uploads one file to an FTP server a block at a time: Connect, OpenUpload, then DoUpload
+    /// until it returns 0.
     /// </summary>
     public class FTP
     {
@@ -15,9 +15,6 @@ namespace Fab2ApprovalSystem.Misc
         private Stream source;
         private Stream target;
         private FtpWebRequest request;
-
-        public long BytesTotal { get; private set; }
-        public long FileSize { get; private set; }
 
         public void Connect(string server, string user, string password)
         {
@@ -31,8 +28,6 @@ namespace Fab2ApprovalSystem.Misc
             request.Method = WebRequestMethods.Ftp.UploadFile;
             request.Credentials = credentials;
             source = File.OpenRead(localFile);
-            FileSize = source.Length;
-            BytesTotal = 0;
             target = request.GetRequestStream();
         }
 
@@ -47,7 +42,6 @@ namespace Fab2ApprovalSystem.Misc
             if (read > 0)
             {
                 target.Write(buffer, 0, read);
-                BytesTotal += read;
                 return read;
             }
             source.Close();

@@ -43,7 +43,6 @@ namespace Fab2ApprovalSystem.Misc
                 // is logged only after that loop ends.
                 while (myFTP.DoUpload() > 0)
                 {
-                    long v = myFTP.BytesTotal * 100 / myFTP.FileSize;
                 }
                 Functions.WriteEvent(m_OutputFile + " was sucessfully FTPed to SPN.", EventLogEntryType.Information);
             }

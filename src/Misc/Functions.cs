@@ -38,7 +38,6 @@ namespace Fab2ApprovalSystem.Misc
             finally
             {
                 moLog.Dispose();
-                moLog = null;
             }
         }
 
@@ -86,25 +85,25 @@ namespace Fab2ApprovalSystem.Misc
         /// </summary>
         public static void CopyAttachments(int oldECNNumber, int newECNNumber)
         {
-            DirectoryInfo dInfo;
-            DirectoryInfo nDir;
+            DirectoryInfo destinationDir;
+            DirectoryInfo sourceDir;
             string sourcePath = Functions.GetAttachmentFolder() + "ECN\\" + oldECNNumber.ToString();
             string destinationPath = Functions.GetAttachmentFolder() + "ECN\\" + newECNNumber.ToString();
 
-            dInfo = new DirectoryInfo(destinationPath);
+            destinationDir = new DirectoryInfo(destinationPath);
 
-            if (!dInfo.Exists)
-                dInfo.Create();
+            if (!destinationDir.Exists)
+                destinationDir.Create();
 
-            nDir = new DirectoryInfo(sourcePath);
+            sourceDir = new DirectoryInfo(sourcePath);
 
             //Copy all files
-            foreach (FileInfo newPath in nDir.GetFiles())
+            foreach (FileInfo file in sourceDir.GetFiles())
             {
                 // Leaves out the old ECN's approval log and form. Matching is by substring
                 // anywhere in the file name.
-                if ((!newPath.Name.Contains("ECNApprovalLog_" + oldECNNumber.ToString())) && (!newPath.Name.Contains("ECNForm_" + oldECNNumber.ToString())))
-                    newPath.CopyTo(Path.Combine(destinationPath, newPath.Name));
+                if ((!file.Name.Contains("ECNApprovalLog_" + oldECNNumber.ToString())) && (!file.Name.Contains("ECNForm_" + oldECNNumber.ToString())))
+                    file.CopyTo(Path.Combine(destinationPath, file.Name));
             }
         }
 

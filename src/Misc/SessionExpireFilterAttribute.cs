@@ -9,7 +9,6 @@ namespace Fab2ApprovalSystem.Misc
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
             HttpSessionStateBase session = filterContext.HttpContext.Session;
-            HttpContext ctx = HttpContext.Current;
 
             // check  sessions here
             if ((session["UserName"] == null))
