@@ -25,14 +25,14 @@ namespace Fab2ApprovalSystem.DMO
             var roles = db.Query<Fab2ApprovalSystem.Models.Role, Fab2ApprovalSystem.Models.SubRole, Fab2ApprovalSystem.Models.Role>(sbQry.ToString(),
                 (parent, child) =>
                 {
-                    Role order;
+                    Role role;
                     // Dapper yields one row per sub-role. The lookup keeps a single Role per
                     // RoleID, so every sub-role attaches to the first Role object seen for that
                     // ID.
-                    if (!lookup.TryGetValue(parent.RoleID, out order))
-                        lookup.Add(parent.RoleID, order = parent);
-                    order.SubRoles.Add(child);
-                    return order;
+                    if (!lookup.TryGetValue(parent.RoleID, out role))
+                        lookup.Add(parent.RoleID, role = parent);
+                    role.SubRoles.Add(child);
+                    return role;
                 }, splitOn: "SubRoleID").Distinct().ToList();
             db.Close();
             return roles;
@@ -53,15 +53,15 @@ namespace Fab2ApprovalSystem.DMO
         {
             var param = new DynamicParameters();
             // User IDs come as one string joined by '~'. Each piece is sent as its own UserID.
-            string[] t = userids.Split('~');
+            string[] users = userids.Split('~');
 
             string sql;
-            for (int i = 0; i < t.Length; i++)
+            for (int i = 0; i < users.Length; i++)
             {
                 sql = "INSERT INTO UserSubRole (UserID, SubRoleID) VALUES (@UserID, @SubRoleID )";
                 // Add replaces the earlier value of the same name, so each pass runs with the
                 // current user.
-                param.Add("@UserID", t[i]);
+                param.Add("@UserID", users[i]);
                 param.Add("@SubRoleID", subRole);
                 db.Execute(sql, param);
             }
@@ -72,13 +72,13 @@ namespace Fab2ApprovalSystem.DMO
             var param = new DynamicParameters();
             // The same '~'-separated format as AddUserRoles. Only rows matching both the user and
             // the sub-role are removed.
-            string[] t = userids.Split('~');
+            string[] users = userids.Split('~');
 
             string sql;
-            for (int i = 0; i < t.Length; i++)
+            for (int i = 0; i < users.Length; i++)
             {
                 sql = "DELETE FROM UserSubRole WHERE UserID = @UserID AND SubRoleID = @SubRoleID";
-                param.Add("@UserID", t[i]);
+                param.Add("@UserID", users[i]);
                 param.Add("@SubRoleID", subRole);
                 db.Execute(sql, param);
             }

@@ -199,12 +199,12 @@ namespace Fab2ApprovalSystem.DMO
                         // family, 2 is the generation and 6 is the hex size. Each read sits in its
                         // own try block, so a description with too few fields leaves the later
                         // fields unchanged instead of failing the lookup.
-                        string[] commands = lot.Description.Split(',');
+                        string[] descriptionFields = lot.Description.Split(',');
                         //0 - Product Family, 1 - GBP , 2 - Generation
 
-                        if (commands.Length > 0)
+                        if (descriptionFields.Length > 0)
                         {
-                            try { lot.ProductFamily = commands[0]; } catch { }
+                            try { lot.ProductFamily = descriptionFields[0]; } catch { }
                             try
                             {
                                 // For "MA," descriptions the third field is the generation as
@@ -212,15 +212,15 @@ namespace Fab2ApprovalSystem.DMO
                                 // "X,Y,G3" gives Gen "3".
                                 if (lot.Description.StartsWith("MA,"))
                                 {
-                                    lot.Gen = commands[2];
+                                    lot.Gen = descriptionFields[2];
                                 }
                                 else
                                 {
-                                    lot.Gen = commands[2].Substring(1, commands[2].Length - 1);
+                                    lot.Gen = descriptionFields[2].Substring(1, descriptionFields[2].Length - 1);
                                 }
                             }
                             catch { }
-                            try { lot.Hexsize = commands[6]; } catch { }
+                            try { lot.Hexsize = descriptionFields[6]; } catch { }
                         }
                     }
                 }
@@ -278,13 +278,11 @@ namespace Fab2ApprovalSystem.DMO
                         // 3012.50. The result is rounded to 2 decimals.
                         if (lot.DieCount > 0)
                         {
-                            double dieCost = Convert.ToDouble(lot.DieCount * lot.DieCost);
-                            lot.TotalCost = Math.Round(dieCost, 2);
+                            lot.TotalCost = Math.Round(lot.DieCount * lot.DieCost, 2);
                         }
                         else if (lot.WaferCount > 0) //Check if DieCount is empty or zero
                         {
-                            double waferCost = Convert.ToDouble(lot.WaferCount * lot.WaferCost);
-                            lot.TotalCost = Math.Round(waferCost, 2);
+                            lot.TotalCost = Math.Round(lot.WaferCount * lot.WaferCost, 2);
                         }
                     }
                 }
@@ -611,7 +609,6 @@ namespace Fab2ApprovalSystem.DMO
                 lotNo = lot.LotNumber;
             }
 
-            lot.LotNumber = lotNo;
             lot.LotNumber = lotNo;
 
             var lots = db.Query(sql.ToString(), new { LotNumber = lotNo }).ToList();

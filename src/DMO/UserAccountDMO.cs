@@ -40,9 +40,7 @@ namespace Fab2ApprovalSystem.DMO
             var result = db.Query<LoginModel>(
                 "SELECT FirstName + ' ' + LastName AS FullName, * FROM Users WHERE LoginID = @loginID AND IsActive = 1 ", new { @loginID = loginID }).Take(1);
 
-            var resultFormattedProperly = result.SingleOrDefault();
-
-            return resultFormattedProperly;
+            return result.SingleOrDefault();
         }
 
         /// <summary>
@@ -53,9 +51,7 @@ namespace Fab2ApprovalSystem.DMO
             var result = db.Query<LoginModel>(
                 "SELECT FirstName + ' ' + LastName AS FullName, * FROM Users WHERE UserID = @UserID ", new { UserID = userID }).Take(1);
 
-            var resultFormattedProperly = result.SingleOrDefault();
-
-            return resultFormattedProperly;
+            return result.SingleOrDefault();
         }
 
         internal void UpdateUser(LoginModel model)
@@ -97,8 +93,7 @@ namespace Fab2ApprovalSystem.DMO
             p.Add("@Email", model.Email);
             p.Add("@IsAdmin", model.IsAdmin);
             db.Execute("InsertUsers", p, commandType: CommandType.StoredProcedure);
-            var value = p.Get<int>("@UserID");
-            model.UserID = value;
+            model.UserID = p.Get<int>("@UserID");
         }
         internal void UpdateInsertITARAccess(string userID, string hasITARAccess)
         {
