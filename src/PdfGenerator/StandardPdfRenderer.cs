@@ -2,7 +2,6 @@ using System.IO;
 using System.Web;
 using iTextSharp.text;
 using iTextSharp.text.html.simpleparser;
-using HTMLWorker = iTextSharp.text.html.simpleparser.HtmlWorker;
 using iTextSharp.text.pdf;
 
 
@@ -29,7 +28,7 @@ namespace Fab2ApprovalSystem.PdfGenerator
 
                     using (var reader = new StringReader(htmlText))
                     {
-                        using (var worker = new HTMLWorker(document))
+                        using (var worker = new HtmlWorker(document))
                         {
                             worker.Parse(reader);
                         }
