@@ -5,13 +5,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
 {
     public class IdentityUser
     {
-        public string Id { get; set; }
-
-        public string UserName { get; set; }
-
-        public string PasswordHash { get; set; }
-
-        public string SecurityStamp { get; set; }
     }
 
     public class IdentityDbContext<TUser> : DbContext
@@ -21,7 +14,5 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             : base(nameOrConnectionString)
         {
         }
-
-        public virtual DbSet<TUser> Users { get; set; }
     }
 }
