@@ -24,8 +24,9 @@ namespace SqlServer
         private static readonly Regex FourPartName = new Regex(
             @"(?:\[[^\]]+\]|\w+)\.(?:\[[^\]]+\]|\w+)\.(?:\[[^\]]*\]|\w*)\.(?:\[(\w+)\]|(\w+))", Options);
 
-        // WorkflowDMO.LotDisposition/.LotTravelerAndApprove/.TECNCancelledExpired `FROM [SubRoleCategory]`, `FROM [ScrapLot] S`, LotTravelerDMO
-        // `[OPDESC]`, `[AREA]`, `[MP_PART_NUMBER]`: [name] -> name.
+        // WorkflowDMO.LotDisposition, .LotTravelerAndApprove and .TECNCancelledExpired
+        // `FROM [SubRoleCategory]`, `FROM [ScrapLot] S`, LotTravelerDMO `[OPDESC]`, `[AREA]`,
+        // `[MP_PART_NUMBER]`: [name] -> name.
         private static readonly Regex BracketName = new Regex(@"\[([A-Za-z_]\w*)\]", Options);
 
         // WorkflowDMO.PartsRequestAndSteps `SELECT dbo.fnPartsRequestGetSubRolesForNextStep(@PRNumber)`,
