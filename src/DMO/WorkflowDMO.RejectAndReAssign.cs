@@ -87,16 +87,16 @@ namespace Fab2ApprovalSystem.DMO
             string[] users = userIDs.Split('~');
             for (int i = 0; i < users.Length; i++)
             {
-                var parameters1 = new DynamicParameters();
-                parameters1.Add("@IssueID", issueID);
-                parameters1.Add("@Step", step);
-                parameters1.Add("@UserID", users[i]);
-                parameters1.Add("@DocumentTypeID", documentType);
-                parameters1.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
-                db.Execute("InsertdAdditionalApproval", parameters1, commandType: CommandType.StoredProcedure);
+                var parameters = new DynamicParameters();
+                parameters.Add("@IssueID", issueID);
+                parameters.Add("@Step", step);
+                parameters.Add("@UserID", users[i]);
+                parameters.Add("@DocumentTypeID", documentType);
+                parameters.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
+                db.Execute("InsertdAdditionalApproval", parameters, commandType: CommandType.StoredProcedure);
                 // Every call appends its e-mail plus '~', so the result always ends with '~'. Two
                 // users give "a~b~"; a null output contributes only the separator.
-                temp = temp + parameters1.Get<string>("@Email") + "~";
+                temp = temp + parameters.Get<string>("@Email") + "~";
             }
 
             return temp;
@@ -112,32 +112,32 @@ namespace Fab2ApprovalSystem.DMO
             {
                 // A new parameter set per user keeps one call's @Email output from feeding the
                 // next call's input.
-                var parameters1 = new DynamicParameters();
-                parameters1.Add("@ECNNumber", ecnNumber);
-                parameters1.Add("@Step", step);
-                parameters1.Add("@UserID", users[i]);
-                parameters1.Add("@DocumentTypeID", documentType);
+                var parameters = new DynamicParameters();
+                parameters.Add("@ECNNumber", ecnNumber);
+                parameters.Add("@Step", step);
+                parameters.Add("@UserID", users[i]);
+                parameters.Add("@DocumentTypeID", documentType);
                 // The sub-role category is what separates engineering approvers from the
                 // operations approvers added by the second loop.
-                parameters1.Add("@SubRoleCategoryName", "Engineering");
-                parameters1.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
-                db.Execute("ECNInsertEmergencyECNApprovers", parameters1, commandType: CommandType.StoredProcedure);
-                temp = temp + parameters1.Get<string>("@Email") + "~";
+                parameters.Add("@SubRoleCategoryName", "Engineering");
+                parameters.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
+                db.Execute("ECNInsertEmergencyECNApprovers", parameters, commandType: CommandType.StoredProcedure);
+                temp = temp + parameters.Get<string>("@Email") + "~";
             }
 
             // Engineering e-mails come first in the result, then operations, each followed by '~'.
             users = opUserIDs.Split('~');
             for (int i = 0; i < users.Length; i++)
             {
-                var parameters1 = new DynamicParameters();
-                parameters1.Add("@ECNNumber", ecnNumber);
-                parameters1.Add("@Step", step);
-                parameters1.Add("@UserID", users[i]);
-                parameters1.Add("@DocumentTypeID", documentType);
-                parameters1.Add("@SubRoleCategoryName", "Operations");
-                parameters1.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
-                db.Execute("ECNInsertEmergencyECNApprovers", parameters1, commandType: CommandType.StoredProcedure);
-                temp = temp + parameters1.Get<string>("@Email") + "~";
+                var parameters = new DynamicParameters();
+                parameters.Add("@ECNNumber", ecnNumber);
+                parameters.Add("@Step", step);
+                parameters.Add("@UserID", users[i]);
+                parameters.Add("@DocumentTypeID", documentType);
+                parameters.Add("@SubRoleCategoryName", "Operations");
+                parameters.Add("@Email", email, DbType.String, ParameterDirection.InputOutput);
+                db.Execute("ECNInsertEmergencyECNApprovers", parameters, commandType: CommandType.StoredProcedure);
+                temp = temp + parameters.Get<string>("@Email") + "~";
             }
 
             return temp;

@@ -34,21 +34,21 @@ namespace Fab2ApprovalSystem.Misc
 
             try
             {
-                string fp1 = _TemplatesPath + FileName;
-                if (!new FileInfo(HttpContext.Current.Server.MapPath(fp1)).Exists)
+                string filePath = _TemplatesPath + FileName;
+                if (!new FileInfo(HttpContext.Current.Server.MapPath(filePath)).Exists)
                 {
                     throw new Exception("Could Not Find the file : " + FileName + " in the location " + _TemplatesPath);
                 }
 
                 // Reads with code page 1256 rather than the StreamReader default, so templates
                 // must be saved in that encoding or non-ASCII characters will be garbled.
-                var sr = new StreamReader(HttpContext.Current.Server.MapPath(fp1), Encoding.GetEncoding(1256));
+                var sr = new StreamReader(HttpContext.Current.Server.MapPath(filePath), Encoding.GetEncoding(1256));
                 s = sr.ReadToEnd();
                 sr.Close();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                throw new Exception("Error Reading File." + e1.Message);
+                throw new Exception("Error Reading File." + ex.Message);
             }
             return s;
         }
@@ -79,9 +79,9 @@ namespace Fab2ApprovalSystem.Misc
             {
                 smtp.Send(e);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Console.WriteLine("Exception caught in CreateTestMessage2(): {0}", ex1.ToString());
+                Console.WriteLine("Exception caught in CreateTestMessage2(): {0}", ex.ToString());
             }
         }
 
@@ -139,9 +139,9 @@ namespace Fab2ApprovalSystem.Misc
             {
                 smtp.Send(e);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Console.WriteLine("Exception caught in CreateTestMessage2(): {0}", ex1.ToString());
+                Console.WriteLine("Exception caught in CreateTestMessage2(): {0}", ex.ToString());
             }
         }
 
@@ -265,9 +265,9 @@ namespace Fab2ApprovalSystem.Misc
                     SendEmail(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body);
                 }
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;
@@ -290,9 +290,9 @@ namespace Fab2ApprovalSystem.Misc
                 else
                     SendEmailWithAttachment(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body, attachmentPath);
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;
@@ -325,9 +325,9 @@ namespace Fab2ApprovalSystem.Misc
                 else
                     SendEmailWithAttachment(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body, attachmentPath);
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;
@@ -348,9 +348,9 @@ namespace Fab2ApprovalSystem.Misc
                 else
                     SendEmailWithAttachments(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body, attachments);
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;
@@ -377,9 +377,9 @@ namespace Fab2ApprovalSystem.Misc
                 else
                     SendEmailWithAttachments(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body, attachments);
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;
@@ -408,9 +408,9 @@ namespace Fab2ApprovalSystem.Misc
                     SendEmail(SenderEmail, SenderName, RecepientEmail, CC, !String.IsNullOrEmpty(Subject) ? Subject : _subject, body);
                 }
             }
-            catch (Exception ep1)
+            catch (Exception ex)
             {
-                throw ep1;
+                throw ex;
             }
 
             return body;

@@ -138,10 +138,10 @@ namespace Fab2ApprovalSystem.Misc
             NA_Container = System.Configuration.ConfigurationManager.AppSettings["NAContainer"];
             NA_Domain = System.Configuration.ConfigurationManager.AppSettings["NADomain"];
 
-            using (var context1 = new PrincipalContext(ContextType.Domain, EC_Domain))
-            using (var context2 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
-            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup))
-            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID))
+            using (var ecContext = new PrincipalContext(ContextType.Domain, EC_Domain))
+            using (var userContext = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
+            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(ecContext, EC_ADGroup))
+            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(userContext, userID))
             {
                 if (userPrincipal == null)
                     return false;
@@ -163,10 +163,10 @@ namespace Fab2ApprovalSystem.Misc
             BRIRARA_Container = System.Configuration.ConfigurationManager.AppSettings["BRIRARAContainer"];
             BRIRARA_Domain = System.Configuration.ConfigurationManager.AppSettings["BRIRARADomain"];
 
-            using (var context1 = new PrincipalContext(ContextType.Domain, EC_Domain))
-            using (var context2 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
-            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(context1, EC_ADGroup))
-            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context2, userID))
+            using (var ecContext = new PrincipalContext(ContextType.Domain, EC_Domain))
+            using (var userContext = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
+            using (GroupPrincipal ecPrincipalGroup = GroupPrincipal.FindByIdentity(ecContext, EC_ADGroup))
+            using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(userContext, userID))
             {
                 if (userPrincipal == null)
                     return false;
@@ -188,8 +188,8 @@ namespace Fab2ApprovalSystem.Misc
 
             try
             {
-                using (var context1 = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
-                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID))
+                using (var userContext = new PrincipalContext(ContextType.Domain, NA_Domain, NA_Container, ContextOptions.Negotiate, userID, pwd))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(userContext, userID))
                 {
                     if (userPrincipal == null)
                         return false;
@@ -215,8 +215,8 @@ namespace Fab2ApprovalSystem.Misc
 
             try
             {
-                using (var context1 = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
-                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context1, userID))
+                using (var userContext = new PrincipalContext(ContextType.Domain, BRIRARA_Domain, BRIRARA_Container, ContextOptions.Negotiate, userID, pwd))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(userContext, userID))
                 {
                     if (userPrincipal == null)
                         return false;
