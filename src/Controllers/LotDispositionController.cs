@@ -157,14 +157,14 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult Edit(int issueID)
         {
-            int needToRefresh = 1;
+            int isITAR = 1;
             try
             {
                 LotDisposition lotDispo = new LotDisposition();
 
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out needToRefresh, (int)Session["UserID"]);
+                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
 
-                if (needToRefresh == 0)
+                if (isITAR == 0)
                 {
                     return View("UnAuthorizedAccess");
                 }
@@ -196,7 +196,7 @@ namespace Fab2ApprovalSystem.Controllers
                     
                     if (ViewBag.IsApprover == "true" || (bool)Session["IsAdmin"] || ((int)Session["UserID"]) == lotDispo.OriginatorID)
                     {
-                        lotDispo = ldDMO.GetLotDispositionItem(issueID, out needToRefresh, (int)Session["UserID"]);
+                        lotDispo = ldDMO.GetLotDispositionItem(issueID, out isITAR, (int)Session["UserID"]);
 
                         if (lotDispo.RecordLockIndicator && (lotDispo.RecordLockedBy == (int)Session["UserID"]))
                         {
@@ -255,7 +255,7 @@ namespace Fab2ApprovalSystem.Controllers
                         return RedirectToAction("ReadOnly", new { issueID = issueID });
                     }
 
-                    lotDispo = ldDMO.GetLotDispositionItem(issueID, out needToRefresh, (int)Session["UserID"]);
+                    lotDispo = ldDMO.GetLotDispositionItem(issueID, out isITAR, (int)Session["UserID"]);
 
                     PopulateLotStatusOptions();
                     ViewBag.OriginatorList = ldDMO.GetUserList();
@@ -320,11 +320,11 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult ReadOnly(int issueID)
         {
-            int needToRefresh = 1;
+            int isITAR = 1;
             try
             {
                 LotDisposition lotDispo = new LotDisposition();
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out needToRefresh, (int)Session["UserID"]);
+                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
                 PopulateLotStatusOptions();
                 ViewBag.OriginatorList = ldDMO.GetUserList();
                 ViewBag.deps = ldDMO.GetDepartments();
@@ -353,11 +353,11 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult EditStep(int issueID)
         {
-            int needToRefresh = 1;
+            int isITAR = 1;
             try
             {
                 LotDisposition lotDispo = new LotDisposition();
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out needToRefresh, (int)Session["UserID"]);
+                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
                 ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, 1).Find(al => al.UserID == (int)Session["UserID"]);
 
 
@@ -372,7 +372,7 @@ namespace Fab2ApprovalSystem.Controllers
 
                 if (ViewBag.IsApprover == "true" || (bool)Session["IsAdmin"])
                 {
-                    lotDispo = ldDMO.GetLotDispositionItem(issueID, out needToRefresh, (int)Session["UserID"]);
+                    lotDispo = ldDMO.GetLotDispositionItem(issueID, out isITAR, (int)Session["UserID"]);
 
                     if (lotDispo.RecordLockIndicator && (lotDispo.RecordLockedBy == (int)Session["UserID"]))
                     {
@@ -823,11 +823,11 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void Approve(int issueID, byte currentStep, string comments)
         {
-            int needToRefresh = 1;
+            int isITAR = 1;
             try
             {
                 bool isHold = false;
-                LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out needToRefresh, (int)Session["UserID"]);
+                LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
                 bool status = wfDMO.Approve(issueID, currentStep, comments, out isHold, (int)Session["UserID"], (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition, lotDispo.WorkFlowNumber);
 
                 while (status && !isHold)

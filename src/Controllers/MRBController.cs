@@ -97,17 +97,17 @@ namespace Fab2ApprovalSystem.Controllers
         {
             MRB mrb = new MRB();
 
-            int readOnly = 1;
+            int isITAR = 1;
 
             ViewBag.Status = "Pending";
             ViewBag.IsApprover = "false";
             ViewBag.IsCloser = "false";
             
             PopulateCloseToQDB();
-            mrb = mrbDMO.GetMRBItem(issueID, out readOnly, (int)Session["UserID"]);
+            mrb = mrbDMO.GetMRBItem(issueID, out isITAR, (int)Session["UserID"]);
             ViewBag.UserList = mrbDMO.GetUserList();
 
-            if (readOnly == 0)
+            if (isITAR == 0)
             {
                 return View("UnAuthorizedAccess");
             }
@@ -170,13 +170,13 @@ namespace Fab2ApprovalSystem.Controllers
 
             MRB mrb = new MRB();
 
-            int readOnly = 1;
+            int isITAR = 1;
 
             try
             {
-                mrb = mrbDMO.GetMRBItem(issueID, out readOnly, (int)Session["UserID"]);
+                mrb = mrbDMO.GetMRBItem(issueID, out isITAR, (int)Session["UserID"]);
 
-                if (readOnly == 0)
+                if (isITAR == 0)
                 {
                     return View("UnAuthorizedAccess");
                 }
@@ -869,10 +869,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void Approve(int issueID, byte currentStep, string comments)
         {
-            int readOnly = 1;
+            int isITAR = 1;
             MRB mrbObj = new MRB();
 
-            mrbObj = mrbDMO.GetMRBItem(issueID, out readOnly, (int)Session["UserID"]);
+            mrbObj = mrbDMO.GetMRBItem(issueID, out isITAR, (int)Session["UserID"]);
 
             try
             {
