@@ -826,14 +826,14 @@ namespace Fab2ApprovalSystem.Controllers
             int isITAR = 1;
             try
             {
-                bool isHold = false;
+                bool lastStep = false;
                 LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
-                bool status = wfDMO.Approve(issueID, currentStep, comments, out isHold, (int)Session["UserID"], (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition, lotDispo.WorkFlowNumber);
+                bool status = wfDMO.Approve(issueID, currentStep, comments, out lastStep, (int)Session["UserID"], (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition, lotDispo.WorkFlowNumber);
 
-                while (status && !isHold)
+                while (status && !lastStep)
                 {
                     currentStep++;
-                    status = wfDMO.Approve(issueID, currentStep, comments, out isHold, (int)Session["UserID"], (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition, lotDispo.WorkFlowNumber);
+                    status = wfDMO.Approve(issueID, currentStep, comments, out lastStep, (int)Session["UserID"], (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition, lotDispo.WorkFlowNumber);
                     NotifyApprovers(issueID, currentStep);
                 }
             }

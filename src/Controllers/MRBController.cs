@@ -876,14 +876,14 @@ namespace Fab2ApprovalSystem.Controllers
 
             try
             {
-                bool closingAuthority = false;
-                bool approved = wfDMO.Approve(issueID, currentStep, comments, out closingAuthority, (int)Session["UserID"], (int)DocumentTypes.MRB, mrbObj.WorkFlowNumber);
+                bool lastStep = false;
+                bool approved = wfDMO.Approve(issueID, currentStep, comments, out lastStep, (int)Session["UserID"], (int)DocumentTypes.MRB, mrbObj.WorkFlowNumber);
 
-                while (approved && !closingAuthority)
+                while (approved && !lastStep)
                 {
                     currentStep++;
                     
-                    approved = wfDMO.Approve(issueID, currentStep, comments, out closingAuthority, (int)Session["UserID"], (int)DocumentTypes.MRB, mrbObj.WorkFlowNumber);
+                    approved = wfDMO.Approve(issueID, currentStep, comments, out lastStep, (int)Session["UserID"], (int)DocumentTypes.MRB, mrbObj.WorkFlowNumber);
                     NotifyApprovers(issueID, currentStep);
                 }
             }
