@@ -998,18 +998,18 @@ namespace Fab2ApprovalSystem.Controllers
                                 return Json(new { Error = true, ex = "FTP Upload Error" }, JsonRequestBehavior.AllowGet);
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            string str_err1 = ex1.Message.ToString().Trim().Length > 500 ? "MRB =" + mrbNumber.ToString() + " FTPToSPN(): SendMRBHoldFlagToSPN(mrbNumber) - FTP Upload Error " + ex1.Message.ToString().Substring(0, 250) : ex1.Message.ToString();
+                            string str_err = ex.Message.ToString().Trim().Length > 500 ? "MRB =" + mrbNumber.ToString() + " FTPToSPN(): SendMRBHoldFlagToSPN(mrbNumber) - FTP Upload Error " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                             EventLogDMO.Add(new WinEventLog()
                             {
                                 IssueID = -1,
                                 UserID = User.Identity.Name,
                                 DocumentType = "MRB",
                                 OperationType = "Error",
-                                Comments = str_err1
+                                Comments = str_err
                             });
-                            return Json(new { Error = true, ex = ex1.Message }, JsonRequestBehavior.AllowGet);
+                            return Json(new { Error = true, ex = ex.Message }, JsonRequestBehavior.AllowGet);
                         }
                     }
                 }
@@ -1091,16 +1091,16 @@ namespace Fab2ApprovalSystem.Controllers
                                 return false;
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            string str_err1 = ex1.Message.ToString().Trim().Length > 500 ? "MRB =" + guid.ToString() + " FTPToSPN(): FTP Upload Error " + ex1.Message.ToString().Substring(0, 250) : ex1.Message.ToString();
+                            string str_err = ex.Message.ToString().Trim().Length > 500 ? "MRB =" + guid.ToString() + " FTPToSPN(): FTP Upload Error " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                             EventLogDMO.Add(new WinEventLog()
                             {
                                 IssueID = -1,
                                 UserID = User.Identity.Name,
                                 DocumentType = "MRB",
                                 OperationType = "Error",
-                                Comments = str_err1
+                                Comments = str_err
                             });
                             return false;
                         }
