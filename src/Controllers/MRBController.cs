@@ -837,19 +837,18 @@ namespace Fab2ApprovalSystem.Controllers
             
             string templateFile = "MRBAssigned.txt";
             string toEmail = string.Empty;
-            string oldFileSubject = "MRB Assignment";
+            string subjectText = "MRB Assignment";
             string documentType = "MRB";
             
 
             foreach (string emailAddress in emailAddresses)
             {
-                oldFileSubject = "MRB Assignment";
-                EmailNotification emailNotification = new EmailNotification(oldFileSubject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
-                string[] subjectStrings = { mrbNumber.ToString(), mrbNumber.ToString(), GlobalVars.hostURL };
+                EmailNotification emailNotification = new EmailNotification(subjectText, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
+                string[] tokenValues = { mrbNumber.ToString(), mrbNumber.ToString(), GlobalVars.hostURL };
 
                 toEmail = emailAddress;
 
-                emailNotification.SendNotificationEmail(templateFile, GlobalVars.SENDER_EMAIL, documentType, toEmail, null, oldFileSubject, subjectStrings);
+                emailNotification.SendNotificationEmail(templateFile, GlobalVars.SENDER_EMAIL, documentType, toEmail, null, subjectText, tokenValues);
                 emails += emailAddress + ",";
             }
 
