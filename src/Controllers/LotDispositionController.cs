@@ -1038,13 +1038,13 @@ namespace Fab2ApprovalSystem.Controllers
         public void AddAdditionalApproval(int issueID, byte step, string userIDs)
         {
             string emailList = "";
-            string emailTemplateFileName = "";
+            string addedApproverEmails = "";
             string toEmail = string.Empty;
             string subjectText = "";
 
             try
             {
-                emailTemplateFileName = wfDMO.AddAdditionalApproval(issueID, userIDs, step, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition);
+                addedApproverEmails = wfDMO.AddAdditionalApproval(issueID, userIDs, step, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition);
             }
             catch (Exception ex)
             {
@@ -1067,8 +1067,8 @@ namespace Fab2ApprovalSystem.Controllers
                 throw new Exception(ex.Message);
             }
 
-            string[] addEmail = emailTemplateFileName.ToString().Split('~');
-            emailTemplateFileName = "LotDispositionAssigned.txt";
+            string[] addEmail = addedApproverEmails.Split('~');
+            string emailTemplateFileName = "LotDispositionAssigned.txt";
 
             string emailType = "LotDisposition";
 
@@ -1116,7 +1116,6 @@ namespace Fab2ApprovalSystem.Controllers
 
                 foreach (string email in approverAssignmentEmailList)
                 {
-                    subjectText = "Lot Disposition Assignment";
                     EmailNotification en = new EmailNotification(subjectText, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] tokenValues = { issueID.ToString(), issueID.ToString(), GlobalVars.hostURL };
 
@@ -1171,7 +1170,6 @@ namespace Fab2ApprovalSystem.Controllers
             string emailType = "LotDisposition";
             foreach (string email in orginatorEmailList)
             {
-                subjectText = "Lot Disposition Rejection";
                 EmailNotification en = new EmailNotification(subjectText, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] tokenValues = { issueID.ToString(), issueID.ToString(), GlobalVars.hostURL, Session["UserName"].ToString() };
 
