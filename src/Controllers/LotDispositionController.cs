@@ -66,14 +66,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public JsonResult AddLot(Lot lot)
         {
-            Lot item = lot;
-            MRB_DMO mrbDMO = new MRB_DMO();
-            IssueWithExistingLotsViewModel openIssueWithExistingLotsViewModel = new IssueWithExistingLotsViewModel();
-
             try
             {
-                lot.LotStatusOption.LotStatusOptionID = item.LotStatusOptionID;
-                lot.LotStatusOption.LotStatusOption = item.LotStatusOptionName;
+                lot.LotStatusOption.LotStatusOptionID = lot.LotStatusOptionID;
+                lot.LotStatusOption.LotStatusOption = lot.LotStatusOptionName;
                 
                 ldDMO.InsertLot(lot, false);
 
@@ -92,17 +88,16 @@ namespace Fab2ApprovalSystem.Controllers
                 string eventDescription = ex.Message.ToString().Trim().Length > 500 ? "IssueID=" + lot.IssueID.ToString() + "  " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
 
                 Functions.WriteEvent(User.Identity.Name + "\r\n" + " Add Lot Disposition" + "\r\n" + message, EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog { IssueID=item.IssueID, UserID = User.Identity.Name, DocumentType = "Lot Disposition", OperationType = "Error", Comments = eventDescription });
+                EventLogDMO.Add(new WinEventLog { IssueID=lot.IssueID, UserID = User.Identity.Name, DocumentType = "Lot Disposition", OperationType = "Error", Comments = eventDescription });
 
                 throw new Exception(ex.Message);
             }
             
-            return Json(item, JsonRequestBehavior.AllowGet);
+            return Json(lot, JsonRequestBehavior.AllowGet);
         }
 
         public JsonResult AddLots(string lotNumbers, int issueID)
         {
-            MRB_DMO mrbDMO = new MRB_DMO();
             IssueWithExistingLotsViewModel openIssueWithExistingLotsViewModel = new IssueWithExistingLotsViewModel();
 
             try
@@ -160,9 +155,7 @@ namespace Fab2ApprovalSystem.Controllers
             int isITAR = 1;
             try
             {
-                LotDisposition lotDispo = new LotDisposition();
-
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
+                LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
 
                 if (isITAR == 0)
                 {
@@ -323,8 +316,7 @@ namespace Fab2ApprovalSystem.Controllers
             int isITAR = 1;
             try
             {
-                LotDisposition lotDispo = new LotDisposition();
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
+                LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
                 PopulateLotStatusOptions();
                 ViewBag.OriginatorList = ldDMO.GetUserList();
                 ViewBag.deps = ldDMO.GetDepartments();
@@ -356,8 +348,7 @@ namespace Fab2ApprovalSystem.Controllers
             int isITAR = 1;
             try
             {
-                LotDisposition lotDispo = new LotDisposition();
-                lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
+                LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
                 ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, 1).Find(al => al.UserID == (int)Session["UserID"]);
 
 
@@ -1257,7 +1248,6 @@ namespace Fab2ApprovalSystem.Controllers
         {
 
 
-            MRB_DMO mrbDMO = new MRB_DMO();
             string filepath = "";
             try
             {
