@@ -47,7 +47,6 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult Create()
         {
             MRB mrb = new MRB();
-            MRB_DMO mrbDMO = new MRB_DMO();
             
             mrb.OriginatorID = (int)Session["UserID"];
             mrbDMO.InsertMRB(mrb);
@@ -95,7 +94,7 @@ namespace Fab2ApprovalSystem.Controllers
         // GET: /MRB/Edit/5
         public ActionResult Edit(int issueID)
         {
-            MRB mrb = new MRB();
+            MRB mrb;
 
             int isITAR = 1;
 
@@ -168,7 +167,7 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult ReadOnly(int issueID)
         {
 
-            MRB mrb = new MRB();
+            MRB mrb;
 
             int isITAR = 1;
 
@@ -288,7 +287,6 @@ namespace Fab2ApprovalSystem.Controllers
 
         public JsonResult AddLot(Lot lot)
         {
-            Lot _lot = lot;
             try
             {
                 bool lotNumberExists;
@@ -296,11 +294,11 @@ namespace Fab2ApprovalSystem.Controllers
             }
             catch(Exception ex)
             {
-                string str_err = ex.Message.ToString().Trim().Length > 500 ? "IssueID=" + _lot.IssueID.ToString() + "  " + ex.Message.ToString().Substring(0,250) : ex.Message.ToString();
+                string str_err = ex.Message.ToString().Trim().Length > 500 ? "IssueID=" + lot.IssueID.ToString() + "  " + ex.Message.ToString().Substring(0,250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Add Lot Disposition\r\n" + ex.Message.ToString(), EventLogEntryType.Error);
                 EventLogDMO.Add(new WinEventLog()
                 {
-                    IssueID = _lot.IssueID,
+                    IssueID = lot.IssueID,
                     UserID = User.Identity.Name,
                     DocumentType = "MRB",
                     OperationType = "Error",
@@ -310,7 +308,7 @@ namespace Fab2ApprovalSystem.Controllers
                 throw new Exception(ex.Message);                
             }
 
-            return Json(_lot, JsonRequestBehavior.AllowGet);
+            return Json(lot, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult AddLots(string lotNumbers, int mrbNumber)
@@ -869,9 +867,7 @@ namespace Fab2ApprovalSystem.Controllers
         public void Approve(int issueID, byte currentStep, string comments)
         {
             int isITAR = 1;
-            MRB mrbObj = new MRB();
-
-            mrbObj = mrbDMO.GetMRBItem(issueID, out isITAR, (int)Session["UserID"]);
+            MRB mrbObj = mrbDMO.GetMRBItem(issueID, out isITAR, (int)Session["UserID"]);
 
             try
             {
@@ -960,11 +956,8 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 
-                string lot;
-
-                foreach (string mrbLot in mrbDMO.GetMRBHoldLots(mrbNumber))
+                foreach (string lot in mrbDMO.GetMRBHoldLots(mrbNumber))
                 {
-                    lot = mrbLot;
                     if (null != lot)
                     {
                         sb.Append(lot.Trim() + Environment.NewLine);
