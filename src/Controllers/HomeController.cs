@@ -301,7 +301,7 @@ namespace Fab2ApprovalSystem.Controllers
         }
         public void DelegateDocumentApproval(int issueID, int delegateTo, string ecnTypeString, string title)
         {
-            string emailedTo = ""; ;
+            string emailedTo = "";
 
             int UserID = (int)Session["UserID"];
             try

@@ -107,7 +107,7 @@ namespace Fab2ApprovalSystem.DMO
         {
             // Callers see 2 if the query throws before the output parameter is read.
             isITAR = 2;
-            LotDisposition disposition = new LotDisposition();
+            LotDisposition disposition;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@UserID", userID);
@@ -138,7 +138,7 @@ namespace Fab2ApprovalSystem.DMO
         {
             // Same contract as GetLotDispositionItem, against the read-only procedure.
             isITAR = 2;
-            LotDisposition disposition = new LotDisposition();
+            LotDisposition disposition;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@IssueID", issueID);
             parameters.Add("@UserID", userID);
@@ -189,7 +189,6 @@ namespace Fab2ApprovalSystem.DMO
             using (var transaction = new TransactionScope())
             {
                 db.Open();
-                parameters = new DynamicParameters();
                 // InputOutput, so the procedure's generated IssueID comes back here and is then
                 // used as the key for the department rows.
                 parameters.Add("@IssueID", lotDispo.IssueID, DbType.Int32, ParameterDirection.InputOutput);
@@ -244,7 +243,6 @@ namespace Fab2ApprovalSystem.DMO
             using (var transaction = new TransactionScope())
             {
                 db.Open();
-                parameters = new DynamicParameters();
                 parameters.Add("@IssueID", lotDispo.IssueID);
                 parameters.Add("@Title", lotDispo.Title);
                 parameters.Add("@IssueDescription", lotDispo.IssueDescription);
@@ -455,7 +453,7 @@ namespace Fab2ApprovalSystem.DMO
             {
                 scrap.ScrapCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount;   
                 scrap.ReleaseCount = 0;
-                lot.ScrapCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount; ;
+                lot.ScrapCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount;
                 lot.ReleaseCount = 0;                
             }
             else if (lot.LotStatusOption.LotStatusOptionID == 7 || lot.LotStatusOption.LotStatusOptionID == 3)

@@ -35,7 +35,6 @@ namespace Fab2ApprovalSystem.DMO
         {
             var dbArgs = new DynamicParameters();
 
-            dbArgs = new DynamicParameters();
             // The parameter is InputOutput, so the value passed in is sent to the procedure and
             // replaced by the number it returns.
             dbArgs.Add("@MRBNumber", mrb.MRBNumber, DbType.Int32, ParameterDirection.InputOutput);
@@ -57,7 +56,6 @@ namespace Fab2ApprovalSystem.DMO
             using (TransactionScope transactionScope = new TransactionScope())
             {
                 db.Open();
-                dbArgs = new DynamicParameters();
                 dbArgs.Add("@MRBNumber", mrb.MRBNumber);
                 dbArgs.Add("@Title", mrb.Title);
                 dbArgs.Add("@MRBRaisedAreaID", mrb.MRBRaisedAreaID);
@@ -149,7 +147,7 @@ namespace Fab2ApprovalSystem.DMO
         internal MRB GetMRBItem(int mrbNumber, out int isITAR, int userID)
         {
             isITAR = 2;
-            MRB mrb = new MRB();
+            MRB mrb;
             var dbArgs = new DynamicParameters();
             dbArgs.Add("@MRBNumber", mrbNumber);
             dbArgs.Add("@UserID", userID);
@@ -484,8 +482,6 @@ namespace Fab2ApprovalSystem.DMO
 
         internal IEnumerable<Lot> GetLotsToFindNewChildLots(int mrbNumber)
         {
-            var dbArgs = new DynamicParameters();
-            dbArgs.Add("@MRBNumber", mrbNumber);
             return db.Query<Lot>("SELECT MRBNumber, LotNumber, DispoType, IsDirty FROM MRBLotsToBeSentToSPN " +
                                  "WHERE MRBNumber = @MRBNumber ORDER BY LotNumber", new { MRBNumber = mrbNumber });
         }
