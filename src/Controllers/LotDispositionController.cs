@@ -170,7 +170,7 @@ namespace Fab2ApprovalSystem.Controllers
 
                 if (lotDispo.CurrentStep == 1)
                 {
-                    ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, 1).Find(al => al.UserID == (int)Session["UserID"]);
+                    ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition).Find(al => al.UserID == (int)Session["UserID"]);
 
                     if(approver == null)
                     {
@@ -215,7 +215,7 @@ namespace Fab2ApprovalSystem.Controllers
                 else if (lotDispo.CurrentStep > 1)
                 {
 
-                    ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, 1).Find(al => al.UserID == (int)Session["UserID"]);
+                    ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition).Find(al => al.UserID == (int)Session["UserID"]);
 
                     if (approver == null)
                     {
@@ -349,7 +349,7 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 LotDisposition lotDispo = ldDMO.GetLotDispositionItemForRead(issueID, out isITAR, (int)Session["UserID"]);
-                ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, 1).Find(al => al.UserID == (int)Session["UserID"]);
+                ApproversListViewModel approver = MiscDMO.GetPendingApproversListByDocument(issueID, lotDispo.CurrentStep, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition).Find(al => al.UserID == (int)Session["UserID"]);
 
 
                 if (approver == null)
@@ -1098,7 +1098,7 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 string emailList = "";
-                List<string> approverAssignmentEmailList = MiscDMO.GetApproverEmailListByDocument(issueID, currentStep, 1).Distinct().ToList();
+                List<string> approverAssignmentEmailList = MiscDMO.GetApproverEmailListByDocument(issueID, currentStep, (int)Fab2ApprovalSystem.Constants.WorkflowType.LotDisposition).Distinct().ToList();
                 string emailTemplateFileName = "LotDispositionAssigned.txt";
                 string toEmail = string.Empty;
                 string subjectText = "Lot Disposition Assignment";

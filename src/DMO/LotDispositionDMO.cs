@@ -1,4 +1,5 @@
 using Dapper;
+using Fab2ApprovalSystem.Misc;
 using Fab2ApprovalSystem.Models;
 using Fab2ApprovalSystem.ViewModels;
 using iTextSharp.text;
@@ -880,7 +881,7 @@ namespace Fab2ApprovalSystem.DMO
         {
             // Sub-role items are fetched for document type 1, the same type passed to the submit
             // procedure below. The two values must stay in step.
-            string subRoleCategories = wfDMO.GetSubRoleItems(issueID, 1);
+            string subRoleCategories = wfDMO.GetSubRoleItems(issueID, (int)GlobalVars.DocumentType.LotDisposition);
             int appoverCount = 0;
 
             DynamicParameters parameters = new DynamicParameters();
@@ -888,7 +889,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@UserID", userID);
             parameters.Add("@PERequired", peRequired);
             parameters.Add("@MRBRequired", mrbRequired);
-            parameters.Add("@DocumentTypeID", 1);
+            parameters.Add("@DocumentTypeID", (int)GlobalVars.DocumentType.LotDisposition);
             parameters.Add("@SubRoleCategoriesClause", subRoleCategories);
             // Output only. The approver count the procedure reports is the return value, and
             // callers can use zero to see that no approver was assigned.
