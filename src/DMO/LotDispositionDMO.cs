@@ -408,33 +408,33 @@ namespace Fab2ApprovalSystem.DMO
             {
                 if (property.Name.ToLower().StartsWith("lot") && property.Name.ToLower().EndsWith("state"))
                 {
-                    if (lot.LotStatusOption.LotStatusOptionID == 1)
+                    if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.Release)
                     {
-                        property.SetValue(scrap, (byte)1, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.Release, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 2)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.Scrap)
                     {
-                        property.SetValue(scrap, (byte)2, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.Scrap, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 3)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.NotAvailable)
                     {
-                        property.SetValue(scrap, (byte)3, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.NotAvailable, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 4)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.M_Suffix)
                     {
-                        property.SetValue(scrap, (byte)4, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.M_Suffix, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 5)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.Select_Wafers)
                     {
-                        property.SetValue(scrap, (byte)5, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.Select_Wafers, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 6)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.CloseToQDB)
                     {
-                        property.SetValue(scrap, (byte)6, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.CloseToQDB, null);
                     }
-                    else if (lot.LotStatusOption.LotStatusOptionID == 7)
+                    else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.SplitOffHold)
                     {
-                        property.SetValue(scrap, (byte)7, null);
+                        property.SetValue(scrap, (byte)GlobalVars.LotStatusOption.SplitOffHold, null);
                     }
                 }
             }
@@ -443,21 +443,21 @@ namespace Fab2ApprovalSystem.DMO
             // count neither. The count used is wafers when WaferCount is above zero, otherwise
             // dies. Other option IDs leave both counts at their defaults. The lot object is
             // updated too, so the caller sees the same counts that are written.
-            if (lot.LotStatusOption.LotStatusOptionID == 1 || lot.LotStatusOption.LotStatusOptionID == 4 || lot.LotStatusOption.LotStatusOptionID == 6)
+            if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.Release || lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.M_Suffix || lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.CloseToQDB)
             {
                 scrap.ScrapCount = 0;
                 scrap.ReleaseCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount;
                 lot.ScrapCount = 0;
                 lot.ReleaseCount = scrap.ReleaseCount;
             }
-            else if (lot.LotStatusOption.LotStatusOptionID == 2)
+            else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.Scrap)
             {
                 scrap.ScrapCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount;   
                 scrap.ReleaseCount = 0;
                 lot.ScrapCount = (lot.WaferCount > 0) ? lot.WaferCount : lot.DieCount;
                 lot.ReleaseCount = 0;                
             }
-            else if (lot.LotStatusOption.LotStatusOptionID == 7 || lot.LotStatusOption.LotStatusOptionID == 3)
+            else if (lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.SplitOffHold || lot.LotStatusOption.LotStatusOptionID == (int)GlobalVars.LotStatusOption.NotAvailable)
             {
                 scrap.ScrapCount = 0;
                 scrap.ReleaseCount = 0;
@@ -652,16 +652,16 @@ namespace Fab2ApprovalSystem.DMO
                     // Both counts equal WaferCount here, so release wins when they tie; e.g.
                     // WaferCount 0 with ReleaseCount 0 and ScrapCount 0 reaches this line only if
                     // one of them is above zero, and then yields 1.
-                    lotStatusValue = (lotStatus.ReleaseCount == lotStatus.WaferCount) ? 1 : 2;
+                    lotStatusValue = (lotStatus.ReleaseCount == lotStatus.WaferCount) ? (int)GlobalVars.LotStatusOption.Release : (int)GlobalVars.LotStatusOption.Scrap;
                     //To handle condition where close to quaratine happens with either release or scrap
                     if (lotStatus.CloseToQDBCount == lotStatus.WaferCount && (lotStatus.CloseToQDBCount > 0 || lotStatus.WaferCount > 0))
                     {
-                        lotStatusValue = 6;
+                        lotStatusValue = (int)GlobalVars.LotStatusOption.CloseToQDB;
                     }
                 }
                 else
                 {
-                    lotStatusValue = 5;
+                    lotStatusValue = (int)GlobalVars.LotStatusOption.Select_Wafers;
                 }
 
             }
@@ -673,16 +673,16 @@ namespace Fab2ApprovalSystem.DMO
                 {
                     if(lotStatus.SplitOfHoldCount > 0 || lotStatus.WaferCount > 0)
                     {
-                        lotStatusValue = 7;
+                        lotStatusValue = (int)GlobalVars.LotStatusOption.SplitOffHold;
                     }
                     else
                     {
-                        lotStatusValue = 5;
+                        lotStatusValue = (int)GlobalVars.LotStatusOption.Select_Wafers;
                     }
                 }
                 else
                 {
-                    lotStatusValue = 5;
+                    lotStatusValue = (int)GlobalVars.LotStatusOption.Select_Wafers;
                 }
             }
 
@@ -834,7 +834,7 @@ namespace Fab2ApprovalSystem.DMO
                 // Die-only lots are counted whole. Status 1, 4 or 6 moves the full die count and
                 // the full lot cost to release, replacing any wafer-based release cost worked out
                 // above for this lot.
-                if((lot.LotStatusOption == 1 || lot.LotStatusOption == 4 || lot.LotStatusOption == 6) && lot.TotalDieCount > 0)
+                if((lot.LotStatusOption == (int)GlobalVars.LotStatusOption.Release || lot.LotStatusOption == (int)GlobalVars.LotStatusOption.M_Suffix || lot.LotStatusOption == (int)GlobalVars.LotStatusOption.CloseToQDB) && lot.TotalDieCount > 0)
                 {
                     inReleaseDieCount = lot.TotalDieCount;
                     inReleaseTotalCost = lot.TotalCost;                    
@@ -843,7 +843,7 @@ namespace Fab2ApprovalSystem.DMO
                 // Status 2 moves the full die count and lot cost to scrap, replacing the
                 // wafer-based scrap cost. A lot can feed both scrap and release totals only
                 // through wafer counts.
-                if(lot.LotStatusOption == 2 && lot.TotalDieCount>0)
+                if(lot.LotStatusOption == (int)GlobalVars.LotStatusOption.Scrap && lot.TotalDieCount>0)
                 {
                     inScrapDieCount = lot.TotalDieCount;
                     inScrapTotalCost = lot.TotalCost;
