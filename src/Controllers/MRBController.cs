@@ -114,10 +114,10 @@ namespace Fab2ApprovalSystem.Controllers
 
             switch (mrb.ApprovalStatus)
             {
-                case 1:
+                case (int)GlobalVars.ApprovalOption.Approved:
                     ViewBag.Status = "Approved";
                     break;
-                case 7:
+                case (int)GlobalVars.ApprovalOption.Closed:
                     return RedirectToAction("ReadOnly", new { issueID = issueID });
             }
             ApproversListViewModel assignedApprover = MiscDMO.GetApproversListByDocument(issueID, mrb.CurrentStep, (int)DocumentTypes.MRB).Find(al => al.UserID == (int)Session["UserID"]);

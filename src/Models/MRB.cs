@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Fab2ApprovalSystem.Misc;
 
 namespace Fab2ApprovalSystem.Models
 {
@@ -111,8 +112,8 @@ namespace Fab2ApprovalSystem.Models
             {
                 switch (ApprovalStatus)
                 {
-                    case 0: return "PENDING";
-                    case 1: return "APPROVED";
+                    case (int)GlobalVars.ApprovalOption.Pending: return "PENDING";
+                    case (int)GlobalVars.ApprovalOption.Approved: return "APPROVED";
                     default: return "CLOSED";
                 }
             }
