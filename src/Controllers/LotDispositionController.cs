@@ -109,17 +109,17 @@ namespace Fab2ApprovalSystem.Controllers
 
                     foreach (string lot in lots)
                     {
-                        Lot mrbLot = new Lot();
-                        mrbLot.LotNumber = lot;
-                        mrbLot.IssueID = issueID;
-                        mrbLot.LotStatusOption.LotStatusOptionID = (int)Fab2ApprovalSystem.Constants.LotStatusOptions.QDB;
+                        Lot lotToAdd = new Lot();
+                        lotToAdd.LotNumber = lot;
+                        lotToAdd.IssueID = issueID;
+                        lotToAdd.LotStatusOption.LotStatusOptionID = (int)Fab2ApprovalSystem.Constants.LotStatusOptions.QDB;
                        
-                        ldDMO.InsertLot(mrbLot, true);
+                        ldDMO.InsertLot(lotToAdd, true);
 
-                        if (mrbLot.OpenIssueWithExistingLots != 0)
+                        if (lotToAdd.OpenIssueWithExistingLots != 0)
                         {
-                            openIssueWithExistingLotsViewModel.LotList = openIssueWithExistingLotsViewModel.LotList + mrbLot.LotNumber + Convert.ToChar("~").ToString();
-                            openIssueWithExistingLotsViewModel.IssuesList = openIssueWithExistingLotsViewModel.IssuesList + mrbLot.OpenIssueWithExistingLots.ToString() + Convert.ToChar("~").ToString();
+                            openIssueWithExistingLotsViewModel.LotList = openIssueWithExistingLotsViewModel.LotList + lotToAdd.LotNumber + Convert.ToChar("~").ToString();
+                            openIssueWithExistingLotsViewModel.IssuesList = openIssueWithExistingLotsViewModel.IssuesList + lotToAdd.OpenIssueWithExistingLots.ToString() + Convert.ToChar("~").ToString();
                         }
 
                     } // foreach

@@ -492,11 +492,11 @@ namespace Fab2ApprovalSystem.Controllers
                 foreach (var file in Lotfile)
                 {
 
-                    string sGuid = User.Identity.Name + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Second.ToString();
+                    string newFileName = User.Identity.Name + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Second.ToString();
                     IEnumerable<ExcelData.ExcelLotInfo> lotFromExcel;
                     try
                     {
-                        path = Path.Combine(ConfigurationManager.AppSettings["LotTempPipeLine"].ToString(), sGuid + "." + Path.GetExtension(file.FileName));
+                        path = Path.Combine(ConfigurationManager.AppSettings["LotTempPipeLine"].ToString(), newFileName + "." + Path.GetExtension(file.FileName));
                         file.SaveAs(path);
                         ExcelData ed = new ExcelData(path);
                         lotFromExcel = ed.ReadData();
