@@ -283,12 +283,12 @@ namespace Fab2ApprovalSystem.Controllers
             string[] strValues = { "0", "2", "8", "blue", "Blue", "Yellow", "Red, Green" };
             foreach (var strValue in strValues)
             {
-                GlobalVars.Colors situation;
-                if (Enum.TryParse(strValue, true, out situation))
+                GlobalVars.Colors color;
+                if (Enum.TryParse(strValue, true, out color))
                 {
-                    if (Enum.IsDefined(typeof(GlobalVars.Colors), situation) |
-                        situation.ToString().Contains(","))
-                        Console.WriteLine("Converted '{0}' to {1}.", strValue, situation.ToString());
+                    if (Enum.IsDefined(typeof(GlobalVars.Colors), color) |
+                        color.ToString().Contains(","))
+                        Console.WriteLine("Converted '{0}' to {1}.", strValue, color.ToString());
                     else
                         Console.WriteLine("{0} is not an underlying value of the Colors enumeration.",
                                           strValue);
