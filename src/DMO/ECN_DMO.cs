@@ -2,6 +2,7 @@ using Dapper;
 using Fab2ApprovalSystem.Models;
 using Fab2ApprovalSystem.Utilities;
 using Fab2ApprovalSystem.ViewModels;
+using Fab2ApprovalSystem.Misc;
 using eDocTypes = Fab2ApprovalSystem.Misc.GlobalVars.DocumentType;
 using System;
 using System.Collections.Generic;
@@ -28,7 +29,6 @@ namespace Fab2ApprovalSystem.DMO
         {
             DynamicParameters parameters = new DynamicParameters();
 
-            parameters = new DynamicParameters();
             // Dapper writes InputOutput parameters back, so the ECN number that ECNInsertItem
             // assigns is read from the same parameter after Execute.
             parameters.Add("@ECNNumber", ecn.ECNNumber, dbType: System.Data.DbType.Int32, direction: System.Data.ParameterDirection.InputOutput);
@@ -52,7 +52,6 @@ namespace Fab2ApprovalSystem.DMO
             using (TransactionScope scope = new TransactionScope())
             {
                 db.Open();
-                parameters = new DynamicParameters();
                 parameters.Add("@ECNNumber", ecn.ECNNumber);
                
                 parameters.Add("@Title", ecn.Title);
@@ -302,15 +301,14 @@ namespace Fab2ApprovalSystem.DMO
 
         public  int PCRBExists(int pcrb)
         {           
-            int missingPcrb = 0;
-            ECN ecn = new ECN();
+            int pcrbExists = 0;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@PCRB", pcrb);
-            parameters.Add("@Result", missingPcrb, dbType: System.Data.DbType.Int32, direction: System.Data.ParameterDirection.InputOutput);
+            parameters.Add("@Result", pcrbExists, dbType: System.Data.DbType.Int32, direction: System.Data.ParameterDirection.InputOutput);
             db.Execute("ECNPCRBExists", parameters, commandType: System.Data.CommandType.StoredProcedure);
 
-            missingPcrb = parameters.Get<int>("@Result");
-            return missingPcrb;
+            pcrbExists = parameters.Get<int>("@Result");
+            return pcrbExists;
         }
 
         internal ECN GetECNForRead(int ecnNumber, out int isITAR, int userID)
@@ -402,14 +400,11 @@ namespace Fab2ApprovalSystem.DMO
         }
         internal ECN GetECN(int ecnNumber)
         {
-            ECN ecn = new ECN();
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@ECNNumber", ecnNumber);
             // Single throws when the procedure returns no rows or more than one, so an unknown
             // ecnNumber surfaces as an exception, not a null.
-            ecn = db.Query<ECN>("ECNGetECNData", parameters, commandType: CommandType.StoredProcedure).Single();
-
-            return ecn;
+            return db.Query<ECN>("ECNGetECNData", parameters, commandType: CommandType.StoredProcedure).Single();
         }
 
         internal List<ECNAffectedDeparmtent> GetDepartments()
@@ -436,16 +431,12 @@ namespace Fab2ApprovalSystem.DMO
 
         internal List<ECNTechnology> GetECNTechnologies()
         {
-            var dynParams = new DynamicParameters();
-
             var sql = new StringBuilder("SELECT DISTINCT TechnologyID, Technology FROM ECNTechnology ORDER BY Technology");
             return db.Query<ECNTechnology>(sql.ToString()).ToList();
         }
 
         internal List<ECNAcknowledgementTrainingBy> GetECNAcknowledgementTrainingBy()
         {
-            var dynParams = new DynamicParameters();
-
             var sql = new StringBuilder("SELECT DISTINCT AcknowledgementTrainingByID, AcknowledgementTrainingBy FROM ECNAcknowledgementTrainingBy ORDER BY AcknowledgementTrainingBy");
             return db.Query<ECNAcknowledgementTrainingBy>(sql.ToString()).ToList();
         }
@@ -692,8 +683,8 @@ namespace Fab2ApprovalSystem.DMO
             DynamicParameters dynParams = new DynamicParameters();
             dynParams.Add("@IssueID", issueID);
             dynParams.Add("@CurrentStep", step);
-            // ItemStatus 1 is always sent, so this path only records approvals.
-            dynParams.Add("@ItemStatus", 1);
+            // ItemStatus Approved is always sent, so this path only records approvals.
+            dynParams.Add("@ItemStatus", (int)GlobalVars.ApprovalOption.Approved);
             dynParams.Add("@UserID", userID);
             dynParams.Add("@Comments", comments);
             dynParams.Add("@SubRoleCategoriesClause", subRoleCategories);
