@@ -158,7 +158,7 @@ namespace Fab2ApprovalSystem.Controllers
                 else
                 {
                     // get the current step
-                    GlobalVars.DocumentType docType = (GlobalVars.DocumentType)((ecn.ExpirationInProgress == true || ecn.ExpirationProcessed == true || ecn.CancellationInProgress == true || ecn.CancellationApproved == true) ? GlobalVars.DocumentType.TECNCancelledExpired : GlobalVars.DocumentType.ECN);
+                    GlobalVars.DocumentType docType = (ecn.ExpirationInProgress == true || ecn.ExpirationProcessed == true || ecn.CancellationInProgress == true || ecn.CancellationApproved == true) ? GlobalVars.DocumentType.TECNCancelledExpired : GlobalVars.DocumentType.ECN;
                     if (ecn.IsEmergencyTECN == true)
                         docType = GlobalVars.DocumentType.EECN;
                     if (MiscDMO.GetPendingApproversListByDocument(issueID, ecn.CurrentStep, (int)docType).Find(al => al.UserID == ((int)Session["UserID"])) != null)
@@ -589,7 +589,7 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 // Generate PDF
-                ECNPdf ecnPdf = new ECNPdf();
+                ECNPdf ecnPdf;
                 if (GenerateECNPdf(ecnNumber, out ecnPdf))
                 {
                     if (CreateZip(ecnPdf) == false)
@@ -599,7 +599,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     throw new Exception("Problems while generating the PDF file. Please contact the system Administrator");
                 }
-                if (documentType == 4)
+                if (documentType == (int)GlobalVars.DocumentType.EECN)
                     NotifyEmergencyTECNApproval(ecnNumber, ecnPdf.ExpirationDate); // Notify special DL to track Emergency TECN issues
             }
             catch (Exception ex)
@@ -636,7 +636,6 @@ namespace Fab2ApprovalSystem.Controllers
                 string subject = ecnTypeString + " Approval notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                 string s = ecnTypeString;
 
-                subject = ecnTypeString + " Approval notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                 EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] replaceTokens = { ecnNumber.ToString(), ecnNumber.ToString(), GlobalVars.hostURL, ecnTypeString };
                 to = sendTo;
@@ -682,10 +681,9 @@ namespace Fab2ApprovalSystem.Controllers
 
                 string templateFileName = "ECNAssigned.txt";
                 string to = "";
-                string subject = ecnTypeString + " Assignment";
+                string subject = ecnTypeString + " Assignment notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                 string s = ecnTypeString;
 
-                subject = ecnTypeString + " Assignment notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                 foreach (string sendTo in allSendToEmails)
                 {
                     EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
@@ -725,8 +723,7 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult GetApproversList([DataSourceRequest] DataSourceRequest request, int issueID, byte step, bool isTECN, bool isEmergrncyTECN)
         {
             int updatePermission = 0;
-            ECN ecn = new ECN();
-            ecn = ecnDMO.GetECNForRead(issueID, out updatePermission, (int)Session["UserID"]);
+            ECN ecn = ecnDMO.GetECNForRead(issueID, out updatePermission, (int)Session["UserID"]);
             GlobalVars.DocumentType docType;
             if (ecn.CancellationInProgress || ecn.CancellationApproved || ecn.ExpirationInProgress || ecn.ExpirationProcessed)
                 docType = GlobalVars.DocumentType.TECNCancelledExpired;
@@ -792,8 +789,7 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 int updatePermission = 0;
-                ECN ecn = new ECN();
-                ecn = ecnDMO.GetECNForRead(ecnNumber, out updatePermission, (int)Session["UserID"]);
+                ECN ecn = ecnDMO.GetECNForRead(ecnNumber, out updatePermission, (int)Session["UserID"]);
 
                 if (Session["UserID"] != null)
                 {
@@ -947,10 +943,9 @@ namespace Fab2ApprovalSystem.Controllers
             // Notify the person that he/she has been assigned to review/approve a document
             ECN ecn = ecnDMO.GetECN(issueID);
             string templateFileName = "ECNReAssigned.txt";
-            string subject = ecnTypeString + " Re-Assignment";
+            string subject = ecnTypeString + " Re-Assignment - Email would be sent to " + to + " for Number " + ecn.ECNNumber + ", - " + ecn.Title;
             string s = ecnTypeString;
 
-            subject = ecnTypeString + " Re-Assignment - Email would be sent to " + to + " for Number " + ecn.ECNNumber + ", - " + ecn.Title;
             EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
             string[] replaceTokens = { issueID.ToString(), issueID.ToString(), GlobalVars.hostURL, ecnTypeString };
             string sendTo = to;
@@ -977,10 +972,10 @@ namespace Fab2ApprovalSystem.Controllers
         public void AddAdditionalApproval(int issueID, byte step, string userIDs, int docType, string ecnTypeString)
         {
             string to = "";
-            string to1 = "";
+            string addedEmails = "";
             try
             {
-                to1 = wfDMO.AddAdditionalApproval(issueID, userIDs, step, docType);
+                addedEmails = wfDMO.AddAdditionalApproval(issueID, userIDs, step, docType);
             }
             catch (Exception ex)
             {
@@ -1005,14 +1000,13 @@ namespace Fab2ApprovalSystem.Controllers
             string subject = ecnTypeString + " Assignment";
             string s = ecnTypeString;
 
-            foreach (string to2 in to1.Split('~'))
+            foreach (string sendTo in addedEmails.Split('~'))
             {
-                if (to2.Length > 0)
+                if (sendTo.Length > 0)
                 {
                     subject = ecnTypeString + "Assignment notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                     EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] replaceTokens = { issueID.ToString(), issueID.ToString(), GlobalVars.hostURL, ecnTypeString };
-                    string sendTo = to2;
                     string fromEmail = GlobalVars.SENDER_EMAIL;
                     msg.SendNotificationEmail(templateFileName, fromEmail, s, sendTo, null, subject, replaceTokens);
                     to += sendTo + ",";
@@ -1059,11 +1053,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public bool GenerateECNPdfDifferentLocation(int ecnNumber, int folderName)
         {
-            ECNPdf ecn = new ECNPdf();
             try
             {
                 string docName = "";
-                ecn = ecnDMO.GetECNPdf(ecnNumber);
+                ECNPdf ecn = ecnDMO.GetECNPdf(ecnNumber);
 
                 docName = ecnNumber.ToString() + ".pdf";
 
@@ -1079,7 +1072,6 @@ namespace Fab2ApprovalSystem.Controllers
             catch (Exception ex)
             {
                 EventLogDMO.Add(new WinEventLog { IssueID = ecnNumber, UserID = User.Identity.Name, DocumentType = "ECN", OperationType = "Generate PDF", Comments = ex.Message });
-                ecn = null;
                 return false;
             }
 
@@ -1089,17 +1081,15 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult PrintECNPdf(int ecnNumber)
         {
-            ECNPdf ecn = new ECNPdf();
             try
             {
-                ecn = ecnDMO.GetECNPdf(ecnNumber);
+                ECNPdf ecn = ecnDMO.GetECNPdf(ecnNumber);
 
                 return ViewPdf("", "ECNPdf", ecn);
             }
             catch (Exception ex)
             {
                 EventLogDMO.Add(new WinEventLog { IssueID = ecnNumber, UserID = User.Identity.Name, DocumentType = "ECN", OperationType = "Print PDF", Comments = ex.Message });
-                ecn = null;
                 return Content("");
             }
 
@@ -1111,11 +1101,10 @@ namespace Fab2ApprovalSystem.Controllers
             string notifyList = "";
             List<string> allSendToEmails = MiscDMO.GetEmergencyTECNApprovalNotifyList(ecnNumber).Distinct().ToList();
             string templateFileName = "ETECNApproved.txt";
-            string subject = "E-TECN Approved";
             string s = "E-TECN";
 
             ECN ecn = ecnDMO.GetECN(ecnNumber);
-            subject = "E-TECN Approved notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
+            string subject = "E-TECN Approved notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
             EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
             string[] replaceTokens = { ecnNumber.ToString(), ecnNumber.ToString(), GlobalVars.hostURL, "E-TECN", expDate.ToString() };
             string fromEmail = GlobalVars.SENDER_EMAIL;
@@ -1237,8 +1226,7 @@ namespace Fab2ApprovalSystem.Controllers
                                                 .Distinct().ToList();
             string templateFileName = "TECNAutoCancelled.txt";
 
-            string subject = string.Empty;
-            subject = "TECN Conversion and Cancellation Notice - " + tecnNumber + " for " + ecn.Title + ", Converted on:" + DateTime.Now;
+            string subject = "TECN Conversion and Cancellation Notice - " + tecnNumber + " for " + ecn.Title + ", Converted on:" + DateTime.Now;
 
             string s = "ECN";
 
@@ -1347,10 +1335,10 @@ namespace Fab2ApprovalSystem.Controllers
         {
             step = 1;
             string to = "";
-            string to1 = "";
+            string addedEmails = "";
             try
             {                
-                to1 = wfDMO.AddEECNApproval(ecnNumber, step, 4, engUserIDs, OpUserIDs);
+                addedEmails = wfDMO.AddEECNApproval(ecnNumber, step, (int)GlobalVars.DocumentType.EECN, engUserIDs, OpUserIDs);
             }
             catch (Exception ex)
             {
@@ -1375,14 +1363,13 @@ namespace Fab2ApprovalSystem.Controllers
             string subject = "E-TECN Assignment";
             string s = "E-TECN";
 
-            foreach (string to2 in to1.Split('~'))
+            foreach (string sendTo in addedEmails.Split('~'))
             {
-                if (to2.Length > 0)
+                if (sendTo.Length > 0)
                 {
                     subject = "E-TECN Assignment notice for Number " + ecn.ECNNumber + ", - " + ecn.Title;
                     EmailNotification msg = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] replaceTokens = { ecnNumber.ToString(), ecnNumber.ToString(), GlobalVars.hostURL, "E-TECN" };
-                    string sendTo = to2;
                     string fromEmail = GlobalVars.SENDER_EMAIL;
                     msg.SendNotificationEmail(templateFileName, fromEmail, s, sendTo, null, subject, replaceTokens);
                     to += sendTo + ",";
@@ -1567,7 +1554,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
             bool isFinalApproval = false;
             
-            int toSubmit = ecnDMO.SubmitForCancellation(ecnNumber, 1, (int)Session["UserID"], documentType, ecnTypeString, 1);
+            int toSubmit = ecnDMO.SubmitForCancellation(ecnNumber, 1, (int)Session["UserID"], documentType, ecnTypeString, (int)GlobalVars.TECNExpirationCancellation.Cancellation);
 
             if (toSubmit > 0)
                 NotifyApproversForCancellation(ecnNumber, currentStep, documentType, ecnTypeString); //Notifies the first set of people
@@ -1580,7 +1567,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     // Generate TECN PDF/Zip so that approvers can view it in email
                     isFinalApproval = true;
-                    ECNPdf ecnPdf = new ECNPdf();
+                    ECNPdf ecnPdf;
                     GenerateECNPdf(ecnNumber, out ecnPdf);
                     string ecnDirPath = Functions.GetAttachmentFolder() + "ECN\\" + ecnNumber.ToString() + "\\";
                     string zipFilePath = "";                    
@@ -1630,7 +1617,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     // Generate TECN PDF/Zip so that Read-Only can view it in email                    
                     isFinalCancellation = true;
-                    ECNPdf ecnPdf = new ECNPdf();
+                    ECNPdf ecnPdf;
                     GenerateECNPdf(ecnNumber, out ecnPdf);
                     string ecnDirPath = Functions.GetAttachmentFolder() + "ECN\\" + ecnNumber.ToString() + "\\";
                     string zipFilePath = "";
@@ -1670,7 +1657,7 @@ namespace Fab2ApprovalSystem.Controllers
                 try
                 {
                     // Generate TECN PDF/Zip so that Read-Only can view it in email                    
-                    ECNPdf ecnPdf = new ECNPdf();
+                    ECNPdf ecnPdf;
                     GenerateECNPdf(ecnNumber, out ecnPdf);
                     string ecnDirPath = Functions.GetAttachmentFolder() + "ECN\\" + ecnNumber.ToString() + "\\";
                     string zipFilePath = "";
