@@ -57,10 +57,9 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult Edit(int issueID)
         {
             int permission = 1;
-            ChangeControlViewModel model = new ChangeControlViewModel();
-            model = ccDMO.GetChangeControlRead(issueID, out permission, (int)Session["UserID"]);
+            ChangeControlViewModel model = ccDMO.GetChangeControlRead(issueID, out permission, (int)Session["UserID"]);
 
-            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, 7);
+            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, (int)GlobalVars.DocumentType.ChangeControl);
 
             var IsApprover = ApproverList.Find(al => al.UserID == (int)Session["UserID"]);
             if (IsApprover != null)
@@ -101,8 +100,7 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult ReadOnlyCC(int issueID)
         {
             int permission = 1;
-            ChangeControlViewModel model = new ChangeControlViewModel();
-            model = ccDMO.GetChangeControlRead(issueID, out permission, (int)Session["UserID"]);
+            ChangeControlViewModel model = ccDMO.GetChangeControlRead(issueID, out permission, (int)Session["UserID"]);
 
             if (permission == 0)
             {
@@ -188,12 +186,12 @@ namespace Fab2ApprovalSystem.Controllers
                         attachfolder.Create();
                     }
                     string attachfid = Guid.NewGuid().ToString();
-                    string orgfilename = attachfid + theext;
-                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", orgfilename);
+                    string savedFileName = attachfid + theext;
+                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", savedFileName);
                     file.SaveAs(dest);
 
-                    CCAttachment dlval = new CCAttachment() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
-                    ccDMO.UpdateCCAttachmentDocument(dlval);
+                    CCAttachment attachment = new CCAttachment() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
+                    ccDMO.UpdateCCAttachmentDocument(attachment);
                 }
 
             }
@@ -257,12 +255,12 @@ namespace Fab2ApprovalSystem.Controllers
                         attachfolder.Create();
                     }
                     string attachfid = Guid.NewGuid().ToString();
-                    string orgfilename = attachfid + theext;
-                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", orgfilename);
+                    string savedFileName = attachfid + theext;
+                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", savedFileName);
                     file.SaveAs(dest);
 
-                    CCMeetingAttachment dlval = new CCMeetingAttachment() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
-                    ccDMO.UpdateMeetingAttachmentDocument(dlval);
+                    CCMeetingAttachment attachment = new CCMeetingAttachment() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
+                    ccDMO.UpdateMeetingAttachmentDocument(attachment);
                 }
 
             }
@@ -273,19 +271,19 @@ namespace Fab2ApprovalSystem.Controllers
         {
             string filename = ccDMO.GetCCFileName(fileGuid);
             string theext = Path.GetExtension(filename);
-            string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
-            string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
-            if (!fr.StartsWith(curdir))
+            string filePath = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
+            string attachmentDir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
+            if (!filePath.StartsWith(attachmentDir))
             {
                 throw new HttpException(403, "Forbidden");
             }
-            if (!System.IO.File.Exists(fr))
+            if (!System.IO.File.Exists(filePath))
             {
                 return null;
             }
             else
             {
-                return File(fr, "application/octet-stream", filename);
+                return File(filePath, "application/octet-stream", filename);
             }
         }
 
@@ -319,12 +317,11 @@ namespace Fab2ApprovalSystem.Controllers
         {
 
             int permission = 1;
-            CCMeeting model = new CCMeeting();
-            model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
+            CCMeeting model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
             ViewBag.MeetingList = ccDMO.GetMeetingList(model.PlanNumber);
 
 
-            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, 7);
+            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, (int)GlobalVars.DocumentType.ChangeControl);
 
             var IsApprover = ApproverList.Find(al => al.UserID == (int)Session["UserID"]);
             if (IsApprover != null)
@@ -361,8 +358,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
 
             int permission = 1;
-            CCMeeting model = new CCMeeting();
-            model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
+            CCMeeting model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
             ViewBag.MeetingList = ccDMO.GetMeetingList(model.PlanNumber);
             ViewBag.PCRValues = ccDMO.GetPCRValues();
 
@@ -393,12 +389,11 @@ namespace Fab2ApprovalSystem.Controllers
         {
 
             int permission = 1;
-            CCMeeting model = new CCMeeting();
-            model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
+            CCMeeting model = ccDMO.GetMeetingRead(meetingID, out permission, (int)Session["UserID"]);
             ViewBag.MeetingList = ccDMO.GetMeetingList(model.PlanNumber);
             ViewBag.PCRValues = ccDMO.GetPCRValues();
 
-            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, 7);
+            var ApproverList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproversListByDocument(model.PlanNumber, model.CurrentStep, (int)GlobalVars.DocumentType.ChangeControl);
 
             var IsApprover = ApproverList.Find(al => al.UserID == (int)Session["UserID"]);
             if (IsApprover != null)
@@ -425,19 +420,19 @@ namespace Fab2ApprovalSystem.Controllers
         {
             string filename = ccDMO.GetMeetingFileName(fileGuid);
             string theext = Path.GetExtension(filename);
-            string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
-            string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
-            if (!fr.StartsWith(curdir))
+            string filePath = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
+            string attachmentDir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
+            if (!filePath.StartsWith(attachmentDir))
             {
                 throw new HttpException(403, "Forbidden");
             }
-            if (!System.IO.File.Exists(fr))
+            if (!System.IO.File.Exists(filePath))
             {
                 return null;
             }
             else
             {
-                return File(fr, "application/octet-stream", filename);
+                return File(filePath, "application/octet-stream", filename);
             }
         }
 
@@ -513,15 +508,6 @@ namespace Fab2ApprovalSystem.Controllers
             }
             catch (Exception e )
             {
-                string ss = "";
-                try
-                {
-                    ss = e.InnerException.ToString();
-                }
-                catch
-                {
-                    ss = e.Message;
-                }
                 throw new Exception(e.Message);
             }
 
@@ -529,7 +515,6 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void UpdateMeetingAttendee(int id, string attendeeName, string jobTitle, string siteName)
         {
-            int planNumber = id;
             try
             {
                 ccDMO.UpdateMeetingAttendee(id, attendeeName, jobTitle, siteName);
@@ -545,10 +530,10 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     ss = e.Message;
                 }
-                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + planNumber.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
-                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n UpdateMeetingAttendee - Change Control\r\n" + planNumber.ToString()
+                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + id.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
+                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n UpdateMeetingAttendee - Change Control\r\n" + id.ToString()
                 + "\r\n" + ss, System.Diagnostics.EventLogEntryType.Error);
-                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = planNumber, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "UpdateMeetingAttendee - " + ms });
+                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = id, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "UpdateMeetingAttendee - " + ms });
                 throw new Exception(e.Message);
             }
 
@@ -670,7 +655,6 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void CompleteCC(int planNumber)
         {
-            int pn = planNumber;
             try
             {
                 ccDMO.CompleteCC(planNumber);
@@ -686,10 +670,10 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     ss = e.Message;
                 }
-                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + pn.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
-                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n CompleteCC - Change Control\r\n" + pn.ToString()
+                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + planNumber.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
+                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n CompleteCC - Change Control\r\n" + planNumber.ToString()
                 + "\r\n" + ss, System.Diagnostics.EventLogEntryType.Error);
-                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = pn, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "CompleteCC - " + ms });
+                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = planNumber, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "CompleteCC - " + ms });
                 throw new Exception(e.Message);
             }
 
@@ -697,7 +681,6 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void CancelCC(int planNumber)
         {
-            int pn = planNumber;
             try
             {
                 ccDMO.CancelCC(planNumber);
@@ -713,10 +696,10 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     ss = e.Message;
                 }
-                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + pn.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
-                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n CompleteCC - Change Control\r\n" + pn.ToString()
+                string ms = e.Message.ToString().Trim().Length > 500 ? "Issue=" + planNumber.ToString() + e.Message.ToString().Substring(0, 250) : e.Message.ToString();
+                Fab2ApprovalSystem.Misc.Functions.WriteEvent(User.Identity.Name + "\r\n CompleteCC - Change Control\r\n" + planNumber.ToString()
                 + "\r\n" + ss, System.Diagnostics.EventLogEntryType.Error);
-                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = pn, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "CancelCC - " + ms });
+                DMO.EventLogDMO.Add(new Models.WinEventLog { IssueID = planNumber, UserID = User.Identity.Name, DocumentType = "Change Control", OperationType = "Error", Comments = "CancelCC - " + ms });
                 throw new Exception(e.Message);
             }
         }
@@ -735,12 +718,12 @@ namespace Fab2ApprovalSystem.Controllers
                         attachfolder.Create();
                     }
                     string attachfid = Guid.NewGuid().ToString();
-                    string orgfilename = attachfid + theext;
-                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", orgfilename);
+                    string savedFileName = attachfid + theext;
+                    string dest = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber + "\\", savedFileName);
                     file.SaveAs(dest);
 
-                    CCMeetingActionItemAll dlval = new CCMeetingActionItemAll() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
-                    ccDMO.UpdateActionItemAttachment(dlval);
+                    CCMeetingActionItemAll actionItem = new CCMeetingActionItemAll() { ID = attachID, FileGUID = attachfid, FileName = uploadedfilename, UploadedByID = (int)Session["UserID"] };
+                    ccDMO.UpdateActionItemAttachment(actionItem);
                 }
 
             }
@@ -751,19 +734,19 @@ namespace Fab2ApprovalSystem.Controllers
         {
             string filename = ccDMO.GetActionItemFileName(fileGuid);
             string theext = Path.GetExtension(filename);
-            string fr = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
-            string curdir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
-            if (!fr.StartsWith(curdir))
+            string filePath = Path.Combine(Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder() + "ChangeControl\\" + planNumber.ToString() + "", fileGuid + theext);
+            string attachmentDir = Fab2ApprovalSystem.Misc.Functions.GetAttachmentFolder();
+            if (!filePath.StartsWith(attachmentDir))
             {
                 throw new HttpException(403, "Forbidden");
             }
-            if (!System.IO.File.Exists(fr))
+            if (!System.IO.File.Exists(filePath))
             {
                 return null;
             }
             else
             {
-                return File(fr, "application/octet-stream", filename);
+                return File(filePath, "application/octet-stream", filename);
             }
         }
 
