@@ -74,11 +74,11 @@ namespace Fab2ApprovalSystem.DMO
                     model.GenerationIDs.AddRange(genIDs);
                 }
 
-                var locIDs = results.Read<int>().ToList();
+                var logisticsIDs = results.Read<int>().ToList();
 
-                if (model != null && locIDs != null && locIDs.Count() > 0)
+                if (model != null && logisticsIDs != null && logisticsIDs.Count() > 0)
                 {
-                    model.LogisticsIDs.AddRange(locIDs);
+                    model.LogisticsIDs.AddRange(logisticsIDs);
                 }
 
                 var processIDs = results.Read<int>().ToList();
@@ -117,11 +117,11 @@ namespace Fab2ApprovalSystem.DMO
                     model.GenerationIDs.AddRange(genIDs);
                 }
 
-                var locIDs = results.Read<int>().ToList();
+                var logisticsIDs = results.Read<int>().ToList();
 
-                if (model != null && locIDs != null && locIDs.Count() > 0)
+                if (model != null && logisticsIDs != null && logisticsIDs.Count() > 0)
                 {
-                    model.LogisticsIDs.AddRange(locIDs);
+                    model.LogisticsIDs.AddRange(logisticsIDs);
                 }
 
                 var processIDs = results.Read<int>().ToList();
@@ -140,27 +140,21 @@ namespace Fab2ApprovalSystem.DMO
 
         internal List<CCGeneration> GetGenerations()
         {
-            var p = new DynamicParameters();
             return db.Query<CCGeneration>("CCGetGenerations", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<CCLogistics> GetLogistics()
         {
-            var p = new DynamicParameters();
             return db.Query<CCLogistics>("CCGetLogistics", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<CCProcess> GetProcesses()
         {
-            var p = new DynamicParameters();
-
             return db.Query<CCProcess>("CCGetProcesses", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<CCPartNumber> GetPartNumbers()
         {
-            var p = new DynamicParameters();
-
             return db.Query<CCPartNumber>("CCGetPartNumbers", commandType: CommandType.StoredProcedure).ToList();
         }
 
@@ -684,10 +678,10 @@ namespace Fab2ApprovalSystem.DMO
             db.Execute("CCUpdateMeetingActionItemRespPersons", p, commandType: CommandType.StoredProcedure);
         }
 
-        internal void DeleteMeetingActionItem(CCMeetingActionItem meetingAttendee)
+        internal void DeleteMeetingActionItem(CCMeetingActionItem meetingActionItem)
         {
             var p = new DynamicParameters();
-            p.Add("@ID", meetingAttendee.ID);
+            p.Add("@ID", meetingActionItem.ID);
 
             db.Execute("CCDeleteMeetingActionItem", p, commandType: CommandType.StoredProcedure);
         }
@@ -744,25 +738,21 @@ namespace Fab2ApprovalSystem.DMO
                 
         internal List<UserList> GetUsers()
         {
-            var p = new DynamicParameters();
             return db.Query<UserList>("CCGetUsers", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<ActionItemResponsible> GetActionItemResponsible()
         {
-            var p = new DynamicParameters();
             return db.Query<ActionItemResponsible>("CCGetActionItemResponsible", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<SiteList> GetSites()
         {
-            var p = new DynamicParameters();
             return db.Query<SiteList>("CCGetSites", commandType: CommandType.StoredProcedure).ToList();
         }
 
         internal List<PCRValue> GetPCRValues()
         {
-            var p = new DynamicParameters();
             return db.Query<PCRValue>("CCGetPCRValues", commandType: CommandType.StoredProcedure).ToList();
         }
         
