@@ -1,5 +1,6 @@
 using Dapper;
 using Fab2ApprovalSystem.Models;
+using Fab2ApprovalSystem.Utilities;
 using Fab2ApprovalSystem.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -408,8 +409,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@Result", result, direction: ParameterDirection.InputOutput);
             db.Execute("LTInsertMaterialDetail", parameters, commandType: CommandType.StoredProcedure);
 
-            int id = parameters.Get<int>("@LTMaterialID");
-            model.ID = id;
+            model.ID = parameters.Get<int>("@LTMaterialID");
             result = parameters.Get<int>("@Result");
             if (result == -1)
             {
@@ -437,8 +437,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@Result", result, direction: ParameterDirection.InputOutput);
             db.Execute("LTInsertMaterialDetail", parameters, commandType: CommandType.StoredProcedure);
 
-            int id = parameters.Get<int>("@LTMaterialID");
-            model.ID = id;
+            model.ID = parameters.Get<int>("@LTMaterialID");
             result = parameters.Get<int>("@Result");
             if (result == -1)
             {
@@ -539,9 +538,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@Result", result, direction: ParameterDirection.InputOutput);
             db.Execute("LTInsertHoldStep", parameters, commandType: CommandType.StoredProcedure);
 
-            int id = parameters.Get<int>("@LTHoldStepID");
-            model.ID = id;
-            result = parameters.Get<int>("@Result");
+            model.ID = parameters.Get<int>("@LTHoldStepID");
 
         }
 
@@ -581,8 +578,7 @@ namespace Fab2ApprovalSystem.DMO
             parameters.Add("@UpdatedBy", model.UpdatedBy);
             db.Execute("LTInsertHoldStepRevision", parameters, commandType: CommandType.StoredProcedure);
 
-            int id = parameters.Get<int>("@LTHoldStepID");
-            model.ID = id;
+            model.ID = parameters.Get<int>("@LTHoldStepID");
 
         }
 
@@ -831,15 +827,14 @@ namespace Fab2ApprovalSystem.DMO
 
         /// <summary>
         /// Returns the approver count from the procedure. allowedITAR is also reported; its
-        /// starting value of 1 is overwritten by the output parameter.
+        /// starting value ITARAllowed is overwritten by the output parameter.
         /// </summary>
         public int SubmitDocument(int workRequestID, int userID, int documentType,out int allowedITAR)
           {
-            allowedITAR = 1;
-              string subRoleCategories = "";
+            allowedITAR = (int)eITAR.ITARAllowed;
               // The sub-role clause must be built before the call, because the procedure takes it
               // as input.
-              subRoleCategories = wfDMO.GetSubRoleItems(workRequestID, documentType);
+              string subRoleCategories = wfDMO.GetSubRoleItems(workRequestID, documentType);
               int appoverCount = 0;
               var parameters = new DynamicParameters();
               parameters.Add("@WorkRequestID", workRequestID);
