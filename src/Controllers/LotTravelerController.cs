@@ -261,8 +261,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
             int canAccess = 1;
 
-            LTWorkRequest wr1 = new LTWorkRequest();
-            wr1 = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
+            LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
 
 
             return Content("");
@@ -281,7 +280,6 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 Functions.WriteEvent(User.Identity.Name + "\r\n DisplayWorkRequestPDF - LotTraveler\r\n" + (ex.InnerException == null ? ex.Message : ex.InnerException.ToString()), EventLogEntryType.Error);
                 EventLogDMO.Add(new WinEventLog() { IssueID = model.SWRNumber, UserID = User.Identity.Name, DocumentType = "LotTravler", OperationType = "Generate PDF", Comments = ex.Message });
-                model = null;
                 return Content("");
             }
 
@@ -292,8 +290,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
             int canAccess = 1;
 
-            LTWorkRequest ltWR = new LTWorkRequest();
-            ltWR = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
+            LTWorkRequest ltWR = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
 
 
            
@@ -648,22 +645,19 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult GetHoldStep(int holdStepID)
         {
-            LTHoldStep model = new LTHoldStep();
-            model = LotTravDMO.GetHoldStep(holdStepID);
+            LTHoldStep model = LotTravDMO.GetHoldStep(holdStepID);
             return PartialView("_HoldStepAttachments", model);
         }
 
         public ActionResult GetHoldStepRevision(int holdStepID)
         {
-            LTHoldStep model = new LTHoldStep();
-            model = LotTravDMO.GetHoldStep(holdStepID);
+            LTHoldStep model = LotTravDMO.GetHoldStep(holdStepID);
             return PartialView("_HoldStepAttachmentsRevision", model);
         }
 
         public ActionResult GetLotTravHoldStepRevision(int ltHoldStepID)
         {
-            LTLotTravelerHoldSteps model = new LTLotTravelerHoldSteps();
-            model = LotTravDMO.GetLotTravHoldStep(ltHoldStepID);
+            LTLotTravelerHoldSteps model = LotTravDMO.GetLotTravHoldStep(ltHoldStepID);
             return PartialView("_LotTravHoldStepAttachRev", model);
         }
 
@@ -1089,7 +1083,7 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult SubmitDocument(int workRequestID, int documentType)
         {
             int canAccess = 1;
-            LTWorkRequest wr1 = new LTWorkRequest();
+            LTWorkRequest wr = new LTWorkRequest();
             try
             {
                 int affectedRows = LotTravDMO.SubmitDocument(workRequestID, (int)Session["UserID"], documentType, out canAccess);
@@ -1109,9 +1103,9 @@ namespace Fab2ApprovalSystem.Controllers
 
                 }
 
-                wr1 = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
+                wr = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
 
-                if (MiscDMO.GetPendingApproversListByDocument(workRequestID, wr1.CurrentStep, documentType).Find(al => al.UserID == (int)Session["UserID"]) == null)
+                if (MiscDMO.GetPendingApproversListByDocument(workRequestID, wr.CurrentStep, documentType).Find(al => al.UserID == (int)Session["UserID"]) == null)
                 {
                     ViewBag.IsApprover = "false";
 
@@ -1122,7 +1116,7 @@ namespace Fab2ApprovalSystem.Controllers
 
                 }
 
-                if ((int)Session["UserID"] == wr1.OriginatorID)
+                if ((int)Session["UserID"] == wr.OriginatorID)
                 {
                     ViewBag.IsOriginator = "true";
                 }
@@ -1145,7 +1139,7 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 string errorComment = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + workRequestID.ToString() + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n SubmitDocument\r\n" + ex.Message.ToString(), EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = wr1.SWRNumber, UserID = User.Identity.Name, DocumentType = docTypeString, OperationType = "Error", Comments = "SubmitDocument - " + errorComment });
+                EventLogDMO.Add(new WinEventLog() { IssueID = wr.SWRNumber, UserID = User.Identity.Name, DocumentType = docTypeString, OperationType = "Error", Comments = "SubmitDocument - " + errorComment });
                 throw new Exception(ex.Message);
             }
 
@@ -1154,17 +1148,16 @@ namespace Fab2ApprovalSystem.Controllers
         public void Approve(int workRequestID, byte currentStep, string comments, int documentType)
         {
             int canAccess = 1;
-            LTWorkRequest wr1 = new LTWorkRequest();
-            wr1 = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
+            LTWorkRequest wr = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
             try
             {
                 bool canApprove = false;
-                bool functionReturn = wfDMO.Approve(workRequestID, currentStep, comments, out canApprove, (int)Session["UserID"], documentType, wr1.WorkFlowNumber);
+                bool functionReturn = wfDMO.Approve(workRequestID, currentStep, comments, out canApprove, (int)Session["UserID"], documentType, wr.WorkFlowNumber);
 
                 while (functionReturn == true && canApprove == false)
                 {
                     currentStep += 1;
-                    functionReturn = wfDMO.Approve(workRequestID, currentStep, comments, out canApprove, (int)Session["UserID"], documentType, wr1.WorkFlowNumber);
+                    functionReturn = wfDMO.Approve(workRequestID, currentStep, comments, out canApprove, (int)Session["UserID"], documentType, wr.WorkFlowNumber);
                     NotifyApprovers(workRequestID, currentStep, documentType); 
                 }
 
@@ -1178,7 +1171,7 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 string errorComment = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + workRequestID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Approve\r\n" + ex.Message.ToString(), EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = wr1.SWRNumber, UserID = User.Identity.Name, DocumentType = "Lot Traveler", OperationType = "Error", Comments = "Approve - " + errorComment });
+                EventLogDMO.Add(new WinEventLog() { IssueID = wr.SWRNumber, UserID = User.Identity.Name, DocumentType = "Lot Traveler", OperationType = "Error", Comments = "Approve - " + errorComment });
                 throw new Exception(ex.Message);
 
             }
@@ -1186,8 +1179,7 @@ namespace Fab2ApprovalSystem.Controllers
         public void Reject(int workRequestID, byte currentStep, string comments, int docType)
         {
             int canAccess = 1;
-            LTWorkRequest wr1 = new LTWorkRequest();
-            wr1 = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
+            LTWorkRequest wr = LotTravDMO.GetLTWorkRequestItemForRead(workRequestID, out canAccess, (int)Session["UserID"]);
             try
             {
                 if (Session["UserID"] != null)
@@ -1204,7 +1196,7 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 string errorComment = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + workRequestID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Reject\r\n" + ex.Message.ToString(), EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = wr1.SWRNumber, UserID = User.Identity.Name, DocumentType = "Lot Traveler", OperationType = "Error", Comments = "Reject - " + errorComment });
+                EventLogDMO.Add(new WinEventLog() { IssueID = wr.SWRNumber, UserID = User.Identity.Name, DocumentType = "Lot Traveler", OperationType = "Error", Comments = "Reject - " + errorComment });
                 throw new Exception(ex.Message);
 
             }
@@ -1502,8 +1494,7 @@ namespace Fab2ApprovalSystem.Controllers
             string templateE = "WorkRequestReAssigned.txt";
             string userEmail = string.Empty;
             string docName = "Work Request";
-            string subject = "Work Request Re-Assignment";
-            subject = "Work Request Re-Assignment - Email would be sent to " + approvers + " for Number " + wr.SWRNumber + ", - " + wr.Title;
+            string subject = "Work Request Re-Assignment - Email would be sent to " + approvers + " for Number " + wr.SWRNumber + ", - " + wr.Title;
             EmailNotification emailNotification = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
             string[] templatepara = { wr.SWRNumber.ToString(), workRequestID.ToString(), GlobalVars.hostURL, "Work Request" };
             userEmail = approvers;
@@ -1549,9 +1540,8 @@ namespace Fab2ApprovalSystem.Controllers
 
                 string templateE = "WorkRequestReAssigned.txt";
                 string userEmail = string.Empty;
-            string subject = "Work Request Re-Assignment";
+            string subject = "Work Request Re-Assignment - Email would be sent to " + approvers + " for Number " + wr.SWRNumber + ", - " + wr.Title;
             string docName = "Work Request";
-            subject = "Work Request Re-Assignment - Email would be sent to " + approvers + " for Number " + wr.SWRNumber + ", - " + wr.Title;
             EmailNotification emailNotification = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
             string[] templatepara = { wr.SWRNumber.ToString(), workRequestID.ToString(), GlobalVars.hostURL,  "Work Request" };
             userEmail = approvers;
@@ -1727,8 +1717,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public JsonResult GetLotTravelerHeader(int ltLotID)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID,(int)Session["UserID"]);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID,(int)Session["UserID"]);
 
             return Json(ltLotTravHeaderVM, JsonRequestBehavior.AllowGet);
         }
@@ -1743,8 +1732,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult DisplayLotTraveler(int ltLotID)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
             ViewBag.LotTravRevisionList = LotTravDMO.GetLotTravRevisions(ltLotID);
             ViewBag.LotList = LotTravDMO.GetLotsWithTraveler(ltLotTravHeaderVM.LTWorkRequestID);
 
@@ -1758,8 +1746,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult LotTravelerUpdate(int ltLotID)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
             if (ltLotTravHeaderVM.TravelerClosedDate != null)
             {
                 return RedirectToAction("LotTravelerReadonly", new { ltLotID = ltLotID, revisionNumber = -1 });
@@ -1778,8 +1765,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult LotTravelerReadonly(int ltLotID, int revisionNumber)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForReadOnly(ltLotID, revisionNumber);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForReadOnly(ltLotID, revisionNumber);
 
             if (ltLotTravHeaderVM.IsCurrentRevision == true && ltLotTravHeaderVM.RecordLockIndicator == false)
             {
@@ -1797,8 +1783,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult DisplayLotTravelerForExecute(int ltLotID)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
             ViewBag.LotTravRevisionList = LotTravDMO.GetLotTravRevisions(ltLotID);
             ViewBag.LotList = LotTravDMO.GetLotsWithTraveler(ltLotTravHeaderVM.LTWorkRequestID);
 
@@ -1812,8 +1797,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult LotTravelerExecute(int ltLotID)
         {
-            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = new LTLotTravelerHeaderViewModel();
-            ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
+            LTLotTravelerHeaderViewModel ltLotTravHeaderVM = LotTravDMO.GetLotTravelerHeaderForUpdate(ltLotID, (int)Session["UserID"]);
             ViewBag.LotTravRevisionList = LotTravDMO.GetLotTravRevisions(ltLotID);
             ViewBag.LotList = LotTravDMO.GetLotsWithTraveler(ltLotTravHeaderVM.LTWorkRequestID);
 
@@ -2010,7 +1994,6 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 
                 EventLogDMO.Add(new WinEventLog() { IssueID = model.SWRNumber, UserID = User.Identity.Name, DocumentType = "LotTraveler", OperationType = "Generate PDF", Comments = ex.Message });
-                model = null;
                 return Content("");
             }
 
