@@ -802,13 +802,6 @@ namespace Fab2ApprovalSystem.Controllers
                         directory.Create();
                     }
 
-
-                    directory = new DirectoryInfo( Functions.GetAttachmentFolder() +"LotTraveler\\" + swrNo);
-                    if (!directory.Exists)
-                    {
-                        directory.Create();
-                    }
-
                     string fileGUID = Guid.NewGuid().ToString();
 
                     var path = Path.Combine(Functions.GetAttachmentFolder()+ "LotTraveler\\" + swrNo+"\\", fileGUID + fileExtension);
@@ -873,13 +866,6 @@ namespace Fab2ApprovalSystem.Controllers
                         directory.Create();
                     }
 
-
-                    directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
-                    if (!directory.Exists)
-                    {
-                        directory.Create();
-                    }
-
                     string fileGUID = Guid.NewGuid().ToString();
 
                     var path = Path.Combine(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo + "\\", fileGUID + fileExtension);
@@ -930,13 +916,6 @@ namespace Fab2ApprovalSystem.Controllers
 
                         var directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
 
-                        if (!directory.Exists)
-                        {
-                            directory.Create();
-                        }
-
-
-                        directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
                         if (!directory.Exists)
                         {
                             directory.Create();
@@ -1008,13 +987,6 @@ namespace Fab2ApprovalSystem.Controllers
 
                         var directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
 
-                        if (!directory.Exists)
-                        {
-                            directory.Create();
-                        }
-
-
-                        directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
                         if (!directory.Exists)
                         {
                             directory.Create();
@@ -2054,13 +2026,6 @@ namespace Fab2ApprovalSystem.Controllers
 
                         var directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
 
-                        if (!directory.Exists)
-                        {
-                            directory.Create();
-                        }
-
-
-                        directory = new DirectoryInfo(Functions.GetAttachmentFolder() + "LotTraveler\\" + swrNo);
                         if (!directory.Exists)
                         {
                             directory.Create();
