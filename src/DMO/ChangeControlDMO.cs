@@ -50,7 +50,7 @@ namespace Fab2ApprovalSystem.DMO
         internal ChangeControlViewModel GetChangeControl(int planNumber, out int canViewITAR, int userID)
         {
             canViewITAR = 1;
-            var model = new ChangeControlViewModel();
+            ChangeControlViewModel model;
             var p = new DynamicParameters();
             p.Add("@planNumber", planNumber);
             p.Add("@UserID", userID);
@@ -101,7 +101,7 @@ namespace Fab2ApprovalSystem.DMO
         {
             canViewITAR = 1;
 
-            var model = new ChangeControlViewModel();
+            ChangeControlViewModel model;
             var p = new DynamicParameters();
             p.Add("@planNumber", planNumber);
             p.Add("@UserID", userID);
@@ -354,7 +354,7 @@ namespace Fab2ApprovalSystem.DMO
         internal CCMeeting GetMeeting(int meetingID, out int canViewITAR, int userID)
         {
             canViewITAR = 1;
-            var model = new CCMeeting();
+            CCMeeting model;
 
             var p = new DynamicParameters();
             p.Add("@MeetingID", meetingID);
@@ -381,7 +381,7 @@ namespace Fab2ApprovalSystem.DMO
         internal CCMeeting GetMeetingRead(int meetingID, out int canViewITAR, int userID)
         {
             canViewITAR = 1;
-            var model = new CCMeeting();
+            CCMeeting model;
 
             var p = new DynamicParameters();
             p.Add("@MeetingID", meetingID);

@@ -253,7 +253,7 @@ namespace Fab2ApprovalSystem.DMO
             // Seeded with ITARNotAllowedForUser and sent as InputOutput, so the procedure starts
             // from the most restrictive value unless it sets the parameter.
             isITAR = (int)eITAR.ITARNotAllowedForUser;
-            ECN ecn = new ECN();
+            ECN ecn;
             DynamicParameters parameters  = new DynamicParameters();
             parameters.Add("@ECNNumber", ecnNumber);
             parameters.Add("@UserID", userID);
@@ -314,7 +314,7 @@ namespace Fab2ApprovalSystem.DMO
         internal ECN GetECNForRead(int ecnNumber, out int isITAR, int userID)
         {
             isITAR = (int)eITAR.ITARNotAllowedForUser;
-            ECN ecn = new ECN();
+            ECN ecn;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@ECNNumber", ecnNumber);
             parameters.Add("@UserID", userID);
@@ -355,7 +355,7 @@ namespace Fab2ApprovalSystem.DMO
 
         internal ECNPdf GetECNPdf(int ecnNumber)
         {
-            ECNPdf ecn = new ECNPdf();
+            ECNPdf ecn;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@ECNNumber", ecnNumber);
             using (var multi = db.QueryMultiple("ECNGetPdfItem", parameters,

@@ -58,7 +58,7 @@ namespace Fab2ApprovalSystem.DMO
             // The value 2 is only sent in as the starting value of the InputOutput parameter. The
             // procedure's output overwrites it.
             isITAR = 2;
-            LTWorkRequest item = new LTWorkRequest();
+            LTWorkRequest item;
             DynamicParameters parameters = new DynamicParameters();
 
             parameters.Add("@WorkRequestID", workRequestID);
@@ -95,7 +95,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         internal WorkRequestPdf GetLTWorkRequestItemPDF(int workRequestID)
         {
-            WorkRequestPdf item = new WorkRequestPdf();
+            WorkRequestPdf item;
             DynamicParameters parameters = new DynamicParameters();
 
             parameters.Add("@WorkRequestID", workRequestID);
@@ -129,7 +129,7 @@ namespace Fab2ApprovalSystem.DMO
         internal LTWorkRequest GetLTWorkRequestItemForRead(int workRequestID, out int isITAR, int userID)
         {
             isITAR = 2;
-            LTWorkRequest item = new LTWorkRequest();
+            LTWorkRequest item;
             DynamicParameters parameters = new DynamicParameters();
 
             parameters.Add("@WorkRequestID", workRequestID);
@@ -1228,7 +1228,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public LotTravelerPdf GetLotTravlerPdf(int ltLotID, int revisionNumber)
         {
-            LotTravelerPdf model = new LotTravelerPdf();
+            LotTravelerPdf model;
             DynamicParameters parameters = new DynamicParameters();
 
             parameters.Add("@LTLotID", ltLotID);
