@@ -377,7 +377,7 @@ namespace Fab2ApprovalSystem.DMO
 
 
                 var areas = multi.Read<string>().ToList();
-                var techonologies = multi.Read<string>().ToList();
+                var technologies = multi.Read<string>().ToList();
                 var acknowledgements = multi.Read<string>().ToList();
                 var trainings = multi.Read<string>().ToList();
                 var pdFamilies = multi.Read<string>().ToList();
@@ -390,7 +390,7 @@ namespace Fab2ApprovalSystem.DMO
                 ecn.AffectedModules = string.Join(", ", modules.ToArray());
                 ecn.AffectedDepartments = string.Join(", ", departments.ToArray());
                 ecn.AffectedAreas = string.Join(",", areas.ToArray());
-                ecn.AffectedTechnologies = string.Join(",", techonologies.ToArray());
+                ecn.AffectedTechnologies = string.Join(",", technologies.ToArray());
                 ecn.TrainingBy = string.Join(",", trainings.ToArray());
                 ecn.AcknowledgementBy = string.Join(",", acknowledgements.ToArray());
                 ecn.AffectedProductFamilies = string.Join(",", pdFamilies.ToArray());
@@ -747,17 +747,17 @@ namespace Fab2ApprovalSystem.DMO
 
         public bool CanSubmitECN(int ecnNumber)
         {
-            bool tecnExtentionState = false;
+            bool tecnExtensionState = false;
             DynamicParameters dynParams = new DynamicParameters();
             dynParams.Add("@ECNNumber", ecnNumber);
             // Seeded false as InputOutput, so the procedure's own value is returned when it sets
             // one, and false otherwise.
-            dynParams.Add("@TECNExtensionState", tecnExtentionState, dbType: System.Data.DbType.Boolean, direction: System.Data.ParameterDirection.InputOutput);
+            dynParams.Add("@TECNExtensionState", tecnExtensionState, dbType: System.Data.DbType.Boolean, direction: System.Data.ParameterDirection.InputOutput);
             
             db.Execute("ECNCanSubmitECN", dynParams, commandType: CommandType.StoredProcedure);
 
-            tecnExtentionState = dynParams.Get<bool>("@TECNExtensionState");
-            return tecnExtentionState;
+            tecnExtensionState = dynParams.Get<bool>("@TECNExtensionState");
+            return tecnExtensionState;
         }
 
         public void ReleaseLockOnDocument(int userID, int issueID)
