@@ -28,7 +28,6 @@ namespace Fab2ApprovalSystem.DMO
         public Audit InsertAudit(Audit audit)
         {
             DynamicParameters parameters = new DynamicParameters();            
-            parameters = new DynamicParameters();
             parameters.Add("@AuditNo", audit.AuditNo, System.Data.DbType.Int32, System.Data.ParameterDirection.InputOutput);
             parameters.Add("@OriginatorID", audit.OriginatorID);
             db.Execute("_8DInsertAuditItem", parameters, commandType: CommandType.StoredProcedure);
@@ -43,7 +42,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public Audit GetAuditItem(int auditNo, int userID)
         {
-            Audit audit = new Audit();
+            Audit audit;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@AuditNo", auditNo);
             parameters.Add("@UserID", userID);
@@ -79,7 +78,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public Audit GetAuditItemReadOnly(int auditNo, int userID)
         {
-            Audit audit = new Audit();
+            Audit audit;
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@AuditNo", auditNo);
             parameters.Add("@UserID", userID);
@@ -319,7 +318,6 @@ namespace Fab2ApprovalSystem.DMO
 
         internal List<AuditFindingCategory> GetAuditFindingCategories()
         {
-            DynamicParameters parameters = new DynamicParameters();
             return db.Query<AuditFindingCategory>("_8DGetAuditFindingCategories", null, commandType: CommandType.StoredProcedure).ToList();
         }
 
@@ -342,7 +340,6 @@ namespace Fab2ApprovalSystem.DMO
 
         public List<int> Get8DQA()
         {
-            List<int> list = new List<int>();
             DynamicParameters parameters = new DynamicParameters();
             return db.Query<int>("_8DGet8DQA", parameters, commandType: CommandType.StoredProcedure).ToList();
         }
@@ -397,7 +394,6 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public CAFindings GetCAFindingsItem(int caFindingsID)
         {
-            CAFindings caFindings = new CAFindings();
             DynamicParameters parameters = new DynamicParameters();
             parameters.Add("@CAFindingsID", caFindingsID);
             return db.Query<CAFindings>("_8DGetCAFindings", parameters, commandType: CommandType.StoredProcedure).Single();

@@ -34,17 +34,14 @@ namespace Fab2ApprovalSystem.DMO
         {
             DynamicParameters dp = new DynamicParameters();
 
-            dp = new DynamicParameters();
             // CANo is sent in and read back through the same parameter; the value returned by the
             // procedure replaces the one on the model.
             dp.Add("@CANo", ca.CANo, DbType.Int32, ParameterDirection.InputOutput);
             dp.Add("@RequestorID", ca.RequestorID);
 
-            var result = db.Execute("_8DInsertCAItem", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DInsertCAItem", dp, commandType: CommandType.StoredProcedure);
 
-            var caID = dp.Get<int>("@CANo");
-
-            ca.CANo = caID;
+            ca.CANo = dp.Get<int>("@CANo");
 
             return ca;
 
@@ -94,7 +91,7 @@ namespace Fab2ApprovalSystem.DMO
                     dp.Add("@D8TeamRecognition", model.D8TeamRecognition);
                     dp.Add("@D8LessonsLearned", model.D8LessonsLearned);
 
-                    var result = db.Execute("_8DUpdateCorrectiveAction", dp, commandType: CommandType.StoredProcedure);
+                    db.Execute("_8DUpdateCorrectiveAction", dp, commandType: CommandType.StoredProcedure);
 
                     //delete modules
                     dp = new DynamicParameters();
@@ -187,7 +184,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public CorrectiveAction GetCAItem(int caNo, int userID)
         {
-            CorrectiveAction ca = new CorrectiveAction();
+            CorrectiveAction ca;
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@CANo", caNo);
             dp.Add("@UserID", userID);
@@ -226,7 +223,7 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public CorrectiveAction GetCAItemReadOnly(int caNo, int userID)
         {
-            CorrectiveAction ca = new CorrectiveAction();
+            CorrectiveAction ca;
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@CANo", caNo);
             dp.Add("@UserID", userID);
@@ -296,7 +293,7 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@FileName", attach.FileName);
             dp.Add("@FileGUID", attach.FileGUID);
             dp.Add("@Section", attach.Section);
-            var result = db.Execute("_8DInsertCAAttachment", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DInsertCAAttachment", dp, commandType: CommandType.StoredProcedure);
         }
 
         /// <summary>
@@ -318,7 +315,7 @@ namespace Fab2ApprovalSystem.DMO
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@AttachmentID", attachmentID);
 
-            var result = db.Execute("_8DDeleteCAAttachment", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DDeleteCAAttachment", dp, commandType: CommandType.StoredProcedure);
         }
 
         /// <summary>
@@ -360,7 +357,7 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ECD", model.ECD);
             dp.Add("@ImplementedDate", model.ImplementedDate);
 
-            var result = db.Execute("_8DUpdateD3ContainmentAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DUpdateD3ContainmentAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         public void InsertD3ContainmentAction(D3ContainmentAction model)
@@ -375,14 +372,14 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ECD", model.ECD);
             dp.Add("@ImplementedDate", model.ImplementedDate);
 
-            var result = db.Execute("_8DInsertD3ContainmentAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DInsertD3ContainmentAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         public void DeleteD3ContainmentActionItem(int d3ContainmentActionID)
         {
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D3ContainmentActionID", d3ContainmentActionID);
-           var result = db.Execute("_8DDeleteD3ContainmentActionItem", dp, commandType: CommandType.StoredProcedure);
+           db.Execute("_8DDeleteD3ContainmentActionItem", dp, commandType: CommandType.StoredProcedure);
         }
 
         public IEnumerable<RiskAssessmentArea> GetD3RiskAssessmentAreas()
@@ -424,7 +421,7 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ImplementedDate", model.ImplementedDate);
             dp.Add("@CARequired", model.CARequired);
 
-            var result = db.Execute("_8DInsertD5D6CorrectiveAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DInsertD5D6CorrectiveAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         public void UpdateD5D6CorrectivetAction(D5D6CorrectivetAction model)
@@ -440,14 +437,14 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ImplementedDate", model.ImplementedDate);
             dp.Add("@CARequired", model.CARequired);
 
-            var result = db.Execute("_8DUpdateD5D6CorrectiveAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DUpdateD5D6CorrectiveAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         public void DeleteD5D6CorrectivetAction(int d5d6CAID)
         {
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D5D6CAID", d5d6CAID);
-            var result = db.Execute("_8DDeleteD5D6CorrectiveActionItem", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DDeleteD5D6CorrectiveActionItem", dp, commandType: CommandType.StoredProcedure);
         }
 
         /// <summary>
@@ -455,7 +452,6 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public D5D6CorrectivetAction GetD5D5CAItem(int d5d6CAID)
         {
-            D5D6CorrectivetAction model = new D5D6CorrectivetAction();
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D5D6CAID", d5d6CAID);
 
@@ -465,7 +461,6 @@ namespace Fab2ApprovalSystem.DMO
 
         public IEnumerable<CA_Attachment> GetD5D6ItemAttachments(int d5d6CAID)
         {
-            D5D6CorrectivetAction model = new D5D6CorrectivetAction();
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D5D6CAID", d5d6CAID);
 
@@ -493,7 +488,7 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ECD", model.ECD);
             dp.Add("@ImplementedDate", model.ImplementedDate);
 
-            var result = db.Execute("_8DInsertD7PreventiveAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DInsertD7PreventiveAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         public void UpdateD7PreventiveAction(D7PreventiveAction model)
@@ -507,7 +502,7 @@ namespace Fab2ApprovalSystem.DMO
             dp.Add("@ECD", model.ECD);
             dp.Add("@ImplementedDate", model.ImplementedDate);
 
-            var result = db.Execute("_8DUpdateD7PreventiveAction", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DUpdateD7PreventiveAction", dp, commandType: CommandType.StoredProcedure);
         }
 
         /// <summary>
@@ -515,7 +510,6 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public D7PreventiveAction GetD7PAItem(int d7PAID)
         {
-            D7PreventiveAction model = new D7PreventiveAction();
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D7PAID", d7PAID);
 
@@ -527,12 +521,11 @@ namespace Fab2ApprovalSystem.DMO
         {
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D7PAID", D7PAID);
-            var result = db.Execute("_8DDeleteD7PreventiveActionItem", dp, commandType: CommandType.StoredProcedure);
+            db.Execute("_8DDeleteD7PreventiveActionItem", dp, commandType: CommandType.StoredProcedure);
         }
 
         public IEnumerable<CA_Attachment> GetD7ItemAttachments(int d7PAID)
         {
-            D7PreventiveAction model = new D7PreventiveAction();
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@D7PAID", d7PAID);
 
@@ -543,7 +536,6 @@ namespace Fab2ApprovalSystem.DMO
 
         public IEnumerable<CA_Attachment> GetCAFindingsItemAttachments(int caFindingsID)
         {
-            D7PreventiveAction model = new D7PreventiveAction();
             DynamicParameters dp = new DynamicParameters();
             dp.Add("@CAFindingsID", caFindingsID);
 
@@ -608,7 +600,6 @@ namespace Fab2ApprovalSystem.DMO
         /// </summary>
         public List<int> Get8DQA()
         {
-           List<int> results = new List<int>();
             var dp = new DynamicParameters();
 
             var result = db.Query<int>("_8DGet8DQA", dp, commandType: CommandType.StoredProcedure);
