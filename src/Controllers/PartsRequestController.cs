@@ -158,11 +158,11 @@ namespace Fab2ApprovalSystem.Controllers
                 }
 
                 var wfStep = wfDMO.GetWorkflowStep(
-                    10,
+                    (int)GlobalVars.DocumentType.PartsRequest,
                     WorkflowNumber,
                     objPR.CurrentStep);
                 var pendingApprovers = MiscDMO.GetPendingApproversListByDocument(issueID, Convert.ToByte(objPR.CurrentStep),
-                    10);
+                    (int)GlobalVars.DocumentType.PartsRequest);
 
                 ViewBag.IsApprover = pendingApprovers.Count(u => u.UserID == myUserID) > 0;
                 if (!ViewBag.IsApprover)
@@ -367,7 +367,7 @@ namespace Fab2ApprovalSystem.Controllers
                 }
                 
                 prDMO.Submit(prNumber, myUserID);
-                var approverList = MiscDMO.GetApprovalsByDocument(prNumber, 10);
+                var approverList = MiscDMO.GetApprovalsByDocument(prNumber, (int)GlobalVars.DocumentType.PartsRequest);
                 if (approverList.Count(a => a.Step == 1
                     && a.UserID == myUserID) > 0)
                 {
@@ -402,7 +402,7 @@ namespace Fab2ApprovalSystem.Controllers
         {
             try
             {
-                return Json(MiscDMO.GetApproversListByDocument(issueID, step, 10).ToDataSourceResult(request));
+                return Json(MiscDMO.GetApproversListByDocument(issueID, step, (int)GlobalVars.DocumentType.PartsRequest).ToDataSourceResult(request));
             }
             catch (Exception ex)
             {
@@ -434,7 +434,7 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Permission denied");
                 }
-                var res = wfDMO.ReAssignApproval(issueID, fromUserID, userIDs, step, 10);
+                var res = wfDMO.ReAssignApproval(issueID, fromUserID, userIDs, step, (int)GlobalVars.DocumentType.PartsRequest);
                 NotifyReAssignment(issueID, res);
                 return Content("OK");
             }
@@ -457,7 +457,7 @@ namespace Fab2ApprovalSystem.Controllers
                 }
                 
                 bool lastStep = false;
-                while (wfDMO.Approve(prNumber, currentStep, comments, out lastStep, (int)Session["UserID"], 10, WorkflowNumber))
+                while (wfDMO.Approve(prNumber, currentStep, comments, out lastStep, (int)Session["UserID"], (int)GlobalVars.DocumentType.PartsRequest, WorkflowNumber))
                 {
                     if (lastStep)
                     {
@@ -465,7 +465,7 @@ namespace Fab2ApprovalSystem.Controllers
                         break;
                     }
                     currentStep += 1;
-                    var approversList = MiscDMO.GetApprovalsByDocument(prNumber, 10);
+                    var approversList = MiscDMO.GetApprovalsByDocument(prNumber, (int)GlobalVars.DocumentType.PartsRequest);
                     if (approversList.Count(a => a.Step == currentStep) == 0)
                     {
                         return Content("No approvers found for next step, contact support!");
@@ -576,7 +576,7 @@ namespace Fab2ApprovalSystem.Controllers
                     throw new Exception("Invalid pr#");
                 }
                 var emailList = MiscDMO.GetApproverEmailListByDocument(prNumber, step,
-                    10).Distinct().ToList();
+                    (int)GlobalVars.DocumentType.PartsRequest).Distinct().ToList();
                 foreach (var email in emailList)
                 {
                     try
@@ -621,7 +621,7 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 if (Session["UserID"] != null)
                 {
-                    wfDMO.Reject(prNumber, currentStep, comments, (int)Session["UserID"], 10);
+                    wfDMO.Reject(prNumber, currentStep, comments, (int)Session["UserID"], (int)GlobalVars.DocumentType.PartsRequest);
                     NotifyRejection(prNumber);
                 }
                 else
@@ -668,13 +668,13 @@ namespace Fab2ApprovalSystem.Controllers
             int myUserID = (int)Session["UserID"];
             var objPR = prDMO.Get(issueID);
             if ((objPR == null || objPR.OriginatorID != myUserID) && !Convert.ToBoolean(Session["IsAdmin"])
-                && MiscDMO.GetPendingApproversListByDocument(issueID, step, 10).Count(u => u.UserID == myUserID) == 0)
+                && MiscDMO.GetPendingApproversListByDocument(issueID, step, (int)GlobalVars.DocumentType.PartsRequest).Count(u => u.UserID == myUserID) == 0)
             {
                 throw new Exception("Permission denied");
             }
             try
             {
-                res = wfDMO.AddAdditionalApproval(issueID, userIDs, step, 10);
+                res = wfDMO.AddAdditionalApproval(issueID, userIDs, step, (int)GlobalVars.DocumentType.PartsRequest);
             }
             catch (Exception ex)
             {
