@@ -74,10 +74,9 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult Edit(int issueID)
         {
-            var objPR = new PartsRequest();
             try
             {
-                objPR = prDMO.Get(issueID);
+                var objPR = prDMO.Get(issueID);
                 if (objPR == null)
                 {
                     ViewBag.ErrorDescription = "Document does not exist";
@@ -141,11 +140,10 @@ namespace Fab2ApprovalSystem.Controllers
         }
         public ActionResult EditApproval(int issueID)
         {
-            var objPR = new PartsRequest();
             try
             {
                 int myUserID = (int)Session["UserID"];
-                objPR = prDMO.Get(issueID);
+                var objPR = prDMO.Get(issueID);
                 if (objPR == null)
                 {
                     ViewBag.ErrorDescription = "Document does not exist";
@@ -192,11 +190,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult ReadOnly(int issueID)
         {
-            var objPR = new PartsRequest();
             try
             {
                 int myUserID = (int)Session["UserID"];
-                objPR = prDMO.Get(issueID);
+                var objPR = prDMO.Get(issueID);
                 if (objPR == null)
                 {
                     ViewBag.ErrorDescription = "Document does not exist";
@@ -414,7 +411,6 @@ namespace Fab2ApprovalSystem.Controllers
         {
             try
             {
-                var userDMO = new UserAccountDMO();
                 var approversList = userDMO.GetAllUsers();
                 return Json(approversList, JsonRequestBehavior.AllowGet);
             }
@@ -487,7 +483,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         protected void SendEmailNotification(string subject, int prNumber, string toEmail, string emailTemplate)
         {
-            var baseDir = "Parts Request";
+            var senderName = "Parts Request";
             var email = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
             var parms = new String[] {
                     prNumber.ToString(),
@@ -496,8 +492,7 @@ namespace Fab2ApprovalSystem.Controllers
                     "Parts Request",
                     Session["UserName"].ToString()
                 };
-            var toMail = toEmail;
-            email.SendNotificationEmail(emailTemplate, GlobalVars.SENDER_EMAIL, baseDir, toMail, null, subject, parms);
+            email.SendNotificationEmail(emailTemplate, GlobalVars.SENDER_EMAIL, senderName, toEmail, null, subject, parms);
         }
         protected void NotifyReAssignment(int prNumber, string email)
         {
