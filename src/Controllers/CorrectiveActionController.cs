@@ -55,12 +55,10 @@ namespace Fab2ApprovalSystem.Controllers
         public ActionResult Edit(int issueID)
         {
             var model = new CorrectiveAction();
-            var docNo = Functions.ReturnCANoStringFormat(issueID);
             try
             {
                 if (caDMO.Get8DQA().Find(al => al == (int)Session["UserID"]) != 0)
                 {
-                    ViewBag.Is8DQA = "false";
                     ViewBag.Is8DQA = "true";
                 }
                 else
@@ -84,9 +82,9 @@ namespace Fab2ApprovalSystem.Controllers
 
                 ViewBag.UserList = caDMO.GetUserList();
                 ViewBag.CASourceList = caDMO.GetCASourceList();
-                ViewBag.ModuleList = caDMO.GetModuleList(); ;
-                ViewBag.D3RiskAssessmentAreas = caDMO.GetD3RiskAssessmentAreas(); ;
-                ViewBag.D5D6ImprovementIDs = caDMO.GetD5D6Improvement(); ;
+                ViewBag.ModuleList = caDMO.GetModuleList();
+                ViewBag.D3RiskAssessmentAreas = caDMO.GetD3RiskAssessmentAreas();
+                ViewBag.D5D6ImprovementIDs = caDMO.GetD5D6Improvement();
 
             }
             catch (Exception ex)
@@ -135,13 +133,12 @@ namespace Fab2ApprovalSystem.Controllers
         }
         public ActionResult ReadOnlyCA(int caNo)
         {
-            var model = new CorrectiveAction();
-            model = caDMO.GetCAItemReadOnly(caNo, (int)Session["UserID"]);
+            var model = caDMO.GetCAItemReadOnly(caNo, (int)Session["UserID"]);
             ViewBag.UserList = caDMO.GetUserList();
             ViewBag.CASourceList = caDMO.GetCASourceList();
-            ViewBag.ModuleList = caDMO.GetModuleList(); ;
-            ViewBag.D3RiskAssessmentAreas = caDMO.GetD3RiskAssessmentAreas(); ;
-            ViewBag.D5D6ImprovementIDs = caDMO.GetD5D6Improvement(); ;
+            ViewBag.ModuleList = caDMO.GetModuleList();
+            ViewBag.D3RiskAssessmentAreas = caDMO.GetD3RiskAssessmentAreas();
+            ViewBag.D5D6ImprovementIDs = caDMO.GetD5D6Improvement();
             return View(model);
         }
 
@@ -329,8 +326,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult GetD5D6CAItem(int d5d6CAID)
         {
-            var model = new D5D6CorrectivetAction();
-            model = caDMO.GetD5D5CAItem(d5d6CAID);
+            var model = caDMO.GetD5D5CAItem(d5d6CAID);
             return PartialView("_D5D6CAAttachment", model);
         }
         public ActionResult GetD5D6ItemAttachments([DataSourceRequest]DataSourceRequest request, int d5d6CAID)
@@ -414,8 +410,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult GetD7PAItem(int d7paID)
         {
-            var model = new D7PreventiveAction();
-            model = caDMO.GetD7PAItem(d7paID);
+            var model = caDMO.GetD7PAItem(d7paID);
             return PartialView("_D7PAAttachment", model);
         }
 
@@ -640,7 +635,6 @@ namespace Fab2ApprovalSystem.Controllers
             string documentType = "CorrectiveAction";
             foreach (string email in orderAssigneeEmailList)
             {
-                subject = "Corrective Action Rejection";
                 var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] replacements = new[] { Functions.ReturnCANoStringFormat(issueID), issueID.ToString(), GlobalVars.hostURL, Session["UserName"].ToString(), comments };
                 to += email + ",";
@@ -709,7 +703,6 @@ namespace Fab2ApprovalSystem.Controllers
                 string documentType = "CorrectiveAction";
                 foreach (string email in orderApproverEmailList)
                 {
-                    subject = "Corrective Action Assignment";
                     var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] replacements = new[] {Functions.ReturnCANoStringFormat(issueID), issueID.ToString(), GlobalVars.hostURL };
                     to = email;
@@ -779,7 +772,6 @@ namespace Fab2ApprovalSystem.Controllers
             {
                 if (user.Length > 0)
                 {
-                    subject = "Corrective Action Assignment";
                     var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] replacements = new[] {Functions.ReturnCANoStringFormat(issueID),issueID.ToString(),GlobalVars.hostURL };
                     to = user;
@@ -806,12 +798,10 @@ namespace Fab2ApprovalSystem.Controllers
 
         public void NotifyActionItemOwner(int issueID, DateTime? dueDate, int? responsibleOwnerID, string template)
         {
-            var toList = "";
             try
             {
                 var to = Fab2ApprovalSystem.DMO.MiscDMO.GetEmail(responsibleOwnerID);
                 string emailTemplateName = template;
-                var cc = string.Empty;
                 string subject = "8D Action Item";
                 string documentType = "CorrectiveAction";
 
@@ -819,7 +809,6 @@ namespace Fab2ApprovalSystem.Controllers
                 var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] replacements = new[] {Functions.ReturnCANoStringFormat(issueID), dueDate.ToString(), Functions.DocumentTypeMapper(GlobalVars.DocumentType.CorrectiveAction), GlobalVars.hostURL,issueID.ToString() };
                 emailer.SendNotificationEmail(emailTemplateName, GlobalVars.SENDER_EMAIL, documentType, to, null, subject, replacements);
-                toList = toList + to + ",";
 
 
                 try
