@@ -44,9 +44,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + model.CANo.ToString() + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + model.CANo.ToString() + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n SubmitDocument - Audit\r\n" + model.CANo.ToString() + "\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = model.CANo, UserID = User.Identity.Name, DocumentType = "CA", OperationType = "Error", Comments = "SubmitDocument - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = model.CANo, UserID = User.Identity.Name, DocumentType = "CA", OperationType = "Error", Comments = "SubmitDocument - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
             return RedirectToAction("Edit", new { issueID = model.CANo });
@@ -98,9 +98,9 @@ namespace Fab2ApprovalSystem.Controllers
                 {
                     errorMessage = ex.Message;
                 }
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + model.CANo.ToString() + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + model.CANo.ToString() + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Edit - CA\r\n" + model.CANo.ToString() + "\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = model.CANo, UserID = User.Identity.Name, DocumentType = "Audit", OperationType = "Error", Comments = "Edit - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = model.CANo, UserID = User.Identity.Name, DocumentType = "Audit", OperationType = "Error", Comments = "Edit - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
             return View(model);
@@ -164,9 +164,9 @@ namespace Fab2ApprovalSystem.Controllers
 
                 string filePath = System.IO.Path.Combine((Functions.GetAttachmentFolder() + "CorrectiveAction\\" + caNo), fileGuid + ext);
 
-                string rootFolderWithoutBackSlash = Functions.GetAttachmentFolder();
+                string attachmentFolder = Functions.GetAttachmentFolder();
 
-                if (!System.IO.Path.GetFullPath(filePath).StartsWith(rootFolderWithoutBackSlash))
+                if (!System.IO.Path.GetFullPath(filePath).StartsWith(attachmentFolder))
                 {
                     throw new HttpException(403, "Forbidden");
                 }
@@ -519,9 +519,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n ReAssignApproval\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "CA", OperationType = "Error", Comments = "ReAssignApproval - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "CA", OperationType = "Error", Comments = "ReAssignApproval - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
 
@@ -564,9 +564,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n ReAssignApproval\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "ReAssignApproval - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "ReAssignApproval - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
 
@@ -619,21 +619,21 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Reject\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Reject - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Reject - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
         }
 
         public void NotifyRejectionToAssignee(int issueID, string comments)
         {
-            var orderAssigneeEmailList = caDMO.GetRejectionAssigneeEmailList(issueID).Distinct().ToList();
+            var assigneeEmailList = caDMO.GetRejectionAssigneeEmailList(issueID).Distinct().ToList();
             string emailTemplateName = "CorrectiveActionReject.txt";
             var to = string.Empty;
             string subject = "Corrective Action Rejection";
             string documentType = "CorrectiveAction";
-            foreach (string email in orderAssigneeEmailList)
+            foreach (string email in assigneeEmailList)
             {
                 var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                 string[] replacements = new[] { Functions.ReturnCANoStringFormat(issueID), issueID.ToString(), GlobalVars.hostURL, Session["UserName"].ToString(), comments };
@@ -684,9 +684,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Approve\r\n" + (issueID) + "\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Approve - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Approve - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
         }
@@ -696,12 +696,12 @@ namespace Fab2ApprovalSystem.Controllers
             try
             {
                 var emailFor = "";
-                var orderApproverEmailList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproverEmailListByDocument(issueID, currentStep, (int)GlobalVars.DocumentType.CorrectiveAction).Distinct().ToList();
+                var approverEmailList = Fab2ApprovalSystem.DMO.MiscDMO.GetApproverEmailListByDocument(issueID, currentStep, (int)GlobalVars.DocumentType.CorrectiveAction).Distinct().ToList();
                 string emailTemplateName = "CorrectiveActionAssigned.txt";
                 var to = string.Empty;
                 string subject = "Corrective Action Assignment";
                 string documentType = "CorrectiveAction";
-                foreach (string email in orderApproverEmailList)
+                foreach (string email in approverEmailList)
                 {
                     var emailer = new EmailNotification(subject, System.Configuration.ConfigurationManager.AppSettings["EmailTemplatesPath"]);
                     string[] replacements = new[] {Functions.ReturnCANoStringFormat(issueID), issueID.ToString(), GlobalVars.hostURL };
@@ -728,9 +728,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + currentStep + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Corrective Action - NotifyApprovers\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "AddAdditionalApproval - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "AddAdditionalApproval - " + exceptionMessage });
                 throw ex;
             }
         }
@@ -756,9 +756,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + "  Userid:" + userIDs + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Step:" + step + "  Userid:" + userIDs + " " + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n AddAdditionalApproval\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "AddAdditionalApproval - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "AddAdditionalApproval - " + exceptionMessage });
                 throw new Exception(ex.Message);
             }
 
@@ -831,9 +831,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " 8D Action Item:" + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " 8D Action Item:" + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n 8D Action Item - NotifyActionItemOwner\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "8D Action Item Notification - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "8D Action Item Notification - " + exceptionMessage });
             }
         }
 
@@ -878,9 +878,9 @@ namespace Fab2ApprovalSystem.Controllers
                     errorMessage = ex.Message;
                 }
 
-                string menthodMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Closure of 8D:" + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
+                string exceptionMessage = ex.Message.ToString().Trim().Length > 500 ? "Issue=" + issueID.ToString() + " Closure of 8D:" + ex.Message.ToString().Substring(0, 250) : ex.Message.ToString();
                 Functions.WriteEvent(User.Identity.Name + "\r\n Closure of 8D  - NotifyActionItemOwner\r\n" + errorMessage, System.Diagnostics.EventLogEntryType.Error);
-                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Closure of 8D Notification - " + menthodMessage });
+                EventLogDMO.Add(new WinEventLog() { IssueID = issueID, UserID = User.Identity.Name, DocumentType = "Corrective Action", OperationType = "Error", Comments = "Closure of 8D Notification - " + exceptionMessage });
             }
         }
 
