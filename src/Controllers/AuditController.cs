@@ -146,9 +146,7 @@ namespace Fab2ApprovalSystem.Controllers
 		}
 		public ActionResult ReadOnlyAudit(int auditNo)
 		{
-			Audit model = new Audit();
-
-			model = auditDMO.GetAuditItemReadOnly(auditNo, (Int32)Session["UserID"]);
+			Audit model = auditDMO.GetAuditItemReadOnly(auditNo, (Int32)Session["UserID"]);
 
 			ViewBag.AuditTypeList = auditDMO.GetAuditTypeList();
 			ViewBag.AuditorList = auditDMO.GetAuditorList();
@@ -240,17 +238,15 @@ namespace Fab2ApprovalSystem.Controllers
 		}
 		public ActionResult InsertAuditFindingsItem(Models.AuditFindings data)
 		{
-			Audit model = new Audit();
 			auditDMO.InsertAuditFindingsItem(data);
-			model = auditDMO.GetAuditItem(data.AuditNo, (Int32)Session["UserID"]);
+			Audit model = auditDMO.GetAuditItem(data.AuditNo, (Int32)Session["UserID"]);
 
 			return Json(model, JsonRequestBehavior.AllowGet);
 		}
 		public ActionResult UpdateAuditFindingsItem(Models.AuditFindings data)
 		{
-			Audit model = new Audit();
 			auditDMO.UpdateAuditFindingsItem(data);
-			model = auditDMO.GetAuditItem(data.AuditNo, (Int32)Session["UserID"]);
+			Audit model = auditDMO.GetAuditItem(data.AuditNo, (Int32)Session["UserID"]);
 
 			return Json(model, JsonRequestBehavior.AllowGet);
 		}
@@ -321,8 +317,7 @@ namespace Fab2ApprovalSystem.Controllers
 		}
 		public ActionResult GetCAFindingsItem(int caFindingsID)
 		{
-			CAFindings model = new CAFindings();
-			model = auditDMO.GetCAFindingsItem(caFindingsID);
+			CAFindings model = auditDMO.GetCAFindingsItem(caFindingsID);
 
 			return PartialView("_CAFindingsAttachment", model);
 		}
@@ -375,14 +370,12 @@ namespace Fab2ApprovalSystem.Controllers
 		{
 			try
 			{
-				string emailIDs = "";
 				string toAddress = Fab2ApprovalSystem.DMO.MiscDMO.GetEmail(responsibleOwnerID);
 				string templateFileName = "CorrectiveActionFindingAssigned.txt";
-				string subject = string.Empty;
-				string templateUse = "5s/CA Findings";
+				string subject = "5s/CA Findings";
 				string senderName = "CorrectiveAction";
 
-				EmailNotification emailNotification = new EmailNotification(templateUse, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
+				EmailNotification emailNotification = new EmailNotification(subject, ConfigurationManager.AppSettings["EmailTemplatesPath"]);
 				string[] bodyFields = { Functions.ReturnAuditNoStringFormat(issueID)
 										, dueDate.ToString()
 										, Functions.DocumentTypeMapper(GlobalVars.DocumentType.Audit)
@@ -392,11 +385,7 @@ namespace Fab2ApprovalSystem.Controllers
 									};
 
 
-				subject = toAddress;
-
-				emailNotification.SendNotificationEmail(templateFileName, GlobalVars.SENDER_EMAIL, senderName, subject, null, templateUse, bodyFields);
-
-				emailIDs = emailIDs + toAddress + @",";
+				emailNotification.SendNotificationEmail(templateFileName, GlobalVars.SENDER_EMAIL, senderName, toAddress, null, subject, bodyFields);
 
 				try
 				{
