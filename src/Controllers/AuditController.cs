@@ -67,13 +67,13 @@ namespace Fab2ApprovalSystem.Controllers
 				//If the user is assigned to 'Audit QA' then only the user can access the Audit Edit page
 				//otherwise will not be authorized
 
-				int RolesCount = auditDMO.Get8DQA().Find(al => al == (Int32)Session["UserID"]);
+				int qaUserID = auditDMO.Get8DQA().Find(al => al == (Int32)Session["UserID"]);
 
 				//default - the user is not authorized to the page
 				ViewBag.Is8DQA = "false";
 
 				//if current user == 'Audit QA' authorize him
-				if (RolesCount != 0)
+				if (qaUserID != 0)
 				{
 					ViewBag.Is8DQA = "true";
 
