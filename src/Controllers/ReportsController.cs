@@ -21,8 +21,8 @@ namespace Fab2ApprovalSystem.Controllers
 
         public ActionResult Index()
         {
-            var DMO = new UserAccountDMO();
-            ViewBag.HasITARAccess = DMO.GetITARAccess((int)Session["UserID"]);
+            var userDMO = new UserAccountDMO();
+            ViewBag.HasITARAccess = userDMO.GetITARAccess((int)Session["UserID"]);
             return View();
         }
 
@@ -33,9 +33,9 @@ namespace Fab2ApprovalSystem.Controllers
                 return RedirectToAction("Index");
             }
 
-            var DMO = new UserAccountDMO();
+            var userDMO = new UserAccountDMO();
 
-            if (!DMO.GetITARAccess((int)Session["UserID"]))
+            if (!userDMO.GetITARAccess((int)Session["UserID"]))
             {
                 return View("UnAuthorizedAccess");
             }
@@ -112,10 +112,10 @@ namespace Fab2ApprovalSystem.Controllers
             }
 
             var client = new SSRSClient(
-                Convert.ToString(ConfigurationManager.AppSettings["SSRSBaseURL"]),
-                Convert.ToString(ConfigurationManager.AppSettings["SSRSDomain"]),
-                Convert.ToString(ConfigurationManager.AppSettings["SSRSUsername"]),
-                Convert.ToString(ConfigurationManager.AppSettings["SSRSPassword"]),
+                ConfigurationManager.AppSettings["SSRSBaseURL"],
+                ConfigurationManager.AppSettings["SSRSDomain"],
+                ConfigurationManager.AppSettings["SSRSUsername"],
+                ConfigurationManager.AppSettings["SSRSPassword"],
                 useConfiguration
             );
             client.Initialize();
@@ -124,7 +124,7 @@ namespace Fab2ApprovalSystem.Controllers
 
         System.Collections.Generic.IEnumerable<ReportInfo> GetReportList(string docType)
         {
-            string reportsFolder = Convert.ToString(ConfigurationManager.AppSettings["SSRSFolder"]);
+            string reportsFolder = ConfigurationManager.AppSettings["SSRSFolder"];
             if (reportsFolder.EndsWith("/"))
             {
                 reportsFolder = reportsFolder.TrimEnd(new char[] { '/' });
