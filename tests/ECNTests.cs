@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 namespace Fab2ApprovalSystem.Tests
@@ -280,8 +281,14 @@ namespace Fab2ApprovalSystem.Tests
                 Assert.True(mail.SentTo("beth@fab.example", "The cancellation of TECN number " + tecn));
                 Assert.Equal("True", beth.Text(beth.Post("/ECN/ApproveCancellation", "ecnNumber", tecn, "currentStep", 1, "comments", "", "documentType", 5, "ecnTypeString", "TECN")));
                 Assert.True(Column<bool>(tecn, "Cancelled"));
-                Assert.True(File.Exists(Path.Combine(Attachments, "TECNCancelledZipped", "TECN_" + tecn + ".zip")));
-                Assert.Contains(mail.Sent(), m => m.Contains("olivia@fab.example") && m.Contains("filename=TECN_" + tecn + ".zip"));
+                Assert.Contains(mail.Sent(), m => m.Contains("olivia@fab.example") && m.Contains("TECN Cancellation Approved Notice - " + tecn + " ")
+                    && m.Contains("filename=TECN_" + tecn + ".zip"));
+                using (var zip = new ZipFile(Path.Combine(Attachments, "TECNCancelledZipped", "TECN_" + tecn + ".zip")))
+                {
+                    var names = zip.Cast<ZipEntry>().Select(entry => entry.Name).ToList();
+                    Assert.Contains("ECNForm_" + tecn + ".pdf", names);
+                    Assert.Contains("ECNApprovalLog_" + tecn + ".pdf", names);
+                }
 
                 beth.Post("/ECN/ApproveExpiration", "ecnNumber", 3, "currentStep", 1, "comments", "", "documentType", 5, "ecnTypeString", "TECN");
                 Assert.True(Column<bool>(3, "ExpirationProcessed"));

@@ -107,6 +107,7 @@ namespace Fab2ApprovalSystem.Misc
             e.Attachments.Add(new Attachment(attachmentPath));
             using (var smtp = new SmtpClient())
             using (e)
+            using (e.Attachments)
             {
                 smtp.Send(e);
             }
@@ -169,6 +170,7 @@ namespace Fab2ApprovalSystem.Misc
             e.Attachments.Add(new Attachment(attachmentPath));
             using (var smtp = new SmtpClient())
             using (e)
+            using (e.Attachments)
             {
                 smtp.Send(e);
             }
@@ -199,6 +201,7 @@ namespace Fab2ApprovalSystem.Misc
             }
             using (var smtp = new SmtpClient())
             using (e)
+            using (e.Attachments)
             {
                 smtp.Send(e);
             }
@@ -226,6 +229,7 @@ namespace Fab2ApprovalSystem.Misc
             }
             using (var smtp = new SmtpClient())
             using (e)
+            using (e.Attachments)
             {
                 smtp.Send(e);
             }
